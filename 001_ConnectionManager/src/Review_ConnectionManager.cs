@@ -32,6 +32,16 @@ namespace ConnectionManager
 		public const int BLACKLIST_REQUEST = -4;
 		public const int SMARTTEXT_REQUEST = -5;
 
+		public enum RequestType
+		{
+			TokenRequest = SECURE_TOKEN_REQUEST
+		}
+
+		public enum Priority
+		{
+			Medium = 4
+		}
+
 		private const int MAX_REQUESTS_SOFTCAP = 3;
 		private const int MAX_CONCURRENT_REQUESTS = 6;
 

@@ -20,6 +20,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
     public class MagazineNetworkTransport
     {
         private const int BUFFER_SIZE = 8192;
+        public const int RETRIEVE_FEED = 1; // number of feeds asked for when a site is added to the magazine
         private const string LogPrefix = "NWT - MagazineNetworkTransport: ";
 
         public delegate void MagazineEventHandler(object sender, MagazineEventArgs e);

@@ -25,6 +25,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
         public long DataMainDocument;
         public long DataImages;
         public string SelectedText;
+        public bool SelectSearchText; // the page asks for the address bar text to be selected
         public string videoUrl;
 		public string ResponseStatusString;
 		public string ResponseErrorMessage;

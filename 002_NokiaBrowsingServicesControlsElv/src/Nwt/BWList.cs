@@ -44,7 +44,8 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Nwt
             LIST_NOT_LOADED,
             LIST_SYNC_INPROGRESS,
             LIST_ITEM_FOUND,
-            LIST_ITEM_NOT_FOUND
+            LIST_ITEM_NOT_FOUND,
+            Blacklisted = LIST_ITEM_FOUND
         }
 
         //
