@@ -290,11 +290,14 @@ namespace System.Windows
             {
                 e.OnRoutedEvent(name, args);
                 e.Raise(name, args);
-                Microsoft.Phone.Controls.GestureService.OnRouted(e, name, args);
+                if (RoutedHook != null) RoutedHook(e, name, args);
                 PropertyInfo handled = args.GetType().GetProperty("Handled");
                 if (handled != null && (bool)handled.GetValue(args)) break;
             }
         }
+
+        /// <summary>Sees each routed event on each element it passes (the Toolkit's gesture listeners).</summary>
+        public static Action<UIElement, string, RoutedEventArgs> RoutedHook;
 
         /// <summary>Lets a control react to a routed event passing through it (a button's click on tap).</summary>
         internal virtual void OnRoutedEvent(string name, RoutedEventArgs args)

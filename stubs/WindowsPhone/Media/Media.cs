@@ -164,6 +164,9 @@ namespace System.Windows.Media
 
     public class TranslateTransform : Transform
     {
+        public static readonly DependencyProperty XProperty = DependencyProperty.Register("X", typeof(double), typeof(TranslateTransform), null);
+        public static readonly DependencyProperty YProperty = DependencyProperty.Register("Y", typeof(double), typeof(TranslateTransform), null);
+
         public double X { get; set; }
         public double Y { get; set; }
     }

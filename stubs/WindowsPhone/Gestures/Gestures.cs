@@ -84,6 +84,11 @@ namespace Microsoft.Phone.Controls
     {
         private static readonly ConditionalWeakTable<DependencyObject, GestureListener> s_listeners = new ConditionalWeakTable<DependencyObject, GestureListener>();
 
+        static GestureService()
+        {
+            UIElement.RoutedHook += OnRouted;
+        }
+
         public static GestureListener GetGestureListener(DependencyObject obj)
         {
             return s_listeners.GetValue(obj, o => new GestureListener());

@@ -1,0 +1,40 @@
+// Stand-in for the servers' deployment settings: the local ports, the data folder, and the one host map that sends the
+// outside host names the app and its pages use to the local servers.
+using System.Collections.Generic;
+using System.IO;
+
+namespace StubServers
+{
+    public class ServerSettings
+    {
+        // 0 = pick a free port on 127.0.0.1
+        public int AcaPort, AcaSecurePort, WaspPort, WaspSecurePort, OriginPort, OriginSecurePort, SignInPort;
+
+        // Where SkyDrive uploads, the device list and the test-device list go; default a new temp folder.
+        public string DataFolder;
+
+        // Outside host names served by the origin site (each has a folder under data/site/).
+        internal static readonly string[] OriginHosts =
+        {
+            "www.example.com", "secure.example.com", "badcert.example.com", "www.bing.com",
+            "conversations.contoso.example", "www.contoso.example", "static.contoso.example", "support.contoso.example",
+            "support.example", "www.vendor.example", "m.vendor.example"
+        };
+
+        // Outside host names served by the Windows Live sign-in stand-in.
+        internal static readonly string[] SignInHosts = { "login.live.com" };
+
+        // Names in the origin's certificate; a mapped https host missing here is a bad certificate for the proxy.
+        internal static readonly string[] CertificateHosts = { "www.example.com", "secure.example.com", "localhost" };
+
+        internal string ResolveDataFolder()
+        {
+            if (string.IsNullOrEmpty(DataFolder))
+            {
+                DataFolder = Path.Combine(Path.GetTempPath(), "stubservers-" + Path.GetRandomFileName());
+            }
+            Directory.CreateDirectory(DataFolder);
+            return DataFolder;
+        }
+    }
+}
