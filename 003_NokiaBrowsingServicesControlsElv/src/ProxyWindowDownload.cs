@@ -132,9 +132,9 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
         private void UserAgentLoadResultCallback(int result, string data, int tab)
         {
 
-            // Any other result code leaves the writer and stream open and raises no event, so
-            // DownloadFailed is never raised here.
-            if (result != 4)
+            // A download ends with code 19 (PAGELOAD_DOWNLOAD_COMPLETE) or fails with code 5; any
+            // other result code leaves the writer and stream open and raises no event.
+            if (result != UserAgentProxy.PAGELOAD_DOWNLOAD_COMPLETE && result != UserAgentProxy.PAGELOAD_FAILED)
             {
                 return;
             }
@@ -142,13 +142,14 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
             m_binaryWriter.Close();
             m_isfs.Close();
 
-            if (Downloaded != null)
+            ProxyWindowDownloadEventHandler done = result == UserAgentProxy.PAGELOAD_FAILED ? DownloadFailed : Downloaded;
+            if (done != null)
             {
                 ProxyWindowDownloadEventArgs e = new ProxyWindowDownloadEventArgs();
                 e.DownloadId = DownloadId;
                 e.Filename = m_filename;
                 e.ContentType = m_userAgentProxy.GetContentType();
-                Downloaded(this, e);
+                done(this, e);
             }
         }
 

@@ -25,6 +25,8 @@ namespace Elvelix
         #region publicSettings
         public StartpageUpdater startpageUpdate;
         public SecureTokenUpdater secureTokenUpdater;
+        public bool checkForOTAStartpageUpdates = true;
+        public bool StartPageUpdateTimerIsOn = false;
 
         //if you add a setting, don't forget to add an entry to app.xaml.cs
         //under LoadPersistentSettings method. No need to write code in the next region

@@ -28,6 +28,9 @@ namespace StubServers
             public List<Uri> Images = new List<Uri>();
         }
 
+        // Void elements close themselves, the others get an end tag, so the document also reads right as HTML.
+        private static readonly XhtmlMarkupFormatter Formatter = new XhtmlMarkupFormatter(false);
+
         private const string Dropped = "script, noscript, link, meta, base, iframe, frame, frameset, object, applet, template";
 
         public static Result Convert(IDocument document, Uri baseUrl)
@@ -125,7 +128,7 @@ namespace StubServers
             }
 
             result.Document = "<html><head><title>" + WebUtility.HtmlEncode((document.Title ?? "").Trim()) + "</title></head>"
-                + body.ToHtml(XhtmlMarkupFormatter.Instance) + "</html>";
+                + body.ToHtml(Formatter) + "</html>";
             return result;
         }
 

@@ -72,11 +72,18 @@ namespace StubServers
                 }
 
                 int maxWidth = Math.Max(1, quality) * 40;
-                if (image.Width > maxWidth)
+                bool scaled = image.Width > maxWidth;
+                if (scaled)
                 {
                     image.Mutate(x => x.Resize(maxWidth, 0));
                 }
                 image.SaveAsJpeg(output, new JpegEncoder { Quality = Math.Max(1, quality) * 10 + 20 });
+                if (!scaled && output.Length >= data.Length && (format is PngFormat || format is JpegFormat))
+                {
+                    // A small picture that JPEG does not make smaller is sent as it came.
+                    type = format is PngFormat ? "image/png" : "image/jpg";
+                    return data;
+                }
                 type = "image/jpg";
                 return output.ToArray();
             }

@@ -16,6 +16,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Features;
 
 namespace StubServers
 {
@@ -292,6 +293,7 @@ namespace StubServers
             catch (OriginFetcher.BadCertificateException)
             {
                 EventHeaders(context, Remember(new PageRecord { DeviceId = deviceId, Waiting = "certificate", Request = last, Url = last.Url }), last.Url);
+                context.Features.Get<IHttpResponseFeature>().ReasonPhrase = "Certificate Not Trusted";
                 await Status(context, 621);
                 return;
             }

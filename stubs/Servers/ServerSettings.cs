@@ -27,14 +27,15 @@ namespace StubServers
         // Names in the origin's certificate; a mapped https host missing here is a bad certificate for the proxy.
         internal static readonly string[] CertificateHosts = { "www.example.com", "secure.example.com", "localhost" };
 
-        internal string ResolveDataFolder()
+        /// <summary>
+        /// The data folder to use; temporary is true when it is a new temp folder (removed when the servers stop).
+        /// </summary>
+        internal string ResolveDataFolder(out bool temporary)
         {
-            if (string.IsNullOrEmpty(DataFolder))
-            {
-                DataFolder = Path.Combine(Path.GetTempPath(), "stubservers-" + Path.GetRandomFileName());
-            }
-            Directory.CreateDirectory(DataFolder);
-            return DataFolder;
+            temporary = string.IsNullOrEmpty(DataFolder);
+            string folder = temporary ? Path.Combine(Path.GetTempPath(), "stubservers-" + Path.GetRandomFileName()) : DataFolder;
+            Directory.CreateDirectory(folder);
+            return folder;
         }
     }
 }

@@ -12,6 +12,8 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace StubServers
@@ -21,6 +23,7 @@ namespace StubServers
         private readonly List<WebApplication> m_apps = new List<WebApplication>();
         // outside host -> { http port, https port (0 = none) }
         private readonly Dictionary<string, int[]> m_hosts = new Dictionary<string, int[]>(StringComparer.OrdinalIgnoreCase);
+        private bool m_temporaryDataFolder;
 
         public int AcaPort { get; private set; }
         public int AcaSecurePort { get; private set; }
@@ -59,7 +62,7 @@ namespace StubServers
 
         private void Run(ServerSettings settings)
         {
-            DataFolder = settings.ResolveDataFolder();
+            DataFolder = settings.ResolveDataFolder(out m_temporaryDataFolder);
             SkyDriveFolder = Path.Combine(DataFolder, "skydrive");
             Directory.CreateDirectory(SkyDriveFolder);
             ContentFolder = Path.Combine(AppContext.BaseDirectory, "data");
@@ -142,6 +145,11 @@ namespace StubServers
             if (Fetcher != null)
             {
                 Fetcher.Dispose();
+                Fetcher = null;
+            }
+            if (m_temporaryDataFolder && Directory.Exists(DataFolder))
+            {
+                Directory.Delete(DataFolder, true);
             }
         }
 
@@ -152,6 +160,8 @@ namespace StubServers
         {
             WebApplicationBuilder builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
             builder.Logging.ClearProviders();
+            // The servers live as long as this object, not the console: no Ctrl+C or SIGTERM handling of their own.
+            builder.Services.AddSingleton<IHostLifetime>(new ObjectLifetime());
             builder.WebHost.UseKestrelHttpsConfiguration();
             builder.WebHost.ConfigureKestrel(kestrel =>
             {
@@ -194,6 +204,19 @@ namespace StubServers
                     // Reloaded from PFX so the private key is usable by the TLS stack on every platform.
                     return X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pfx), null);
                 }
+            }
+        }
+
+        private class ObjectLifetime : IHostLifetime
+        {
+            public Task WaitForStartAsync(System.Threading.CancellationToken cancellationToken)
+            {
+                return Task.CompletedTask;
+            }
+
+            public Task StopAsync(System.Threading.CancellationToken cancellationToken)
+            {
+                return Task.CompletedTask;
             }
         }
 

@@ -545,6 +545,24 @@ namespace UniversalBar
         }
         
         /// <summary>
+        /// Selects the whole address so typing replaces it
+        /// </summary>
+        public void SelectEnterURLTextBoxText()
+        {
+            if (enterURLAutoCompleteBox != null && enterURLAutoCompleteBox.InnerTextBox != null)
+                enterURLAutoCompleteBox.InnerTextBox.SelectAll();
+        }
+
+        /// <summary>
+        /// Brings the smart text of the selected page text back into view
+        /// </summary>
+        public void SelectSmartText()
+        {
+            if (smartTextBlock != null && !string.IsNullOrEmpty(smartTextBlock.Text) && !smartTextVisible)
+                ShowSmartText();
+        }
+
+        /// <summary>
         /// Hides the smart text we are currently displaying
         /// </summary>
         public void HideSmartText()

@@ -180,6 +180,35 @@ namespace Elvelix.Utilities
         }
 
         /// <summary>
+        /// Names (without the folder) of the files directly inside a folder; empty when the folder
+        /// is missing.
+        /// </summary>
+        public static string[] GetAllFileNamesFromFolder(string path)
+        {
+            using (IsolatedStorageFile iso = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                if (!iso.DirectoryExists(path))
+                {
+                    return new string[0];
+                }
+                return iso.GetFileNames(path + "/*.*");
+            }
+        }
+
+        public static string AppendPath(string folder, string name)
+        {
+            return folder.TrimEnd('/') + "/" + name;
+        }
+
+        public static void DeleteFile(string file)
+        {
+            using (IsolatedStorageFile iso = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                iso.DeleteFile(file);
+            }
+        }
+
+        /// <summary>
         /// Strips spaces and '&amp;' too, unlike MagazineUtils.FormatFileDirName, so "a
         /// b&amp;c?.txt" becomes "abc.txt".
         /// </summary>

@@ -38,7 +38,7 @@ namespace Elvelix.Views
         private void PhoneApplicationPage_Loaded(object sender, RoutedEventArgs e)
         {
             // Throws if the assembly has no file version attribute.
-            VersionTextBlock.Text = Resources.SettingsPageVersionLabel + " " + Assembly.GetExecutingAssembly().GetCustomAttributes(false).OfType<AssemblyFileVersionAttribute>().First().Version;
+            VersionTextBlock.Text = Elvelix.Resources.Labels.SettingsPageVersionLabel + " " + Assembly.GetExecutingAssembly().GetCustomAttributes(false).OfType<AssemblyFileVersionAttribute>().First().Version;
         }
 
         private void TermsAndPrivacyTextBlock_Tap(object sender, GestureEventArgs e)

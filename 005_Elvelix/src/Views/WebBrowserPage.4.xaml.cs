@@ -393,7 +393,7 @@ namespace Elvelix.Views
             RssFeed feed = (RssFeed)clickedControl.DataContext;
             // A tap with no feed, or a feed with no feed address, does nothing. The Uri
             // constructor below needs a non-blank address.
-            if(null == feed || String.IsNullOrWhiteSpace(feed.rssUrl))
+            if(String.IsNullOrWhiteSpace(feed.rssUrl))
                 return;
 
             Uri url = new Uri(feed.rssUrl);

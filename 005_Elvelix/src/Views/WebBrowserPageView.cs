@@ -555,7 +555,7 @@ namespace Elvelix.Views
 
                     // Holds the storage location, the decoded original URL and the decoded title,
                     // in that order, for a later load step to read.
-                    offlinePageArgs = new string[]{arg,HttpUtility.UrlDecode(pageUrl),HttpUtility.UrlDecode(pageTitle)};
+                    offlinePageArgs = new string[]{arg,System.Net.HttpUtility.UrlDecode(pageUrl),System.Net.HttpUtility.UrlDecode(pageTitle)};
                 }
             }
 

@@ -218,6 +218,7 @@ namespace System.Windows.Controls
         }
     }
 
+    [ContentProperty("Content")]
     public class UserControl : Control
     {
         private UIElement m_content;
@@ -425,6 +426,7 @@ namespace System.Windows.Controls
         public TextWrapping TextWrapping { get; set; }
         public TextAlignment TextAlignment { get; set; }
         public TextTrimming TextTrimming { get; set; }
+        public TextDecorationCollection TextDecorations { get; set; }
         public Thickness Padding { get; set; }
         public double LineHeight { get; set; }
         public double ActualWidthText { get { return Text.Length * FontSize / 2; } }
@@ -672,10 +674,26 @@ namespace System.Windows.Controls
             return index >= 0 && index < m_containers.Count ? m_containers[index] : null;
         }
 
+        /// <summary>Where the template shows the items (their visual parent); without one they hang under the control.</summary>
+        internal ItemsPresenter m_presenter;
+
         internal override IEnumerable<UIElement> Children_()
         {
             if (m_templateRoot != null) yield return m_templateRoot;
+            if (m_presenter != null) yield break;
             foreach (FrameworkElement c in m_containers) yield return c;
+        }
+    }
+
+    /// <summary>Shows its ItemsControl's item containers inside the control's template.</summary>
+    public class ItemsPresenter : FrameworkElement
+    {
+        internal ItemsControl Owner;
+
+        internal override IEnumerable<UIElement> Children_()
+        {
+            if (Owner == null) yield break;
+            foreach (FrameworkElement c in Owner.m_containers) yield return c;
         }
     }
 
@@ -710,6 +728,20 @@ namespace System.Windows.Controls
 
     public class ListBox : Selector
     {
+        public ListBox()
+        {
+            // The phone's default template: the items in an ItemsPresenter inside a ScrollViewer.
+            Template = new ControlTemplate
+            {
+                Factory = owner =>
+                {
+                    ItemsPresenter p = new ItemsPresenter { Owner = this };
+                    m_presenter = p;
+                    return new ScrollViewer { Content = p };
+                }
+            };
+        }
+
         public SelectionMode SelectionMode { get; set; }
         public IList SelectedItems { get { return SelectedItem == null ? new List<object>() : new List<object> { SelectedItem }; } }
 

@@ -40,7 +40,7 @@ namespace System.Windows
     public class Application
     {
         private static Application s_current;
-        private ResourceDictionary m_resources = new ResourceDictionary();
+        private ResourceDictionary m_resources = new ResourceDictionary { IsApplicationDictionary = true };
         private UIElement m_rootVisual;
 
         public Application()
@@ -57,7 +57,11 @@ namespace System.Windows
         public ResourceDictionary Resources
         {
             get { return m_resources; }
-            set { m_resources = value; }
+            set
+            {
+                m_resources = value;
+                if (value != null) value.IsApplicationDictionary = true;
+            }
         }
 
         public List<object> ApplicationLifetimeObjects { get; private set; }
@@ -139,15 +143,24 @@ namespace System.Windows
             get { return s_current != null ? s_current.GetType().Assembly : Assembly.GetEntryAssembly(); }
         }
 
+        /// <summary>The assemblies of the load context the stand-in runs in (a host may run each app launch in its own).</summary>
+        internal static IEnumerable<Assembly> LoadedAssemblies()
+        {
+            System.Runtime.Loader.AssemblyLoadContext own = System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(typeof(Application).Assembly);
+            foreach (Assembly a in own.Assemblies) yield return a;
+            if (own == System.Runtime.Loader.AssemblyLoadContext.Default) yield break;
+            foreach (Assembly a in System.Runtime.Loader.AssemblyLoadContext.Default.Assemblies) yield return a;
+        }
+
         internal static Assembly FindAssembly(string name)
         {
-            foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
+            foreach (Assembly a in LoadedAssemblies())
             {
                 if (string.Equals(a.GetName().Name, name, StringComparison.OrdinalIgnoreCase)) return a;
             }
             try
             {
-                return Assembly.Load(new AssemblyName(name));
+                return System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(typeof(Application).Assembly).LoadFromAssemblyName(new AssemblyName(name));
             }
             catch (Exception)
             {

@@ -393,7 +393,7 @@ namespace System.Windows
 
         public ResourceDictionary Resources
         {
-            get { return m_resources ?? (m_resources = new ResourceDictionary()); }
+            get { return m_resources ?? (m_resources = new ResourceDictionary { Owner = this }); }
             set { m_resources = value; }
         }
 

@@ -163,7 +163,7 @@ namespace System.Windows.Threading
                 ApplicationUnhandledExceptionEventArgs ea = new ApplicationUnhandledExceptionEventArgs(inner, false);
                 EventHandler<ApplicationUnhandledExceptionEventArgs> h = UnhandledException;
                 if (h != null) h(null, ea);
-                if (!ea.Handled) throw inner;
+                if (!ea.Handled) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(inner).Throw();
             }
         }
     }

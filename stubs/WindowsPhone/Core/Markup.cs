@@ -109,6 +109,12 @@ namespace System.Windows
     {
         private readonly Dictionary<object, object> m_items = new Dictionary<object, object>();
 
+        /// <summary>The element whose Resources this is: a missing key is looked up on its parents, the app and the theme.</summary>
+        internal FrameworkElement Owner;
+
+        /// <summary>The application's resources, which include the phone theme's.</summary>
+        internal bool IsApplicationDictionary;
+
         public Uri Source { get; set; }
         public List<ResourceDictionary> MergedDictionaries { get; } = new List<ResourceDictionary>();
 
@@ -122,7 +128,8 @@ namespace System.Windows
                 {
                     if (d.Contains(key)) return d[key];
                 }
-                return null;
+                if (Owner != null) return Owner.FindResource(key);
+                return IsApplicationDictionary ? ThemeResources.Get(key) : null;
             }
             set { m_items[key] = value; }
         }

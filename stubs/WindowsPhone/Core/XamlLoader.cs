@@ -70,6 +70,11 @@ namespace System.Windows
             {
                 return CreateTemplate(e, ctx, type);
             }
+            if (existing == null && !e.HasElements && !e.Attributes().Any(a => !a.IsNamespaceDeclaration && a.Name.NamespaceName != XamlNs)
+                && e.Value.Trim().Length > 0 && ContentPropertyOf(type) == null)
+            {
+                return ConvertValue(e.Value.Trim(), type, e, ctx);
+            }
             object obj = existing ?? Activator.CreateInstance(type);
             FrameworkElement fe = obj as FrameworkElement;
             bool pushed = false;
@@ -178,6 +183,12 @@ namespace System.Windows
         {
             ContentPresenter cp = e as ContentPresenter;
             if (cp != null) cp.TemplatedOwner = owner;
+            ItemsPresenter ip = e as ItemsPresenter;
+            if (ip != null && owner is ItemsControl)
+            {
+                ip.Owner = (ItemsControl)owner;
+                ((ItemsControl)owner).m_presenter = ip;
+            }
             foreach (UIElement c in e.Children_())
             {
                 if (c != null) MarkPresenters(c, owner);
@@ -561,6 +572,7 @@ namespace System.Windows
                 return scope;
             }
             if (u == typeof(CacheMode)) return new BitmapCache();
+            if (u == typeof(TextDecorationCollection)) return TextDecorations.Underline;
             if (u == typeof(System.Windows.Media.Animation.KeyTime)) return System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.Parse(s, CultureInfo.InvariantCulture));
             if (u == typeof(System.Windows.Media.Animation.RepeatBehavior)) return new System.Windows.Media.Animation.RepeatBehavior();
             MethodInfo parse = u.GetMethod("Parse", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(string) }, null);
@@ -625,7 +637,7 @@ namespace System.Windows
             }
             Type own = typeof(XamlLoader).Assembly.GetType(fullName);
             if (own != null) return own;
-            foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
+            foreach (Assembly a in Application.LoadedAssemblies())
             {
                 if (a.IsDynamic) continue;
                 Type t = a.GetType(fullName);

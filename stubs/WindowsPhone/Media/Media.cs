@@ -268,3 +268,15 @@ namespace System.Windows.Media
         }
     }
 }
+
+namespace System.Windows
+{
+    public class TextDecorationCollection
+    {
+    }
+
+    public static class TextDecorations
+    {
+        public static readonly TextDecorationCollection Underline = new TextDecorationCollection();
+    }
+}

@@ -8,8 +8,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using Microsoft.Phone.Controls;
+using Microsoft.Phone.Controls;
 
-namespace System.Windows
+namespace Microsoft.Phone.Controls
 {
     public class RoutedPropertyChangingEventArgs<T> : RoutedEventArgs
     {

@@ -1147,6 +1147,11 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Internal.ProxyWindow.UserAgen
                     string response = Encoding.UTF8.GetString(buffer, 0, buffer.Length);
 
                     c_UserAgentLoadProgressCallback.Invoke(1.0, tabNumber, m_isDownload);
+                    // Stops further reads before the browser hears of the dialog, so the request
+                    // that answers it cannot be stopped by this one. Stop then also clears the
+                    // request id so that late callbacks are ignored.
+                    m_socketReadResponse = false;
+                    Stop();
                     switch (m_responseHttpHeaderGarbeviaEventType)
                     {
                         case "JSAlert":
@@ -1164,10 +1169,6 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Internal.ProxyWindow.UserAgen
                             c_UserAgentLoadResultCallback.Invoke(PAGELOAD_JSPROMPT, response, tabNumber);
                             break;
                     }
-                    // Stops further reads. Stop then also clears the request id so that late
-                    // callbacks are ignored.
-                    m_socketReadResponse = false;
-                    Stop();
                 }
                 return;
             }
@@ -1250,10 +1251,12 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Internal.ProxyWindow.UserAgen
                                     if (m_chunkContentType == "Done")
                                     {
                                         c_UserAgentLoadProgressCallback.Invoke(1.0, tabNumber, m_isDownload);
-                                        c_UserAgentLoadResultCallback.Invoke(PAGELOAD_DONE, m_responseHttpHeaderContentLocation, tabNumber);
-                                        didBreak = true;
+                                        // Stopped before the browser hears of it, so a request it
+                                        // starts at once is not stopped by this one.
                                         m_socketReadResponse = false;
                                         Stop();
+                                        c_UserAgentLoadResultCallback.Invoke(PAGELOAD_DONE, m_responseHttpHeaderContentLocation, tabNumber);
+                                        didBreak = true;
                                         return;
                                     }
                                     else if (m_chunkContentLength > 0)

@@ -1,0 +1,355 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.IO.IsolatedStorage;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Reflection;
+using System.Text;
+using System.Text.Json;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media.Imaging;
+using Microsoft.Phone.Controls;
+using Nokia.Browsing.Services.Controls.Elvelix;
+using Nokia.Browsing.Services.Controls.Elvelix.Internal.ProxyWindow.UserAgent;
+using Nokia.Browsing.Services.Controls.Elvelix.Nwt;
+using StubServers;
+using Xunit;
+
+namespace Elvelix.Tests
+{
+    /// <summary>
+    /// The network clients of 002 and 003, set up as the app's call sites set them up, against the local servers.
+    /// </summary>
+    [Collection("Servers")]
+    public class ServerClientTests
+    {
+        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(15);
+        private const string Site = "http://www.example.com/";
+        private readonly Servers m_servers;
+        private readonly DnsEndPoint m_wasp;
+        private readonly ConnectionManager.ConnectionManager m_connectionManager = new ConnectionManager.ConnectionManager();
+        private readonly List<string> m_seen = new List<string>();
+
+        public ServerClientTests(ServersFixture fixture)
+        {
+            m_servers = fixture.Servers;
+            m_wasp = new DnsEndPoint("127.0.0.1", m_servers.WaspPort);
+        }
+
+        private static bool Wait(Func<bool> condition)
+        {
+            return Deployment.Current.Dispatcher.PumpUntil(condition, Timeout);
+        }
+
+        private void Seen(string what)
+        {
+            lock (m_seen)
+            {
+                m_seen.Add(what);
+            }
+        }
+
+        /// <summary>Starts a request and waits until its client has reported one more event.</summary>
+        private string Answer(Action start)
+        {
+            int count = m_seen.Count;
+            start();
+            Assert.True(Wait(() => m_seen.Count > count), "no answer after: " + string.Join(", ", m_seen));
+            return m_seen[count];
+        }
+
+        /// <summary>The device-ID handshake as SettingsPrivacyPage runs it: { id, key, UTC }.</summary>
+        private string[] Handshake()
+        {
+            string[] device = new string[3];
+            SecureTokenUpdater updater = new SecureTokenUpdater(new DnsEndPoint("127.0.0.1", m_servers.AcaPort),
+                new DnsEndPoint("127.0.0.1", m_servers.AcaSecurePort), m_connectionManager);
+            updater.NewDeviceId += (s, data) => device[0] = data;
+            updater.NewDeviceKey += (s, data) => device[1] = data;
+            updater.NewDeviceUTC += (s, data) => device[2] = data;
+            updater.NewDeviceUpdateComplete += (s, data) => Seen("complete");
+            Assert.Equal("complete", Answer(updater.requestSecureToken));
+            return device;
+        }
+
+        private static object Field(object parsed, string name)
+        {
+            return parsed.GetType().GetField(name).GetValue(parsed);
+        }
+
+        [Fact]
+        public void StartPagePackageHasTheTilesAndImages()
+        {
+            StartPageManager manager = new StartPageManager(m_connectionManager);
+            manager.NwtServerTcp = m_wasp;
+            manager.NwtServerSsl = new DnsEndPoint("127.0.0.1", m_servers.WaspSecurePort);
+            manager.DeviceId = "";
+            byte[] package = null;
+            manager.Success += (s, e) => { package = e.StartPagePackageData; Seen("success"); };
+            manager.Failed += (s, e) => Seen("failed");
+            Assert.Equal("success", Answer(manager.GetStartPagePackage));
+
+            using (ZipArchive zip = new ZipArchive(new MemoryStream(package)))
+            using (JsonDocument json = JsonDocument.Parse(zip.GetEntry("startpage.json").Open()))
+            {
+                List<JsonElement> tiles = json.RootElement.EnumerateArray().ToList();
+                Assert.Equal(5, tiles.Count);
+                Assert.Contains(tiles, t => t.GetProperty("link_text").GetString() == "Example" && t.GetProperty("url").GetString() == Site);
+                foreach (JsonElement tile in tiles)
+                {
+                    byte[] image = new byte[4];
+                    using (Stream entry = zip.GetEntry(tile.GetProperty("image_url").GetString()).Open())
+                    {
+                        entry.ReadExactly(image, 0, 4);
+                    }
+                    Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, image);
+                }
+            }
+        }
+
+        [Fact]
+        public void BlacklistLoadsFromTheServerAndChecksDomains()
+        {
+            using (IsolatedStorageFile isf = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                if (isf.FileExists("bwlists/magazine-domain-blacklist"))
+                {
+                    isf.DeleteFile("bwlists/magazine-domain-blacklist");
+                }
+            }
+            // As App.xaml.cs does at start.
+            BWList list = new BWList("magazine-domain-blacklist");
+            list.NwtServerTcp = m_wasp;
+            list.LoadList(m_connectionManager);
+            Assert.True(Wait(() => list.CheckItem(Site) != BWList.CheckItemResult.LIST_SYNC_INPROGRESS));
+            Assert.Equal(BWList.CheckItemResult.LIST_ITEM_FOUND, list.CheckItem("https://badcert.example.com/"));
+            Assert.Equal(BWList.CheckItemResult.LIST_ITEM_FOUND, list.CheckItem("http://www.bing.com/search?q=pier"));
+            Assert.Equal(BWList.CheckItemResult.LIST_ITEM_NOT_FOUND, list.CheckItem(Site + "news/"));
+            using (IsolatedStorageFile isf = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                Assert.True(isf.FileExists("bwlists/magazine-domain-blacklist"));
+            }
+        }
+
+        [Fact]
+        public void MagazineRetrievesFeedsAndChecksThem()
+        {
+            List<MagazineEventArgs> answers = new List<MagazineEventArgs>();
+            Func<string, bool, RssFeed> ask = (url, load) =>
+            {
+                // As MagazinePage and WebBrowserPage set it up.
+                MagazineNetworkTransport transport = new MagazineNetworkTransport(url, load ? -1 : 1, m_connectionManager);
+                transport.DeviceId = "D1";
+                transport.NwtServerTcp = m_wasp;
+                transport.FeedsRetrieved += (s, e) => { answers.Add(e); Seen("retrieved"); };
+                transport.FeedNotRetrieved += (s, e) => { answers.Add(e); Seen("not retrieved"); };
+                Answer(load ? transport.TryRetrieveFeeds : transport.CheckFeedsExist);
+                return answers[answers.Count - 1].Feed;
+            };
+
+            RssFeed feed = ask(Site, true);
+            Assert.Equal(new[] { "retrieved" }, m_seen);
+            Assert.Equal("Example News", feed.title);
+            Assert.Equal(Site, feed.url);
+            Assert.Equal(Site + "news/feed.xml", feed.rssUrl);
+            Assert.Equal(new[] { "New pier opens", "Lighthouse tours this summer" }, feed.items.Select(i => i.title));
+            Assert.Equal(new[] { "The new pier opened on Monday with a brass band.", "Guided tours of the lighthouse start in June." },
+                feed.items.Select(i => i.summary));
+            Assert.Equal(new[] { Site + "news/article-1.html", Site + "news/article-2.html" }, feed.items.Select(i => i.link));
+            Assert.All(feed.items, i => Assert.NotEmpty(Convert.FromBase64String(i.image)));
+
+            feed = ask(Site, false);
+            Assert.Equal("retrieved", m_seen[1]);
+            Assert.Equal(Site + "news/feed.xml", feed.rssUrl);
+            Assert.Equal(Site + "news/feed.xml", feed.items.Single().link);
+            feed = ask(Site + "about.html", false);
+            Assert.Equal("not retrieved", m_seen[2]);
+            Assert.Null(feed.items);
+        }
+
+        [Fact]
+        public void SmartTextBuildsItsResultList()
+        {
+            // As SmartTextPage sets it up; its Success handler puts the list into the pivot item given to Get.
+            SmartText smartText = new SmartText(m_connectionManager);
+            smartText.DeviceId = "D1";
+            smartText.NwtServerTcp = m_wasp;
+            PivotItem pivotItem = new PivotItem();
+            pivotItem.Tag = "bing";
+            smartText.Success += (s, e) => { ((PivotItem)e.ContentPanel).Content = e.UI; Seen("success"); };
+            smartText.Failed += (s, e) => Seen("failed");
+            smartText.ResultTapped += (s, e) => Seen("tapped " + ((StackPanel)s).Tag);
+            Assert.Equal("success", Answer(() => smartText.Get(0, "pier", pivotItem.Tag.ToString(), pivotItem)));
+
+            ListBox list = Assert.IsType<ListBox>(pivotItem.Content);
+            List<StackPanel> results = list.Items.OfType<StackPanel>().ToList();
+            Assert.Contains(Site + "news/article-1.html", results.Select(r => (string)r.Tag));
+            Assert.All(results, r => Assert.StartsWith(Site + "news/", (string)r.Tag));
+            for (int i = 0; i < results.Count; i++)
+            {
+                BitmapImage icon = Assert.IsType<BitmapImage>(((Image)list.FindName("SmartTextImage" + i)).Source);
+                Assert.Equal(48, icon.PixelWidth);
+            }
+            Assert.Equal("tapped " + results[0].Tag, Answer(() => results[0].RaiseBubbling("Tap", new GestureEventArgs())));
+        }
+
+        [Fact]
+        public void TestDeviceIsOfferedTheTestVersion()
+        {
+            // As BackdoorSettingsPage sets it up; the release version is 1.0.0.0, the test version 1.1.0.0.
+            Nokia.Browsing.Services.Controls.Elvelix.UserAgentString.Instance.Make("1.0.0.0");
+            UpdateManager manager = new UpdateManager();
+            manager.NwtServerTcp = m_wasp;
+            manager.NwtServerSsl = new DnsEndPoint("127.0.0.1", m_servers.WaspSecurePort);
+            manager.DeviceId = "D1";
+            manager.Success += (s, e) => Seen(e.EventType == UpdateManagerEventArgs.EVENTTYPE_UPDATE_AVAILABLE ? "update" : "no update");
+            manager.Failed += (s, e) => Seen("failed");
+            manager.TestDeviceRegisterSuccess += (s, e) => Seen("test device");
+            manager.TestDeviceRegisterFailed += (s, e) => Seen("test device failed");
+
+            Assert.Equal("test device", Answer(() => manager.SetAsTestDevice(true)));
+            Assert.Equal("update", Answer(manager.CheckForUpdate));
+            Assert.Equal("test device", Answer(() => manager.SetAsTestDevice(false)));
+            Assert.Equal("no update", Answer(manager.CheckForUpdate));
+        }
+
+        [Fact]
+        public async Task SkyDriveUploadWithTheSignInCode()
+        {
+            // The sign-in page that WebBrowserPage opens; its Navigating handler takes the code from the redirect.
+            Uri authorize = new Uri("https://login.live.com/oauth20_authorize.srf?client_id=YOUR_CLIENT_ID"
+                + "&scope=wl.signin%20wl.basic%20wl.skydrive_update&response_type=code&display=touch"
+                + "&redirect_uri=http://login-callback.example/WLLogin/callback");
+            string code;
+            using (HttpClient client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
+            {
+                Uri location = (await client.GetAsync(m_servers.MapUri(authorize))).Headers.Location;
+                Assert.Equal("login-callback.example", location.Host);
+                Assert.StartsWith("?code=", location.Query);
+                code = location.Query.Substring(6);
+            }
+
+            // A code is good once: the second upload with it fails.
+            long transferred = -1;
+            foreach (string expected in new[] { "success", "failed" })
+            {
+                WindowsLive windowsLive = new WindowsLive(m_connectionManager);
+                windowsLive.DeviceId = "D1";
+                windowsLive.NwtServerTcp = m_wasp;
+                windowsLive.Success += (s, e) => { transferred = e.DataTransfered; Seen("success"); };
+                windowsLive.Failed += (s, e) => Seen("failed");
+                Assert.Equal(expected, Answer(() => windowsLive.ProxyDownloadToSkyDrive(0, new DnsEndPoint("127.0.0.1", m_servers.AcaPort),
+                    code, "D1", 0, Site + "files/notes.txt", "notes.txt")));
+            }
+            string uploaded = Path.Combine(m_servers.SkyDriveFolder, "notes.txt");
+            Assert.StartsWith("Visitor notes", File.ReadAllText(uploaded));
+            Assert.Equal(new FileInfo(uploaded).Length, transferred);
+        }
+
+        [Fact]
+        public void SecureTokenUpdaterGetsIdKeyAndUtc()
+        {
+            string[] device = Handshake();
+            Assert.StartsWith("D", device[0]);
+            Assert.Equal(24, Convert.FromBase64String(device[1]).Length);
+            Assert.InRange(long.Parse(device[2]), DateTimeOffset.UtcNow.AddMinutes(-1).ToUnixTimeMilliseconds(),
+                DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+        }
+
+        [Fact]
+        public void UserAgentProxyLoadsAnOriginPage()
+        {
+            // Set up as ProxyWindowDV2XHTML does, without an id yet: the proxy refuses, the handshake gives id and key,
+            // which go into the user agent at once, and the page is asked for again with a token the proxy accepts.
+            string document = null;
+            List<string> images = new List<string>();
+            UserAgentProxy ua = null;
+            ua = new UserAgentProxy(
+                (progress, tab, isDownload) => { },
+                (result, data, tab) =>
+                {
+                    if (result == UserAgentProxy.PAGELOAD_NEWDEVICEID)
+                    {
+                        ua.DeviceId = data;
+                    }
+                    else if (result == UserAgentProxy.PAGELOAD_NEWDEVICEKEY)
+                    {
+                        ua.DeviceKey = data;
+                    }
+                    Seen(result.ToString());
+                },
+                (pageType, inject, tab) => document = Encoding.UTF8.GetString(ua.GetDocument().ToArray()),
+                (index, contentType, location, tab) => images.Add(index + " " + contentType + " " + location + " " + (ua.GetImageChunk().Length > 0)),
+                (index, a, r, g, b, tab) => images.Add(index + " colour"),
+                m_connectionManager, 0);
+            ua.Protocol = 1;
+            ua.ProxyServerTCP = new DnsEndPoint("127.0.0.1", m_servers.AcaPort);
+            ua.ProxyServerSSL = new DnsEndPoint("127.0.0.1", m_servers.AcaSecurePort);
+            ua.DeviceId = "";
+            ua.DeviceKey = "";
+            ua.ImageQualityLevel = 4;
+            ua.ContentDeliveryType = "xhtml";
+            ua.UsingWebClient = true;
+            ua.Load(new Uri(Site), "");
+
+            Assert.True(Wait(() => m_seen.Contains(UserAgentProxy.PAGELOAD_DONE.ToString()) || m_seen.Contains(UserAgentProxy.PAGELOAD_FAILED.ToString())
+                || m_seen.Contains(UserAgentProxy.PAGELOAD_PROXY_AUTH_DENIED.ToString())), string.Join(", ", m_seen));
+            // start, start ssl (handshake), UTC, id, key, auth update, start, ok, done
+            Assert.Equal(new[] { 0, 1, 10, 8, 9, 14, 0, 2, 4 }, m_seen.Select(int.Parse));
+            Assert.StartsWith("D", ua.DeviceId);
+            Assert.Contains("<title>Example Home</title>", document);
+            Assert.Equal(new[] { "0 image/png " + Site + "images/logo.png True" }, images);
+            Assert.Equal(Site, ua.GetContentLocation());
+        }
+
+        [Fact]
+        public async Task RequestBodyAndTokenAsTheServerReadsThem()
+        {
+            // Every field of the body comes back from the proxy's parser.
+            MethodInfo parse = typeof(Servers).Assembly.GetType("StubServers.Proxy+Body", true).GetMethod("Parse");
+            byte[] post = Encoding.UTF8.GetBytes("q=fish%20market");
+            object body = parse.Invoke(null, new object[] { ProxyRequestBinaryBody.Generate(UserAgentProxy.REQ_CLICK,
+                "www.example.com%3a8080", Site + "hän.html", 123456, 7, post, 4) });
+            Assert.NotNull(body);
+            Assert.Equal(new object[] { UserAgentProxy.REQ_CLICK, "www.example.com%3a8080", Site + "hän.html", 123456, 7, (byte)4 },
+                new[] { "Type", "Host", "Referer", "PageId", "Pointer", "ImageQuality" }.Select(name => Field(body, name)));
+            Assert.Equal(post, Field(body, "PostData"));
+            body = parse.Invoke(null, new object[] { ProxyRequestBinaryBody.Generate(UserAgentProxy.REQ_URL, "htdocs", null, 0, 0, null, 0) });
+            Assert.Equal("", Field(body, "Referer"));
+            Assert.Empty((byte[])Field(body, "PostData"));
+
+            // A URL request signed with the device's key is served; the same signed with another key is refused.
+            string[] device = Handshake();
+            using (HttpClient client = new HttpClient())
+            {
+                foreach (string key in new[] { device[1], "x" + device[1] })
+                {
+                    HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:" + m_servers.AcaPort + "/");
+                    request.Content = new ByteArrayContent(ProxyRequestBinaryBody.Generate(UserAgentProxy.REQ_URL, "www.example.com", "", 0, 0, null, 4));
+                    request.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/octet-stream");
+                    request.Headers.Add("x-nokiabrowser-host", "www.example.com");
+                    request.Headers.Add("x-nb-content", "xhtml");
+                    request.Headers.Add("x-device-id", device[0]);
+                    request.Headers.Add("X-Nokia-Proxy-Token", ProxyToken.Generate(device[0], key, Site, null, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()));
+                    HttpResponseMessage reply = await client.SendAsync(request);
+                    if (key == device[1])
+                    {
+                        Assert.Equal(HttpStatusCode.OK, reply.StatusCode);
+                        Assert.StartsWith("Content-Type: dv2xhtml\r\n", await reply.Content.ReadAsStringAsync());
+                    }
+                    else
+                    {
+                        Assert.Equal(HttpStatusCode.ProxyAuthenticationRequired, reply.StatusCode);
+                        Assert.Equal("Denied", reply.Headers.GetValues("X-Nokia-Proxy-Reason").Single());
+                    }
+                }
+            }
+        }
+    }
+}
