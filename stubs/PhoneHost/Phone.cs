@@ -244,7 +244,13 @@ namespace PhoneHost
             if (ContextMenuService.OpenMenu != null) layers.Add(ContextMenuService.OpenMenu);
             lock (Popup.OpenPopups)
             {
-                for (int i = Popup.OpenPopups.Count - 1; i >= 0; i--) layers.Add(Popup.OpenPopups[i]);
+                for (int i = Popup.OpenPopups.Count - 1; i >= 0; i--)
+                {
+                    Popup p = Popup.OpenPopups[i];
+                    layers.Add(p);
+                    // A popup the size of the screen hides what is under it.
+                    if (p.Width >= 480 && p.Height >= 800) return layers;
+                }
             }
             if (Frame != null && Frame.Content is UIElement) layers.Add((UIElement)Frame.Content);
             return layers;
@@ -440,6 +446,7 @@ namespace PhoneHost
             if (e is Selector && !(e is ListPicker && ((Selector)e).SelectedIndex < 0)) extra += " [selected " + ((Selector)e).SelectedIndex + "]";
             if (e is ToggleButton) extra += ((ToggleButton)e).IsChecked == true ? " [on]" : " [off]";
             if (e is ToggleSwitch) extra += ((ToggleSwitch)e).IsChecked == true ? " [on]" : " [off]";
+            if (e is Pivot) extra += " {" + string.Join(" | ", ((Pivot)e).Items.OfType<PivotItem>().Select(i => Convert.ToString(i.Header))) + "}";
             if (e is PasswordBox) extra += " \"" + new string('*', ((PasswordBox)e).Password.Length) + "\"";
             if (e is Control && !((Control)e).IsEnabled) extra += " (disabled)";
             if (e is WebBrowser) extra += " {" + WebTitle((WebBrowser)e) + "}";

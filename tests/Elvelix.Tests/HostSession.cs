@@ -1,0 +1,52 @@
+using System;
+using System.IO;
+using PhoneHost;
+using StubServers;
+
+namespace Elvelix.Tests
+{
+    /// <summary>A phone as PhoneHost runs it, on the shared servers: commands in, printed screen out.</summary>
+    public sealed class HostSession : IDisposable
+    {
+        private readonly StringWriter m_out = new StringWriter();
+        private readonly PhoneProcess m_phone;
+
+        /// <summary>A freshly installed app (empty isolated storage), launched unless told not to.</summary>
+        public HostSession(Servers servers, string maker = null, bool launch = true)
+        {
+            PhoneProcess.Reset();
+            m_phone = new PhoneProcess(TextWriter.Synchronized(m_out), servers) { Maker = maker };
+            if (launch) m_phone.Launch();
+        }
+
+        /// <summary>Carries out the commands and returns what they printed.</summary>
+        public string Do(params string[] commands)
+        {
+            int start = Output.Length;
+            foreach (string c in commands) m_phone.Execute(c);
+            return Output.Substring(start);
+        }
+
+        public string Screen()
+        {
+            return Do("dump");
+        }
+
+        /// <summary>Everything printed since the phone started.</summary>
+        public string Output
+        {
+            get { return m_out.ToString(); }
+        }
+
+        /// <summary>Accepts the EULA and goes through the first-run tips.</summary>
+        public void FirstRun()
+        {
+            Do("tap accept", "tap next", "tap next", "tap next", "tap done");
+        }
+
+        public void Dispose()
+        {
+            m_phone.Dispose();
+        }
+    }
+}
