@@ -1,48 +1,42 @@
 using System;
-using System.Collections.Generic;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Markup;
+using Elvelix.Tests.Views;
+using Microsoft.Phone.Controls;
 using Xunit;
 
 namespace Elvelix.Tests
 {
-    /// <summary>The address bar control loaded from XAML with its template from themes/generic.xaml.</summary>
+    /// <summary>The address bar on a page loaded as the app loads its pages: navigation, XAML, then the template.</summary>
     public class UniversalBarTests
     {
-        private const string PageXaml =
-            "<Grid xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" " +
-            "xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\" " +
-            "xmlns:universalBar=\"clr-namespace:UniversalBar;assembly=UniversalBar\">" +
-            "<universalBar:UniversalBar x:Name=\"UniversalBar\"/></Grid>";
+        private class TestApp : Application
+        {
+        }
 
         [Fact]
-        public void TemplateIsAppliedOnFirstLayoutAndItsPartsWork()
+        public void BarOnANavigatedPageGetsItsTemplateAndRaisesItsEvents()
         {
-            Grid page = (Grid)XamlReader.Load(PageXaml);
-            UniversalBar.UniversalBar bar = (UniversalBar.UniversalBar)page.FindName("UniversalBar");
-            List<string> seen = new List<string>();
-            bar.PageTransitionCallback += (s, e) => seen.Add("transition");
-            bar.AutoCompleteBoxKeyUp += (s, e) => seen.Add("key " + e.Key + " " + bar.GetEnterURLTextBox().Text);
-            bar.MenuItemClicked += (s, e) => seen.Add("menu " + bar.GetMenuItems().SelectedIndex);
-            Assert.Null(bar.GetEnterURLTextBox());
+            new TestApp();
+            PhoneApplicationFrame frame = new PhoneApplicationFrame();
+            Application.Current.RootVisual = frame;
+            frame.Navigate(new Uri("/Views/BarPage.xaml", UriKind.Relative));
+            Deployment.Current.Dispatcher.PumpUntil(() => frame.Content is BarPage, TimeSpan.FromSeconds(5));
+            BarPage page = (BarPage)frame.Content;
 
-            FrameworkElement.LoadTree(page);
-            Assert.Equal(new[] { "transition" }, seen);
+            // The template comes after OnNavigatedTo, like the phone's first layout pass, and calls the page back.
+            Assert.Equal(new[] { "navigated, template not applied", "transition" }, page.Seen);
 
             // Typing into the address box and pressing Enter reaches the bar's key event.
-            TextBox inner = bar.GetEnterURLTextBox().InnerTextBox;
-            inner.Text = "example.com";
-            inner.RaiseBubbling("KeyUp", new KeyEventArgs(Key.Enter));
-            Assert.Equal("key Enter example.com", seen[1]);
+            page.Bar.GetEnterURLTextBox().InnerTextBox.Text = "example.com";
+            page.Bar.GetEnterURLTextBox().InnerTextBox.RaiseBubbling("KeyUp", new KeyEventArgs(Key.Enter));
+            Assert.Equal("key Enter example.com", page.Seen[2]);
 
             // A tap on the second menu entry selects it and raises MenuItemClicked.
-            bar.GetMenuItems().ItemsSource = new[] { new MenuEntry("one"), new MenuEntry("two") };
+            page.Bar.GetMenuItems().ItemsSource = new[] { new MenuEntry("one"), new MenuEntry("two") };
             Deployment.Current.Dispatcher.RunPending();
-            UIElement second = (UIElement)bar.GetMenuItems().ContainerFromIndex(1);
-            second.RaiseBubbling("Tap", new GestureEventArgs());
-            Assert.Equal("menu 1", seen[2]);
+            ((UIElement)page.Bar.GetMenuItems().ContainerFromIndex(1)).RaiseBubbling("Tap", new GestureEventArgs());
+            Assert.Equal("menu 1", page.Seen[3]);
         }
 
         public class MenuEntry
