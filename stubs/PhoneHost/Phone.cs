@@ -331,7 +331,7 @@ namespace PhoneHost
             {
                 ListBox items = bar.GetMenuItems();
                 if (items == null) continue;
-                foreach (UIElement c in VisualChildren(items))
+                foreach (UIElement c in AllBelow(items).OfType<ListBoxItem>())
                 {
                     if (AllBelow(c).Any(x => TextOf(x) == text))
                     {

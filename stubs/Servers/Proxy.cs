@@ -3,18 +3,21 @@
 // converts it to dv2xhtml and answers with the chunk stream. It keeps each page's links and forms by page id for clicks,
 // and answers basic auth (401, then type 5), untrusted certificates (621, then type 7 "Ok"), http pages that move to
 // https (SecureClientConnection, then type 3), downloads (ovi-download, then type 4) and script dialogs
-// (JSAlert/JSConfirm/JSPrompt, then types 6/7/8).
+// (JSAlert/JSConfirm/JSPrompt, then types 6/7/8). Its translation service stand-in: an address with
+// wasp-translate=auto-LANG is fetched without the translate parameters and its text is marked "[LANG] ".
 using System;
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using AngleSharp.Dom;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 
@@ -169,7 +172,9 @@ namespace StubServers
             {
                 case REQ_URL:
                 case REQ_SSLREDIRECT:
-                    await Load(context, deviceId, body, new OriginFetcher.Request { Url = target });
+                    string language;
+                    Uri origin = StripTranslate(target, out language);
+                    await Load(context, deviceId, body, new OriginFetcher.Request { Url = origin }, language);
                     break;
 
                 case REQ_CLICK:
@@ -282,7 +287,7 @@ namespace StubServers
             context.Response.Headers["Garbevia-URI"] = url.AbsoluteUri;
         }
 
-        private async Task Load(HttpContext context, string deviceId, Body body, OriginFetcher.Request request)
+        private async Task Load(HttpContext context, string deviceId, Body body, OriginFetcher.Request request, string language = null)
         {
             OriginFetcher.Request last = request;
             OriginFetcher.Response response;
@@ -359,7 +364,7 @@ namespace StubServers
             {
                 document = "<html><head><title>" + WebUtility.HtmlEncode(name) + "</title></head><body><pre>" + WebUtility.HtmlEncode(document) + "</pre></body></html>";
             }
-            await Render(context, deviceId, body, response.Url, document, new List<string>());
+            await Render(context, deviceId, body, response.Url, document, new List<string>(), language);
         }
 
         private async Task Download(HttpContext context, string deviceId, Uri url)
@@ -400,9 +405,17 @@ namespace StubServers
         /// <summary>
         /// Runs the page's scripts with the answers given so far; answers a dialog, or sends the page as chunks.
         /// </summary>
-        private async Task Render(HttpContext context, string deviceId, Body body, Uri url, string html, List<string> answers)
+        private async Task Render(HttpContext context, string deviceId, Body body, Uri url, string html, List<string> answers, string language = null)
         {
             PageScripts.Outcome outcome = await PageScripts.Run(url, html, answers, src => LoadScript(deviceId, src));
+            if (language != null && outcome.DialogKind == null && outcome.Document.Body != null)
+            {
+                outcome.Document.Body.SetAttribute("lang", language);
+                foreach (IText text in outcome.Document.Body.Descendants<IText>().Where(t => t.Data.Trim().Length > 0).ToList())
+                {
+                    text.Data = "[" + language + "] " + text.Data.Trim();
+                }
+            }
             if (outcome.DialogKind != null)
             {
                 PageRecord waiting = new PageRecord { DeviceId = deviceId, Waiting = outcome.DialogKind, Url = url, Html = html, Answers = answers };
@@ -486,6 +499,25 @@ namespace StubServers
                 await output.FlushAsync();
             }
             await WriteChunk(output, "Content-Type: Done\r\n", null);
+        }
+
+        /// <summary>The address without wasp-translate=auto-LANG and wasp-lang; language is LANG (null: no translation asked).</summary>
+        private static Uri StripTranslate(Uri target, out string language)
+        {
+            language = null;
+            List<string> kept = new List<string>();
+            foreach (string pair in target.Query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries))
+            {
+                if (pair.StartsWith("wasp-translate=auto-"))
+                {
+                    language = Uri.UnescapeDataString(pair.Substring("wasp-translate=auto-".Length));
+                }
+                else if (!pair.StartsWith("wasp-lang="))
+                {
+                    kept.Add(pair);
+                }
+            }
+            return language == null ? target : new UriBuilder(target) { Query = string.Join("&", kept) }.Uri;
         }
 
         private static async Task WriteChunk(Stream output, string headers, byte[] data)

@@ -287,7 +287,7 @@ namespace Elvelix.Utilities
         }
 
         /// <summary>
-        /// 24 is the length of "Elvelix_Magazine_Format v". A header with a non-numeric suffix makes
+        /// 25 is the length of "Elvelix_Magazine_Format v". A header with a non-numeric suffix makes
         /// Int32.Parse throw.
         /// </summary>
         public static int ParseVersion(String line)
@@ -298,7 +298,7 @@ namespace Elvelix.Utilities
             }
             else
             {
-                return Int32.Parse(line.Remove(0, 24));
+                return Int32.Parse(line.Remove(0, 25));
             }
         }
     }

@@ -283,6 +283,7 @@ namespace Elvelix.Views
         {
             Dispatcher.BeginInvoke(() =>
             {
+                OnPageLoadCompleted(e);
                 ReopenAddressPanel();
 
                 // Re-selects text after load in whichever box has focus, so typing replaces it.

@@ -750,6 +750,13 @@ namespace System.Windows.Controls
             return new ListBoxItem();
         }
 
+        /// <summary>The phone wraps every item but a ListBoxItem, elements too (which keep their own DataContext).</summary>
+        internal override FrameworkElement ContainerFor(object item)
+        {
+            if (item is ListBoxItem || !(item is UIElement) || ItemTemplate != null) return base.ContainerFor(item);
+            return new ListBoxItem { Content = item };
+        }
+
         public void ScrollIntoView(object item) { }
     }
 

@@ -340,6 +340,7 @@ namespace Microsoft.Phone.Controls
             page.NavigationService = m_service;
             page.NavigationContext = new NavigationContext(uri);
             if ((m_orientation & PageOrientation.Landscape) != 0) page.DoOrientationChanged(m_orientation);
+            else page.Orientation = m_orientation;
             CurrentSource = uri;
             Content = page;
             page.DoNavigatedTo(args);

@@ -338,6 +338,36 @@ namespace Microsoft.Phone.Controls
             m_document = m_context.OpenAsync(response => response.Content(html ?? "").Address(address)).GetAwaiter().GetResult();
             Raise("Navigated", new NavigationEventArgs(null, uri));
             Raise("LoadCompleted", new NavigationEventArgs(null, uri));
+            foreach (IElement frame in m_document.QuerySelectorAll("iframe[src]"))
+            {
+                LoadFrame(generation, frame);
+            }
+        }
+
+        /// <summary>Fetches a frame's address (its content is not shown), then raises the frame's load event, as a browser does even for an error page.</summary>
+        private void LoadFrame(int generation, IElement frame)
+        {
+            Uri src;
+            Uri.TryCreate(new Uri(m_document.BaseUri), frame.GetAttribute("src"), out src);
+            Task fetch = src != null && (src.Scheme == "http" || src.Scheme == "https") ? Task.Run(() => Fetch(src, HttpMethod.Get, null)) : Task.CompletedTask;
+            fetch.ContinueWith(t => Deployment.Current.Dispatcher.BeginInvoke(() =>
+            {
+                if (generation == m_generation)
+                {
+                    Dispatch(frame, "event", "load");
+                    // AngleSharp.Js does not wire event attributes: the frame's onload runs here.
+                    if (m_scripting != null && frame.HasAttribute("onload"))
+                    {
+                        try
+                        {
+                            m_scripting.GetOrCreateJint(m_document).Execute(frame.GetAttribute("onload"));
+                        }
+                        catch (Jint.Runtime.JavaScriptException)
+                        {
+                        }
+                    }
+                }
+            }));
         }
 
         /// <summary>The page script's window.external.</summary>
@@ -350,6 +380,12 @@ namespace Microsoft.Phone.Controls
             {
                 m_owner = owner;
                 m_generation = generation;
+            }
+
+            // The phone's script engine finds external members whatever their case.
+            public void Notify(object value)
+            {
+                notify(value);
             }
 
             public void notify(object value)
