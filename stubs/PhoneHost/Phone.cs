@@ -48,6 +48,11 @@ namespace PhoneHost
             settings["WaspRequestPortSetting"] = waspPort;
             settings["WaspSecureRequestPortSetting"] = waspSecurePort;
             settings.Save();
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                // The phone gives every app this folder at install: Start tiles may only use images kept there.
+                store.CreateDirectory("Shared/ShellContent");
+            }
             ImportTiles(tiles);
 
             Deployment.Current.Dispatcher.AttachToCurrentThread();
@@ -404,6 +409,14 @@ namespace PhoneHost
                     break;
                 case "dump":
                     Print(browser.DocumentText);
+                    // The page's images: a picture, a colour placeholder (images off) or still empty.
+                    foreach (System.Text.RegularExpressions.Match img in System.Text.RegularExpressions.Regex.Matches(browser.SaveToString(), "<img[^>]*>"))
+                    {
+                        string tag = img.Value;
+                        System.Text.RegularExpressions.Match colour = System.Text.RegularExpressions.Regex.Match(tag, "background-color:\\s*([^;\"]+)");
+                        Print("image \"" + System.Net.WebUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Match(tag, "alt=\"([^\"]*)\"").Groups[1].Value) + "\": "
+                            + (tag.Contains("data-dv-video") ? "video" : tag.Contains("src=\"data:") ? "picture" : colour.Success ? "colour " + colour.Groups[1].Value.Trim() : "empty"));
+                    }
                     break;
             }
         }
@@ -450,6 +463,8 @@ namespace PhoneHost
             if (e is PasswordBox) extra += " \"" + new string('*', ((PasswordBox)e).Password.Length) + "\"";
             if (e is Control && !((Control)e).IsEnabled) extra += " (disabled)";
             if (e is WebBrowser) extra += " {" + WebTitle((WebBrowser)e) + "}";
+            // Where a moved element now is (the address bar slides by its TranslateTransform).
+            if (e.RenderTransform is System.Windows.Media.TranslateTransform && ((System.Windows.Media.TranslateTransform)e.RenderTransform).Y != 0) extra += " [y " + ((System.Windows.Media.TranslateTransform)e.RenderTransform).Y + "]";
             bool show = (fe != null && !string.IsNullOrEmpty(fe.Name)) || !string.IsNullOrEmpty(text) || e is Control;
             if (show)
             {

@@ -1,11 +1,13 @@
 // Stand-in for the ACA device-ID service: the handshake (POST https://{aca}/device_ID with x-nokiabrowser-host: htdocs)
 // issues a device id and key and the server's clock; the ids and keys are kept (also in the data folder), and the proxy
-// checks each request's X-Nokia-Proxy-Token with them.
+// checks each request's X-Nokia-Proxy-Token with them. A run may hold the handshakes back (a slow network) or have every
+// device refused (a phone the service has shut out).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
+using System.Threading;
 using Microsoft.AspNetCore.Http;
 using Nokia.Browsing.Services.Controls.Elvelix.Internal.ProxyWindow.UserAgent;
 
@@ -19,6 +21,7 @@ namespace StubServers
         private readonly ConcurrentDictionary<string, string> m_keys = new ConcurrentDictionary<string, string>();
         private readonly string m_file;
         private readonly object m_fileLock = new object();
+        private readonly ManualResetEventSlim m_handshakesOpen = new ManualResetEventSlim(true);
 
         public Aca(string dataFolder)
         {
@@ -36,6 +39,30 @@ namespace StubServers
             }
         }
 
+        /// <summary>
+        /// True holds device-ID handshakes back until it is set false again.
+        /// </summary>
+        public bool HoldHandshakes
+        {
+            get { return !m_handshakesOpen.IsSet; }
+            set
+            {
+                if (value)
+                {
+                    m_handshakesOpen.Reset();
+                }
+                else
+                {
+                    m_handshakesOpen.Set();
+                }
+            }
+        }
+
+        /// <summary>
+        /// True refuses every device's token (Denied), also those of ids issued since.
+        /// </summary>
+        public bool DenyDevices { get; set; }
+
         public static long NowMs()
         {
             return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
@@ -46,6 +73,7 @@ namespace StubServers
         /// </summary>
         public void Handshake(HttpContext context)
         {
+            m_handshakesOpen.Wait();
             string id = "D" + Convert.ToHexString(RandomNumberGenerator.GetBytes(8));
             string key = Convert.ToBase64String(RandomNumberGenerator.GetBytes(24));
             m_keys[id] = key;
@@ -69,7 +97,7 @@ namespace StubServers
             int colon = token != null ? token.IndexOf(':') : -1;
             long tokenMs;
             bool valid = false;
-            if (deviceId != null && m_keys.TryGetValue(deviceId, out key) && colon > 0 && long.TryParse(token.Substring(0, colon), out tokenMs))
+            if (!DenyDevices && deviceId != null && m_keys.TryGetValue(deviceId, out key) && colon > 0 && long.TryParse(token.Substring(0, colon), out tokenMs))
             {
                 foreach (string text in signedTexts)
                 {

@@ -24,6 +24,7 @@ namespace StubServers
         // outside host -> { http port, https port (0 = none) }
         private readonly Dictionary<string, int[]> m_hosts = new Dictionary<string, int[]>(StringComparer.OrdinalIgnoreCase);
         private bool m_temporaryDataFolder;
+        private Aca m_aca;
 
         public int AcaPort { get; private set; }
         public int AcaSecurePort { get; private set; }
@@ -34,6 +35,10 @@ namespace StubServers
         public int SignInPort { get; private set; }
         public IDictionary<string, string> HostMap { get; private set; }
         public string SkyDriveFolder { get; private set; }
+
+        // The ACA's switches (see Aca): hold device-ID handshakes back; refuse every device.
+        public bool HoldHandshakes { get { return m_aca.HoldHandshakes; } set { m_aca.HoldHandshakes = value; } }
+        public bool DenyDevices { get { return m_aca.DenyDevices; } set { m_aca.DenyDevices = value; } }
 
         internal string DataFolder { get; private set; }
         internal string ContentFolder { get; private set; }
@@ -81,7 +86,7 @@ namespace StubServers
             WaspPort = ports[0];
             WaspSecurePort = ports[1];
 
-            ports = Listen(settings.AcaPort, settings.AcaSecurePort, new Proxy(this, new Aca(DataFolder)).Handle);
+            ports = Listen(settings.AcaPort, settings.AcaSecurePort, new Proxy(this, m_aca = new Aca(DataFolder)).Handle);
             AcaPort = ports[0];
             AcaSecurePort = ports[1];
 

@@ -142,7 +142,7 @@ namespace Elvelix.Views
             url += "&scope=wl.signin%20wl.basic%20wl.skydrive_update";
             url += "&response_type=code";
             url += "&display=touch";
-            url += "&redirect_uri=http://auth.example/WLLogin/callback";
+            url += "&redirect_uri=http://login-callback.example/WLLogin/callback";
 
             webBrowserWLLogin.Navigate(new Uri(url));
         }

@@ -1,0 +1,270 @@
+using System;
+using System.IO;
+using System.IO.IsolatedStorage;
+using System.Linq;
+using Xunit;
+
+namespace Elvelix.Tests
+{
+    /// <summary>
+    /// Through PhoneHost: the proxy's questions (script dialogs, sign-in, bad certificates, SSL redirects), its token
+    /// handshake, and downloads to the phone and to SkyDrive.
+    /// </summary>
+    [Collection("Servers")]
+    public class DialogsAndDownloadsTests
+    {
+        private const string WrongKey = "bm90IHRoZSBrZXkgdGhlIHByb3h5IGdhdmU=";
+        private readonly ServersFixture m_servers;
+
+        public DialogsAndDownloadsTests(ServersFixture servers)
+        {
+            m_servers = servers;
+        }
+
+        [Fact]
+        public void ScriptDialogAnswersReachThePage()
+        {
+            using (HostSession phone = Started())
+            {
+                Open(phone, "www.example.com/dialogs.html", "PopupAlertPanelMessage \"Welcome to the harbour!\"");
+                phone.Do("tap PopupAlertPanelYes");
+                Until(phone, "PopupConfirmPanelMessage \"Do you want a boat trip?\"");
+                phone.Do("tap PopupConfirmPanelYes");
+                Until(phone, "PopupPromptPanelMessage \"What is your name?\"");
+                phone.Do("type PromptTextBox Ahab", "tap PopupPromptPanelYes");
+                Until(phone, "WebBrowser {Script dialogs}");
+                string page = phone.Do("web dump");
+                Assert.Contains("Boat trip: yes", page);
+                Assert.Contains("Name: Ahab", page);
+                Assert.DoesNotContain("Grid Popups", phone.Screen());
+            }
+        }
+
+        [Fact]
+        public void SignInOpensTheMembersPageAndCancelStays()
+        {
+            using (HostSession phone = Started())
+            {
+                Open(phone, "www.example.com", "WebBrowser {Example Home}");
+                phone.Do("web tap \"a[href$='/private/']\"");
+                Until(phone, "BasicAuthPanelTitle \"sign in\"");
+                phone.Do("tap BasicAuthPanelNo", "wait 300");
+                string screen = phone.Screen();
+                Assert.DoesNotContain("BasicAuthPanel", screen);
+                Assert.Contains("WebBrowser {Example Home}", screen);
+
+                // Asked again (a plain request after the cancel), the right name and password open the page.
+                phone.Do("web tap \"a[href$='/private/']\"");
+                Until(phone, "BasicAuthPanelTitle \"sign in\"");
+                phone.Do("type BasicAuthUname guest", "type BasicAuthPass secret", "tap BasicAuthPanelYes");
+                Until(phone, "WebBrowser {Members area}");
+                Assert.Contains("meeting is on Friday", phone.Do("web dump"));
+            }
+        }
+
+        [Fact]
+        public void UntrustedCertificateGoesBackOrOn()
+        {
+            using (HostSession phone = Started())
+            {
+                Open(phone, "www.example.com", "WebBrowser {Example Home}");
+                phone.Do("web tap \"a[href$='badcert.example.com/']\"");
+                Until(phone, "PopupConfirmBadCertificatePanel");
+                phone.Do("tap GoBackLink", "wait 300");
+                string screen = phone.Screen();
+                Assert.DoesNotContain("PopupConfirmBadCertificatePanel", screen);
+                Assert.Contains("WebBrowser {Example Home}", screen);
+
+                phone.Do("web tap \"a[href$='badcert.example.com/']\"");
+                Until(phone, "PopupConfirmBadCertificatePanel");
+                phone.Do("tap ContinueLink");
+                screen = Until(phone, "WebBrowser {Partner site}");
+                Assert.Contains("TextBox Text \"https://badcert.example.com/\"", screen);
+            }
+        }
+
+        [Fact]
+        public void HttpPageMovedToHttpsLoadsThroughTheSecureEndpoint()
+        {
+            using (HostSession phone = Started())
+            {
+                Open(phone, "www.example.com", "WebBrowser {Example Home}");
+                // /login moves to https://secure.example.com/login.html; the proxy only fetches https on its secure endpoint.
+                phone.Do("web tap \"a[href$='/login']\"");
+                string screen = Until(phone, "WebBrowser {Sign in}");
+                Assert.Contains("TextBox Text \"https://secure.example.com/login.html\"", screen);
+            }
+        }
+
+        [Fact]
+        public void RefusedKeyAndSkewedClockAreMendedByTheProxy()
+        {
+            using (HostSession phone = Started())
+            {
+                phone.Do("close");
+                byte[] oldId = (byte[])Setting("AcaDeviceIdSetting");
+                // The stored key is one the proxy never gave, and the phone's clock is an hour ahead.
+                Store("AcaDeviceKeySetting", WrongKey);
+                Store("AcaDeviceOffsetSetting", 3600000L);
+                phone.Do("launch");
+                Open(phone, "www.example.com", "WebBrowser {Example Home}");
+                phone.Do("close");
+
+                Assert.False(oldId.SequenceEqual((byte[])Setting("AcaDeviceIdSetting")));
+                string key = (string)Setting("AcaDeviceKeySetting");
+                Assert.NotEqual(WrongKey, key);
+                Assert.True(key.Length >= 8);
+                Assert.InRange((long)Setting("AcaDeviceOffsetSetting"), -120000L, 120000L);
+            }
+        }
+
+        [Fact]
+        public void DeniedDeviceIsTold()
+        {
+            using (HostSession phone = Started())
+            {
+                m_servers.Servers.DenyDevices = true;
+                try
+                {
+                    int start = phone.Output.Length;
+                    phone.Do("type EnterURLTextBox www.example.com", "key EnterURLTextBox Enter");
+                    string said = Until(phone, "messagebox:", from: start);
+                    Assert.Contains("The security key did not match.", said);
+                    Assert.DoesNotContain("Example Home", phone.Screen());
+                }
+                finally
+                {
+                    m_servers.Servers.DenyDevices = false;
+                }
+            }
+        }
+
+        [Fact]
+        public void TypedAddressWaitsForThePendingHandshake()
+        {
+            using (HostSession phone = new HostSession(m_servers.Servers))
+            {
+                m_servers.Servers.HoldHandshakes = true;
+                try
+                {
+                    phone.FirstRun();
+                    phone.Do("type EnterURLTextBox www.example.com", "key EnterURLTextBox Enter", "wait 300");
+                    string screen = phone.Screen();
+                    Assert.Contains("SecureRequestPanel", screen);
+                    Assert.DoesNotContain("Example Home", screen);
+                }
+                finally
+                {
+                    m_servers.Servers.HoldHandshakes = false;
+                }
+                string after = Until(phone, "WebBrowser {Example Home}");
+                Assert.DoesNotContain("SecureRequestPanel", after);
+            }
+        }
+
+        [Fact]
+        public void FileLinkGoesToSkyDrive()
+        {
+            using (HostSession phone = Started())
+            {
+                string saved = Path.Combine(m_servers.Servers.SkyDriveFolder, "notes.txt");
+                File.Delete(saved);
+                Open(phone, "www.example.com", "WebBrowser {Example Home}");
+                phone.Do("web tap \"a[href$='notes.txt']\"");
+                Until(phone, "DownloadFilename \"notes.txt\"");
+                phone.Do("tap cancel");
+                Assert.DoesNotContain("DownloadDecision", phone.Screen());
+                phone.Do("web tap \"a[href$='notes.txt']\"");
+                Until(phone, "DownloadFilename \"notes.txt\"");
+                // A tap beside the panel closes it too.
+                phone.Do("tap DownloadDecision");
+                Assert.DoesNotContain("DownloadDecision", phone.Screen());
+
+                phone.Do("web tap \"a[href$='notes.txt']\"");
+                Until(phone, "DownloadFilename \"notes.txt\"");
+                phone.Do("tap DownloadToSkydriveButton");
+                Until(phone, "ToastMessageMessage \"File saved to SkyDrive.\"");
+                Assert.StartsWith("Visitor notes", File.ReadAllText(saved));
+                phone.Do("close");
+                Assert.True((long)Setting("TotalSkydriveDataUsedSetting") > 0);
+            }
+        }
+
+        [Fact]
+        public void HeldImageGoesToThePhoneAndToSkyDrive()
+        {
+            using (HostSession phone = Started())
+            {
+                string saved = Path.Combine(m_servers.Servers.SkyDriveFolder, "harbour.jpg");
+                File.Delete(saved);
+                Open(phone, "www.example.com/gallery.html", "WebBrowser {Gallery}");
+                phone.Do("web hold \"img[alt='The harbour at dawn']\"", "menu \"save image to phone\"");
+                Until(phone, "ToastMessageMessage \"Image saved to the phone.\"");
+
+                phone.Do("web hold \"img[alt='The harbour at dawn']\"", "menu \"save image to SkyDrive\"");
+                Until(phone, "ToastMessageMessage \"File saved to SkyDrive.\"");
+                phone.Do("close");
+
+                byte[] onPhone;
+                using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+                using (Stream file = store.OpenFile("Downloads/harbour.jpg", FileMode.Open, FileAccess.Read))
+                using (MemoryStream copy = new MemoryStream())
+                {
+                    file.CopyTo(copy);
+                    onPhone = copy.ToArray();
+                }
+                Assert.True(onPhone.Length > 1000);
+                Assert.Equal(File.ReadAllBytes(saved), onPhone);
+                Assert.True((long)Setting("TotalImageDownloadDataUsedSetting") > 0);
+                Assert.True((long)Setting("TotalSkydriveDataUsedSetting") > 0);
+            }
+        }
+
+        /// <summary>A fresh phone past the first-run screens, with its device id and key from the handshake.</summary>
+        private HostSession Started()
+        {
+            HostSession phone = new HostSession(m_servers.Servers);
+            phone.FirstRun();
+            return phone;
+        }
+
+        private static void Open(HostSession phone, string address, string shown)
+        {
+            phone.Do("type EnterURLTextBox " + address, "key EnterURLTextBox Enter");
+            Until(phone, shown);
+        }
+
+        /// <summary>Lets the phone run until the screen (or what was printed from index from on) shows the text; returns it.</summary>
+        private static string Until(HostSession phone, string text, int ms = 10000, int from = -1)
+        {
+            for (int waited = 0; ; waited += 200)
+            {
+                string seen = from >= 0 ? phone.Output.Substring(from) : phone.Screen();
+                if (seen.Contains(text))
+                {
+                    return seen;
+                }
+                Assert.True(waited < ms, "not shown: " + text + "\n" + seen);
+                phone.Do("wait 200");
+            }
+        }
+
+        /// <summary>A stored app setting, read after the app has closed.</summary>
+        private static object Setting(string key)
+        {
+            IsolatedStorageSettings.Unload();
+            IsolatedStorageSettings settings = IsolatedStorageSettings.ApplicationSettings;
+            object value = settings.Contains(key) ? settings[key] : null;
+            IsolatedStorageSettings.Unload();
+            return value;
+        }
+
+        private static void Store(string key, object value)
+        {
+            IsolatedStorageSettings.Unload();
+            IsolatedStorageSettings.ApplicationSettings[key] = value;
+            IsolatedStorageSettings.ApplicationSettings.Save();
+            IsolatedStorageSettings.Unload();
+        }
+    }
+}
