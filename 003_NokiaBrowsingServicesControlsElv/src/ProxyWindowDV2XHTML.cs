@@ -736,6 +736,8 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
                     Raise(NewTabFromContextMenu, new ProxyWindowEventArgs() { WindowId = WindowID, loadInNewWindow = true });
                     Navigate(new Uri(url));
                 });
+                // The tab view holds six tabs: at six, a link opens no new one (as on the start page's quick links).
+                ((MenuItem)m_contextMenu.Items[0]).IsEnabled = GetWindowIDs().Count < 6;
             }
             else
             {
@@ -866,7 +868,8 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
             {
                 case UserAgentProxy.PAGELOAD_DONE:
                     UserAgentProxy.Payload payload = ua.GetPayload();
-                    e.PayloadSize = payload.DataHttpResponseHeaders + payload.DataChunkHeaders + payload.DataMainDocument + payload.DataImages;
+                    // In whole KB (rounded up), as the page's data counters and the uncompressed size it turns into KB.
+                    e.PayloadSize = (payload.DataHttpResponseHeaders + payload.DataChunkHeaders + payload.DataMainDocument + payload.DataImages + 1023) / 1024;
                     e.UncompressedSize = ua.GetUncompressedSize();
                     Deployment.Current.Dispatcher.BeginInvoke(() =>
                     {

@@ -428,6 +428,8 @@ namespace StubServers
             Dv2xhtml.Result page = Dv2xhtml.Convert(outcome.Document, url);
             int pageId = Remember(new PageRecord { DeviceId = deviceId, Url = url, Targets = page.Targets });
             byte[] document = Encoding.UTF8.GetBytes(page.Document);
+            // What the page costs without the proxy: the origin document, then also its images as they came (sent at the end).
+            long original = Encoding.UTF8.GetByteCount(html);
             byte[] sent = document;
             if (document.Length > 1024)
             {
@@ -444,7 +446,7 @@ namespace StubServers
             context.Response.StatusCode = 200;
             context.Response.ContentType = "application/octet-stream";
             context.Response.Headers["Content-Location"] = url.AbsoluteUri;
-            context.Response.Headers["X-NOV-Docsize"] = document.Length.ToString();
+            context.Response.Headers["X-NOV-Docsize"] = original.ToString();
             EventHeaders(context, pageId, url);
 
             Stream output = context.Response.Body;
@@ -455,7 +457,7 @@ namespace StubServers
                 + "Garbevia-Content-Length: " + document.Length + "\r\n"
                 + "Content-Location: " + url.AbsoluteUri + "\r\n"
                 + "Total-Images: " + page.Images.Count + "\r\n"
-                + "X-NOV-Docsize: " + document.Length + "\r\n", sent);
+                + "X-NOV-Docsize: " + original + "\r\n", sent);
             await output.FlushAsync();
 
             for (int i = 0; i < page.Images.Count; i++)
@@ -476,6 +478,7 @@ namespace StubServers
                 {
                     continue;
                 }
+                original += data.Length;
 
                 try
                 {
@@ -498,7 +501,7 @@ namespace StubServers
                 }
                 await output.FlushAsync();
             }
-            await WriteChunk(output, "Content-Type: Done\r\n", null);
+            await WriteChunk(output, "Content-Type: Done\r\nX-NOV-Docsize: " + original + "\r\n", null);
         }
 
         /// <summary>The address without wasp-translate=auto-LANG and wasp-lang; language is LANG (null: no translation asked).</summary>

@@ -15,6 +15,20 @@ namespace Elvelix.Views
         public SettingsMagazinePage()
         {
             InitializeComponent();
+
+            // The toggles show the stored settings their names stand for; a tap saves the new value.
+            EnableRssToastToggle.IsChecked = App.AppSettings.EnableRssToast;
+            EnableRssWifiPrecacheToggle.IsChecked = App.AppSettings.EnableRssWifiPrecache;
+        }
+
+        private void EnableRssToastToggle_Click(object sender, RoutedEventArgs e)
+        {
+            App.AppSettings.EnableRssToast = (EnableRssToastToggle.IsChecked == true);
+        }
+
+        private void EnableRssWifiPrecacheToggle_Click(object sender, RoutedEventArgs e)
+        {
+            App.AppSettings.EnableRssWifiPrecache = (EnableRssWifiPrecacheToggle.IsChecked == true);
         }
 
        protected override void OnNavigatedTo(NavigationEventArgs e)

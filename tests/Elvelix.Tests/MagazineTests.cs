@@ -1,0 +1,239 @@
+using System;
+using System.IO;
+using System.IO.IsolatedStorage;
+using System.Linq;
+using Xunit;
+
+namespace Elvelix.Tests
+{
+    /// <summary>The magazine, through PhoneHost: adding sites with feeds, reading, deleting, the tip, the starter feed, settings.</summary>
+    [Collection("Servers")]
+    public class MagazineTests
+    {
+        private const string Offer = "ToastMessageMessage \"This site can be added to your magazine.\"";
+        private const string NewsFolder = "magazine/httpwww.example.comnewsfeed.xml/";
+        private const string StarterFolder = "magazine/httpconversations.contoso.examplerss.xml/";
+
+        private readonly ServersFixture m_servers;
+
+        public MagazineTests(ServersFixture servers)
+        {
+            m_servers = servers;
+        }
+
+        [Fact]
+        public void ToastAddsTheSiteWithItsPictureButNotABlacklistedOne()
+        {
+            using (HostSession phone = new HostSession(m_servers.Servers))
+            {
+                phone.FirstRun();
+                Open(phone, "www.bing.com");
+                Assert.DoesNotContain(Offer, phone.Screen());
+                Assert.DoesNotContain("messagebox", phone.Do("answer ok", "menu \"add to magazine\""));
+
+                Open(phone, "www.example.com/news/");
+                Assert.Contains(Offer, phone.Screen());
+                Assert.Contains("messagebox: add to magazine | Add www.example.com to your magazine? -> OK",
+                    phone.Do("answer ok", "tap ToastMessagePopup", "wait 1500"));
+
+                string screen = Magazine(phone);
+                Assert.Contains("TitleLabel \"Example News\"", screen);
+                Assert.Contains("ArticleSummaryLabel \"New pier opens\"", screen);
+                Assert.True(Read(NewsFolder + "firstImage.img").Length > 0);
+            }
+        }
+
+        [Fact]
+        public void MagazinePageShowsTheStoriesAndLeadsToThem()
+        {
+            using (HostSession phone = new HostSession(m_servers.Servers))
+            {
+                phone.FirstRun();
+                Open(phone, "www.example.com");
+                Assert.Contains("Add Example Home to your magazine? -> OK", phone.Do("answer ok", "menu \"add to magazine\"", "wait 1500"));
+                Assert.Matches("NewBadgeBorder\\s+TextBlock TitleLabel \"Example News\"", Magazine(phone));
+
+                Assert.Contains("navigated: /Views/MagazinePage.xaml", phone.Do("tap \"Example News\"", "wait 1500"));
+                string screen = phone.Screen();
+                Assert.Contains("\"1/2\"", screen);
+                Assert.Contains("\"New pier opens\"", screen);
+                Assert.Contains("\"The new pier opened on Monday with a brass band.\"", screen);
+                Assert.Contains("\"2/2\"", screen);
+                Assert.Contains("\"Lighthouse tours this summer\"", screen);
+
+                DateTimeOffset fetched = WriteTime(NewsFolder + "content");
+                phone.Do("wait 1100", "menu refresh", "wait 1500");
+                Assert.True(WriteTime(NewsFolder + "content") > fetched);
+                Assert.DoesNotContain("refresh (disabled)", phone.Screen());
+
+                Assert.Contains("launched: ShareLinkTask Title=New pier opens LinkUri=http://www.example.com/news/article-1.html", phone.Do("menu share"));
+                phone.Do("tap \"read more\"", "wait 2000");
+                Assert.Contains("WebBrowser {New pier opens}", phone.Screen());
+                Assert.Contains("navigated: /Views/MagazinePage.xaml", phone.Do("back"));
+                Assert.Contains("\"Lighthouse tours this summer\"", phone.Screen());
+
+                phone.Do("back");
+                Assert.DoesNotMatch("NewBadgeBorder\\s+TextBlock TitleLabel \"Example News\"", Magazine(phone));
+            }
+        }
+
+        [Fact]
+        public void MagazinesAreDeletedAfterTheConfirmBoxes()
+        {
+            using (HostSession phone = new HostSession(m_servers.Servers))
+            {
+                phone.FirstRun();
+                Open(phone, "www.example.com/news/");
+                phone.Do("answer ok", "tap ToastMessagePopup", "wait 1500");
+                Assert.Contains("TitleLabel \"Conversations\"", Magazine(phone));
+
+                Assert.Contains("Delete magazine? | This magazine will be removed. -> Cancel", phone.Do("hold \"Conversations\"", "answer cancel", "menu delete"));
+                Assert.Contains("TitleLabel \"Conversations\"", phone.Screen());
+                phone.Do("hold \"Conversations\"", "answer ok", "menu delete");
+                string screen = phone.Screen();
+                Assert.DoesNotContain("TitleLabel \"Conversations\"", screen);
+                Assert.Contains("TitleLabel \"Example News\"", screen);
+                Assert.False(Exists(StarterFolder + "content"));
+
+                Assert.Contains("Delete all magazines? | All magazines will be removed. -> OK", phone.Do("answer ok", "menu \"delete all magazines\""));
+                screen = phone.Screen();
+                Assert.DoesNotContain("MagazineTile", screen);
+                Assert.Contains("NoMagazineMessage", screen);
+                Assert.False(Exists(NewsFolder + "content"));
+            }
+        }
+
+        [Fact]
+        public void TipAndEmptyMagazineLeadToTheSampleSites()
+        {
+            using (HostSession phone = new HostSession(m_servers.Servers))
+            {
+                phone.FirstRun();
+                phone.Do("wait 2000", "select MainPivot 1");
+                Assert.Contains("navigated: /Views/AddingToMagazinePage.xaml", phone.Do("tap \"see how\""));
+                Assert.Contains("urlToLoad=http://www.example.com/news/", phone.Do("tap \"www.example.com/news\"", "wait 2000"));
+                Assert.Contains("WebBrowser {Example News}", phone.Screen());
+                phone.Do("back", "tap \"got it\"", "select MainPivot 1", "tap MagazineTipClose");
+                Assert.DoesNotContain("MagazineTips", phone.Screen());
+
+                phone.Do("answer ok", "menu \"delete all magazines\"");
+                Assert.Contains("navigated: /Views/AddingToMagazinePage.xaml", phone.Do("tap \"See how to add sites to your magazine.\""));
+            }
+        }
+
+        [Fact]
+        public void StarterFeedIsPreloadedAndRefreshedOverWiFi()
+        {
+            using (HostSession phone = new HostSession(m_servers.Servers))
+            {
+                phone.FirstRun();
+                phone.Do("wait 5500");
+                string screen = Magazine(phone);
+                Assert.Contains("TitleLabel \"Conversations\"", screen);
+                Assert.Contains("ArticleSummaryLabel \"Phones on the ferry\"", screen);
+                Assert.DoesNotContain("Reading news offline", Text(StarterFolder + "content"));
+
+                // The next launch refreshes the saved feeds over Wi-Fi after the precache interval (20 s; 1 s here).
+                phone.Do("close");
+                IsolatedStorageSettings.Unload();
+                IsolatedStorageSettings.ApplicationSettings["MagazineWiFiPrecachingTimerSetting"] = 1;
+                IsolatedStorageSettings.ApplicationSettings.Save();
+                IsolatedStorageSettings.Unload();
+                phone.Do("launch", "wait 7500");
+                Assert.Contains("Reading news offline", Text(StarterFolder + "content"));
+                Assert.Matches("NewBadgeBorder\\s+TextBlock TitleLabel \"Conversations\"", Magazine(phone));
+            }
+        }
+
+        [Fact]
+        public void MagazineSettingsAreReadAndSaved()
+        {
+            using (HostSession phone = new HostSession(m_servers.Servers))
+            {
+                phone.FirstRun();
+                phone.Do("menu settings", "tap MagazineSettingsTextBlock");
+                string screen = phone.Screen();
+                Assert.Contains("EnableRssToastToggle \"On\" [on]", screen);
+                Assert.Contains("EnableRssWifiPrecacheToggle \"On\" [on]", screen);
+
+                phone.Do("tap EnableRssToastToggle", "tap EnableRssWifiPrecacheToggle", "back", "tap MagazineSettingsTextBlock");
+                screen = phone.Screen();
+                Assert.Contains("EnableRssToastToggle \"Off\" [off]", screen);
+                Assert.Contains("EnableRssWifiPrecacheToggle \"Off\" [off]", screen);
+                string settings = Text("__ApplicationSettings");
+                Assert.Matches("\"EnableRssToastSetting\",\"Type\":\"[^\"]*\",\"Value\":false", settings);
+                Assert.Matches("\"EnableRssWifiPrecacheSetting\",\"Type\":\"[^\"]*\",\"Value\":false", settings);
+
+                // Without notifications the site is not offered, but the menu still adds it.
+                phone.Do("back", "back");
+                Open(phone, "www.example.com/news/");
+                Assert.DoesNotContain(Offer, phone.Screen());
+                Assert.Contains("-> OK", phone.Do("answer ok", "menu \"add to magazine\""));
+            }
+        }
+
+        [Fact]
+        public void SitesAlreadyInTheMagazineOrRefusedAreNotOfferedAgain()
+        {
+            using (HostSession phone = new HostSession(m_servers.Servers))
+            {
+                phone.FirstRun();
+                phone.Do("wait 4500");
+                Open(phone, "conversations.contoso.example");
+                Assert.DoesNotContain(Offer, phone.Screen());
+
+                Open(phone, "www.example.com/news/");
+                Assert.Contains(Offer, phone.Screen());
+                Assert.Contains("-> Cancel", phone.Do("answer cancel", "tap ToastMessagePopup", "wait 500"));
+                Open(phone, "www.example.com/news/");
+                Assert.DoesNotContain(Offer, phone.Screen());
+                Assert.DoesNotContain("Example News", Magazine(phone));
+            }
+        }
+
+        private static void Open(HostSession phone, string url)
+        {
+            phone.Do("type EnterURLTextBox " + url, "key EnterURLTextBox Enter", "wait 2500");
+        }
+
+        /// <summary>Back to the main page (from the browser) and its magazine pivot.</summary>
+        private static string Magazine(HostSession phone)
+        {
+            if (!phone.Screen().Contains("(MainPage)")) phone.Do("menu home");
+            phone.Do("select MainPivot 1");
+            return phone.Screen();
+        }
+
+        private static bool Exists(string path)
+        {
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                return store.FileExists(path);
+            }
+        }
+
+        private static DateTimeOffset WriteTime(string path)
+        {
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                return store.GetLastWriteTime(path);
+            }
+        }
+
+        private static byte[] Read(string path)
+        {
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+            using (Stream s = store.OpenFile(path, FileMode.Open, FileAccess.Read))
+            using (MemoryStream m = new MemoryStream())
+            {
+                s.CopyTo(m);
+                return m.ToArray();
+            }
+        }
+
+        private static string Text(string path)
+        {
+            return System.Text.Encoding.UTF8.GetString(Read(path));
+        }
+    }
+}
