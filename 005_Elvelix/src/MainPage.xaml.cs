@@ -1061,7 +1061,7 @@ namespace Elvelix
 
                 if (Uri.TryCreate(url, UriKind.RelativeOrAbsolute, out uri))
                 {
-                    NavigationService.Navigate(new Uri("/Views/WebBrowserPage.xaml" + "?urlToLoad=" + UniversalBar.GetEnterURLTextBox().Text + "&from=enterURL", UriKind.Relative));
+                    NavigationService.Navigate(new Uri("/Views/WebBrowserPage.xaml" + "?urlToLoad=" + Uri.EscapeDataString(UniversalBar.GetEnterURLTextBox().Text) + "&from=enterURL", UriKind.Relative));
                 }
                 else
                 {

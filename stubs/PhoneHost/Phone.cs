@@ -252,6 +252,7 @@ namespace PhoneHost
                 for (int i = Popup.OpenPopups.Count - 1; i >= 0; i--)
                 {
                     Popup p = Popup.OpenPopups[i];
+                    if (!OnScreen(p)) continue;
                     layers.Add(p);
                     // A popup the size of the screen hides what is under it.
                     if (p.Width >= 480 && p.Height >= 800) return layers;
@@ -259,6 +260,14 @@ namespace PhoneHost
             }
             if (Frame != null && Frame.Content is UIElement) layers.Add((UIElement)Frame.Content);
             return layers;
+        }
+
+        /// <summary>A popup inside a tree shows only while that tree is on the screen (not one left open on a page left behind).</summary>
+        private bool OnScreen(Popup p)
+        {
+            FrameworkElement root = p;
+            while (root.Parent is FrameworkElement) root = (FrameworkElement)root.Parent;
+            return root == p || root == Frame || (root is Popup && ((Popup)root).IsOpen);
         }
 
         /// <summary>The visible elements under e, depth first (a pivot shows only its selected item).</summary>

@@ -1,8 +1,9 @@
 // Stand-in for the outside web sites the app and its pages reach (example domains, the search host, the privacy and
 // support pages). Serves data/site/<host>/ by host name over http and https. Besides plain files: /form-result shows
-// what a form sent (GET or POST), /search on the search host lists matching pages, a folder with a _users file
-// ("user:password" lines) needs basic auth, _redirects ("from => to" lines) moves pages, _images ("name width height"
-// lines) draws pictures that have no file, and everything under /files/ is sent as an attachment.
+// what a form sent (GET or POST), /search on the search host lists matching pages, /slow answers late with the time it
+// was served (and the status ?status= asks for), a folder with a _users file ("user:password" lines) needs basic auth,
+// _redirects ("from => to" lines) moves pages, _images ("name width height" lines) draws pictures that have no file,
+// and everything under /files/ is sent as an attachment.
 using System;
 using System.IO;
 using System.Linq;
@@ -16,6 +17,8 @@ namespace StubServers
     internal class OriginSite
     {
         private const string SearchHost = "www.bing.com";
+        // How long /slow takes to answer (a page that is still loading when the user acts).
+        private const int SlowDelay = 2000;
 
         private readonly Servers m_servers;
         private readonly string m_root;
@@ -53,6 +56,14 @@ namespace StubServers
             if (path == "/search" && host == SearchHost)
             {
                 await Search(context);
+                return;
+            }
+            if (path == "/slow")
+            {
+                await Task.Delay(SlowDelay);
+                int status;
+                await Servers.Reply(context, int.TryParse(context.Request.Query["status"].ToString(), out status) ? status : 200, "text/html; charset=utf-8",
+                    Page("Slow page", "<p>Served at " + DateTime.UtcNow.ToString("HH:mm:ss.fff") + ".</p>"));
                 return;
             }
 

@@ -59,6 +59,9 @@ namespace Elvelix.Utilities
                         // folder is outFolder, which already exists.
                         if (!String.IsNullOrEmpty(dir) && !storage.DirectoryExists(dir))
                             storage.CreateDirectory(dir);
+                        // WriteStream creates a new file only: a file left by an earlier update is removed first.
+                        if (storage.FileExists(outFolder + "/" + filename))
+                            storage.DeleteFile(outFolder + "/" + filename);
        
                             IsolatedStorageUtils.WriteStream(outFolder + "/" + filename, stream);
                      

@@ -208,6 +208,7 @@ namespace Elvelix.Views
                App.PersistToDB();
                 App.PersistToMagazineDB();
                 App.visitedRequiresRefresh = true;
+                App.offlineRequiresRefresh = true;
                 ClearAllProxyWindowBackHistory();
            }
        }

@@ -1,0 +1,370 @@
+using System;
+using System.IO;
+using System.IO.IsolatedStorage;
+using System.Net;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Nokia.Browsing.Services.Controls.Elvelix;
+using Xunit;
+
+namespace Elvelix.Tests
+{
+    /// <summary>
+    /// Through PhoneHost: smart text, translate, video and full screen (issue 14); settings, data savings, about,
+    /// feedback, the backdoor page, crash reports and the update check (issue 15).
+    /// </summary>
+    [Collection("Servers")]
+    public class SmartTextAndSettingsTests
+    {
+        private readonly ServersFixture m_servers;
+
+        public SmartTextAndSettingsTests(ServersFixture servers)
+        {
+            m_servers = servers;
+        }
+
+        [Fact]
+        public void SelectedTextIsSearchedAndAResultOpens()
+        {
+            using (HostSession phone = Started())
+            {
+                Open(phone, "www.example.com/about.html", "WebBrowser {About the harbour}");
+                phone.Do("web hold h1");
+                Until(phone, "SmartTextBorderLabel \"search \"About the harbour\"\"");
+                // Tapping the page deselects: the button goes.
+                phone.Do("web tap h1", "wait 200");
+                Assert.DoesNotContain("SmartTextBorder", phone.Screen());
+
+                phone.Do("web hold h1");
+                Until(phone, "SmartTextBorder");
+                Assert.Contains("navigated: /Views/SmartTextPage.xaml?text=About%20the%20harbour", phone.Do("tap SmartTextBorder"));
+                Until(phone, "SmartTextResult1");
+                string screen = phone.Screen();
+                Assert.Contains("Pivot SmartTextPivot [selected 0] {bing | wikipedia | youtube}", screen);
+                Assert.Contains("TextBlock \"Example Home\"", screen);
+                phone.Do("select SmartTextPivot 2");
+                Until(phone, "SmartTextResult0");
+
+                Assert.Contains("navigated: /Views/WebBrowserPage.xaml", phone.Do("tap SmartTextResult1"));
+                Until(phone, "WebBrowser {Example Home}");
+            }
+        }
+
+        [Fact]
+        public void TranslateReloadsThePageInThePickedLanguage()
+        {
+            using (HostSession phone = Started())
+            {
+                Open(phone, "www.example.com/about.html", "WebBrowser {About the harbour}");
+                phone.Do("menu translate");
+                Assert.Contains("TranslatePanelListLabel \"translate to\"", phone.Screen());
+                phone.Do("tap French");
+                Until(phone, "[fr] About the harbour", "web dump");
+                string page = phone.Do("web dump");
+                Assert.Contains("[fr] The old lighthouse has guarded the harbour since 1872.", page);
+                Assert.DoesNotContain("TranslatePanel", phone.Screen());
+            }
+        }
+
+        [Fact]
+        public void TappingAVideoPlaysIt()
+        {
+            using (HostSession phone = Started())
+            {
+                Open(phone, "www.example.com/video.html", "WebBrowser {Harbour video}");
+                Assert.Contains("image \"The harbour\": video", phone.Do("web dump"));
+                Assert.Contains("navigated: /Views/PlayVideoBrowserPage.xaml?videourl=http://www.example.com/media/harbour.mp4",
+                    phone.Do("web tap \"img[data-dv-video]\""));
+                // The player shows once its frame has loaded.
+                Until(phone, "WebBrowser PlayVideoBrowser");
+            }
+        }
+
+        [Fact]
+        public void TheBarGoesFullScreenAfterALoadAndItsHandleBringsItBack()
+        {
+            using (HostSession phone = Started())
+            {
+                Open(phone, "www.example.com/about.html", "WebBrowser {About the harbour}");
+                Until(phone, "Grid ControlPanel [y 390]");
+                phone.Do("tap ControlPanel");
+                string screen = phone.Screen();
+                Assert.Contains("Grid ControlPanel\n", screen.Replace("\r", ""));
+                Assert.Contains("TextBlock \"translate\"", screen);
+            }
+        }
+
+        [Fact]
+        public void ImagesOffShowColourPlaceholders()
+        {
+            using (HostSession phone = Started())
+            {
+                Open(phone, "www.example.com", "WebBrowser {Example Home}");
+                Until(phone, "image \"Example logo\": picture", "web dump");
+                phone.Do("menu settings", "tap ImageSettingsTextBlock", "select ImageQualityPicker 0", "back");
+                Assert.Contains("ImageCurrentSettingTextBlock \"no images\"", phone.Screen());
+                phone.Do("back", "tap RefreshPage");
+                Until(phone, "image \"Example logo\": colour #", "web dump");
+                phone.Do("close");
+                Assert.Matches("\"AcaImageQualitySetting\",\"Type\":\"[^\"]*\",\"Value\":0\\}", ReadStore("__ApplicationSettings"));
+            }
+        }
+
+        [Fact]
+        public void PrivacyClearsHistoryCookiesAndEverything()
+        {
+            using (HostSession phone = Started())
+            {
+                Open(phone, "www.example.com/about.html", "WebBrowser {About the harbour}");
+                phone.Do("menu \"save page\"", "wait 500", "back", "wait 300", "select MainPivot 2");
+                Assert.Contains("About the harbour", phone.Screen());
+                phone.Do("select MainPivot 0", "menu settings", "tap PrivacyTextBlock", "answer ok", "tap SettingsClearHistoryButton", "back", "back");
+                string screen = phone.Screen();
+                Assert.DoesNotContain("\"About the harbour\"", screen);
+                Assert.DoesNotContain("\"Vendor Portal\"", screen);
+                phone.Do("select MainPivot 1");
+                Assert.DoesNotContain("MagazineTile", phone.Screen());
+                phone.Do("select MainPivot 2");
+                Assert.DoesNotContain("About the harbour", phone.Screen());
+
+                // Cookies: the device id and key go; the next page load makes a new handshake.
+                string before = DeviceId(phone);
+                phone.Do("launch", "menu settings", "tap PrivacyTextBlock", "answer ok", "tap SettingsClearCookiesButton", "close");
+                Assert.Matches("\"AcaDeviceKeySetting\",\"Type\":\"[^\"]*\",\"Value\":\"\"", ReadStore("__ApplicationSettings"));
+                phone.Do("launch");
+                Open(phone, "www.example.com/about.html", "WebBrowser {About the harbour}");
+                string after = DeviceId(phone);
+                Assert.NotEqual(before, after);
+
+                // All private data: the starter quick links come back.
+                phone.Do("launch", "menu settings", "tap PrivacyTextBlock", "answer ok", "tap SettingsClearPrivateDataButton", "back", "back");
+                Assert.Contains("DisplayNameLabel \"Vendor Portal\"", phone.Screen());
+                Assert.DoesNotContain("\"About the harbour\"", phone.Screen());
+                // ...and a new device id is fetched at once.
+                phone.Do("wait 1000");
+                Assert.NotEqual(after, DeviceId(phone));
+            }
+        }
+
+        [Fact]
+        public void AboutShowsTheVersionAndOpensItsPages()
+        {
+            using (HostSession phone = Started())
+            {
+                phone.Do("menu settings", "tap AboutTextBlock");
+                Assert.Matches("VersionTextBlock \"Version [0-9.]+\"", phone.Screen());
+                phone.Do("tap \"show tips\"");
+                Assert.Contains("TipsPopupControl", phone.Screen());
+                phone.Do("back", "tap \"terms and privacy\"", "tap PrivacyPolicyTextBlock");
+                Until(phone, "WebBrowser {Terms of use}");
+                phone.Do("back", "back", "tap \"improvement program\"", "tap \"more information online\"");
+                Until(phone, "WebBrowser {Privacy details}");
+                phone.Do("back", "back", "tap support");
+                Until(phone, "WebBrowser {Browser help}");
+            }
+        }
+
+        [Fact]
+        public void DataSavingsCountWhatWasBrowsedAndClear()
+        {
+            using (HostSession phone = Started())
+            {
+                Open(phone, "www.example.com/gallery.html", "WebBrowser {Gallery}");
+                // Loaded to its end (the bar then goes full screen), when the load's size is counted.
+                Until(phone, "Grid ControlPanel [y 390]");
+                phone.Do("menu \"data usage\"");
+                string screen = phone.Screen();
+                int saved = int.Parse(Regex.Match(screen, "DataUsageSavedPercentage \"([0-9]+)%\"").Groups[1].Value);
+                Assert.InRange(saved, 1, 99);
+                // Its toggle only switches (and has the quick links refreshed); nothing is kept.
+                phone.Do("tap EnableRssWifiPrecacheToggle");
+                Assert.Contains("EnableRssWifiPrecacheToggle \"On\" [on]", phone.Screen());
+
+                phone.Do("tap \"data counters\"");
+                screen = phone.Screen();
+                long wifi = Kb(screen, "DataUsageWifiData");
+                Assert.InRange(wifi, 2, 20);
+                Assert.Equal(wifi, Kb(screen, "DataUsageTotalBrowsingCount"));
+                Assert.Contains("DataUsageCellularData \"0 KB\"", screen);
+                phone.Do("answer ok", "menu \"clear data usage\"");
+                Assert.Equal(0, Kb(phone.Screen(), "DataUsageWifiData"));
+                phone.Do("back");
+                Assert.Contains("BrowsingTrafficNoDataLabel", phone.Screen());
+            }
+        }
+
+        [Fact]
+        public void FeedbackLaunchesTheSurvey()
+        {
+            using (HostSession phone = Started())
+            {
+                Assert.Contains("launched: survey launched", phone.Do("menu feedback"));
+                Assert.Contains("launched: survey launched", phone.Do("menu settings", "tap feedback"));
+            }
+        }
+
+        [Fact]
+        public void TheBackdoorCodeOpensTheBackdoorPage()
+        {
+            using (HostSession phone = Started())
+            {
+                Open(phone, "www.example.com/about.html", "WebBrowser {About the harbour}");
+                // The first page load brings the start page package.
+                UntilStored(phone, UpdateDone);
+                Until(phone, "Grid ControlPanel [y 390]");
+                phone.Do("tap ControlPanel", "type EnterURLTextBox " + Constants.BackdoorPageEntryKey, "key EnterURLTextBox Enter");
+                string screen = phone.Screen();
+                Assert.Contains("Pivot PivotControl [selected 0] {proxy | start page}", screen);
+                // The one content delivery type there is, as stored.
+                Assert.Contains("ListPicker ACAContentDeliveryTypePicker [selected 0]\n                  TextBlock \"XHTML\"", screen.Replace("\r", ""));
+
+                phone.Do("tap TestDeviceButton");
+                Until(phone, "TestDeviceMessage \"Successfully registered\"");
+                Assert.Contains("TestDeviceButton \"Unregister test device\"", phone.Screen());
+                phone.Do("tap TestDeviceButton");
+                Until(phone, "TestDeviceMessage \"Successfully unregistered\"");
+
+                // Forced again, the package is unpacked again over the first one.
+                phone.Do("select PivotControl 1", "tap OTAForceUpdate");
+                UntilStored(phone, UpdateDone);
+                phone.Do("select PivotControl 0", "tap \"reset data counters\"", "back", "back");
+                screen = phone.Screen();
+                Assert.Contains("DisplayNameLabel \"Conversations\"", screen);
+                Assert.DoesNotContain("DisplayNameLabel \"Facebook\"", screen);
+                phone.Do("close");
+                Assert.Matches("\"TotalWifiDataUsedSetting\",\"Type\":\"[^\"]*\",\"Value\":0\\}", ReadStore("__ApplicationSettings"));
+            }
+        }
+
+        [Fact]
+        public void ACrashIsKeptAndOfferedOnTheNextStart()
+        {
+            using (HostSession phone = new HostSession(m_servers.Servers, launch: false))
+            {
+                // Error reports on, and an image quality this version does not know: the settings page fails.
+                WriteStore("__ApplicationSettings", "[{\"Key\":\"WatsonSetting\",\"Type\":\"System.Boolean, System.Private.CoreLib\",\"Value\":true},"
+                    + "{\"Key\":\"AcaImageQualitySetting\",\"Type\":\"System.Int32, System.Private.CoreLib\",\"Value\":5}]");
+                phone.Do("launch");
+                phone.FirstRun();
+                Until(phone, "DisplayNameLabel \"Vendor Portal\"");
+                Assert.Contains("app crashed: KeyNotFoundException", phone.Do("menu settings"));
+                Assert.Contains("SettingsPage_Loaded", ReadStore("LittleWatson.txt"));
+
+                string start = phone.Do("launch");
+                Assert.Contains("messagebox: Problem Report |", start);
+                Assert.Contains("launched: EmailComposeTask", start);
+                Assert.DoesNotContain("Problem Report", phone.Do("close", "launch"));
+            }
+        }
+
+        [Fact]
+        public void CheckForUpdateAnswersByTheDevicesRelease()
+        {
+            Assert.Equal(UpdateManagerEventArgs.EVENTTYPE_UPDATE_NOTAVAILABLE, Check(null));
+            // A test device (the phone's unique id) is offered the test release, which is newer.
+            Assert.Equal(UpdateManagerEventArgs.EVENTTYPE_TESTDEVICE, Check(true));
+            Assert.Equal(UpdateManagerEventArgs.EVENTTYPE_UPDATE_AVAILABLE, Check(null));
+            Assert.Equal(UpdateManagerEventArgs.EVENTTYPE_TESTDEVICE, Check(false));
+        }
+
+        private int Check(bool? setTestDevice)
+        {
+            UpdateManager manager = new UpdateManager();
+            manager.NwtServerTcp = new DnsEndPoint("127.0.0.1", m_servers.Servers.WaspPort);
+            manager.DeviceId = "checker";
+            int answer = -1;
+            ManualResetEvent done = new ManualResetEvent(false);
+            UpdateManager.UpdateEventManagerEventHandler handler = (s, e) => { answer = e.EventType; done.Set(); };
+            manager.Success += handler;
+            manager.Failed += (s, e) => { answer = 100 + e.EventType; done.Set(); };
+            manager.TestDeviceRegisterSuccess += handler;
+            manager.TestDeviceRegisterFailed += handler;
+            if (setTestDevice.HasValue) manager.SetAsTestDevice(setTestDevice.Value);
+            else manager.CheckForUpdate();
+            Assert.True(done.WaitOne(10000));
+            return answer;
+        }
+
+        private const string UpdateDone = "\"OTAStartpageStateSetting\",\"Type\":\"System.String, System.Private.CoreLib\",\"Value\":\"success\"";
+
+        /// <summary>A fresh phone past the first run, once its quick links are filled (the first-run thread is done).</summary>
+        private HostSession Started()
+        {
+            HostSession phone = new HostSession(m_servers.Servers);
+            phone.FirstRun();
+            Until(phone, "DisplayNameLabel \"Vendor Portal\"");
+            return phone;
+        }
+
+        private static void UntilStored(HostSession phone, string text)
+        {
+            for (int waited = 0; waited < 15000 && !ReadStore("__ApplicationSettings").Contains(text); waited += 200)
+            {
+                phone.Do("wait 200");
+            }
+            Assert.Contains(text, ReadStore("__ApplicationSettings"));
+        }
+
+        private static void Open(HostSession phone, string url, string expected)
+        {
+            phone.Do("type EnterURLTextBox " + url, "key EnterURLTextBox Enter");
+            Until(phone, expected);
+        }
+
+        /// <summary>Lets the phone run until the screen (or what the command prints) shows the text.</summary>
+        private static void Until(HostSession phone, string text, string command = "dump", int ms = 15000)
+        {
+            string shown = "";
+            for (int waited = 0; waited < ms; waited += 200)
+            {
+                shown = phone.Do(command);
+                if (shown.Contains(text)) return;
+                phone.Do("wait 200");
+            }
+            Assert.Fail("never shown: " + text + "\n" + shown);
+        }
+
+        private static long Kb(string screen, string name)
+        {
+            return long.Parse(Regex.Match(screen, name + " \"([0-9]+) KB\"").Groups[1].Value);
+        }
+
+        /// <summary>The stored device id, once the app is closed (as it is saved then).</summary>
+        private static string DeviceId(HostSession phone)
+        {
+            phone.Do("close");
+            string id = Regex.Match(ReadStore("__ApplicationSettings"), "\"AcaDeviceIdSetting\",\"Type\":\"[^\"]*\",\"Value\":\"([^\"]*)\"").Groups[1].Value;
+            Assert.True(id.Length > 8, "no device id stored");
+            return id;
+        }
+
+        /// <summary>A stored file, read when the app's threads are not writing it.</summary>
+        private static string ReadStore(string path)
+        {
+            for (int tries = 0; ; tries++)
+            {
+                try
+                {
+                    using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+                    using (StreamReader r = new StreamReader(store.OpenFile(path, FileMode.Open, FileAccess.Read, FileShare.Read)))
+                    {
+                        return r.ReadToEnd();
+                    }
+                }
+                catch (IsolatedStorageException) when (tries < 20)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+        }
+
+        private static void WriteStore(string path, string text)
+        {
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+            using (StreamWriter w = new StreamWriter(store.OpenFile(path, FileMode.Create, FileAccess.Write)))
+            {
+                w.Write(text);
+            }
+        }
+    }
+}
