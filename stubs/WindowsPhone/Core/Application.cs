@@ -152,18 +152,24 @@ namespace System.Windows
             foreach (Assembly a in System.Runtime.Loader.AssemblyLoadContext.Default.Assemblies) yield return a;
         }
 
+        /// <summary>By name, loaded into the stand-in's own load context first (another context may hold a copy of it).</summary>
         internal static Assembly FindAssembly(string name)
         {
-            foreach (Assembly a in LoadedAssemblies())
+            System.Runtime.Loader.AssemblyLoadContext own = System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(typeof(Application).Assembly);
+            foreach (Assembly a in own.Assemblies)
             {
                 if (string.Equals(a.GetName().Name, name, StringComparison.OrdinalIgnoreCase)) return a;
             }
             try
             {
-                return System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(typeof(Application).Assembly).LoadFromAssemblyName(new AssemblyName(name));
+                return own.LoadFromAssemblyName(new AssemblyName(name));
             }
             catch (Exception)
             {
+                foreach (Assembly a in LoadedAssemblies())
+                {
+                    if (string.Equals(a.GetName().Name, name, StringComparison.OrdinalIgnoreCase)) return a;
+                }
                 return null;
             }
         }

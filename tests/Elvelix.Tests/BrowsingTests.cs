@@ -1,0 +1,267 @@
+using System;
+using System.IO;
+using System.IO.IsolatedStorage;
+using System.Linq;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Elvelix.Tests
+{
+    /// <summary>
+    /// Through PhoneHost: browsing from the main page as a user does (the address bar, search, history suggestions, links
+    /// and forms, back, stop, refresh, the error panel, quick links and the data counters).
+    /// </summary>
+    [Collection("Servers")]
+    public class BrowsingTests
+    {
+        private readonly ServersFixture m_servers;
+
+        public BrowsingTests(ServersFixture servers)
+        {
+            m_servers = servers;
+        }
+
+        [Fact]
+        public void TypedAddressShowsThePageThroughTheProxy()
+        {
+            using (HostSession phone = Started())
+            {
+                Assert.Contains("navigated: /Views/WebBrowserPage.xaml?urlToLoad=www.example.com", phone.Do("type EnterURLTextBox www.example.com", "key EnterURLTextBox Enter"));
+                Until(phone, "WebBrowser {Example Home}");
+                // The load ends: no progress bar, the stop button turns back to refresh.
+                string screen = Until(phone, "Border RefreshPage");
+                Assert.DoesNotContain("UrlProgressBar", screen);
+                Assert.DoesNotContain("StopPageLoad", screen);
+                Assert.Contains("TextBox Text \"http://www.example.com/\"", screen);
+                Assert.Contains("Welcome to the example harbour town site.", phone.Do("web dump"));
+                // The logo came as an image chunk and was put into its placeholder.
+                Assert.Equal("", phone.Do("web tap \"img[data-dv-img='0'][src^='data:image/']\""));
+            }
+        }
+
+        [Fact]
+        public void TextThatIsNotAnAddressIsSearched()
+        {
+            using (HostSession phone = Started())
+            {
+                // The words are escaped into one query: "&" does not split it.
+                phone.Do("type EnterURLTextBox lighthouse & harbour", "key EnterURLTextBox Enter");
+                Until(phone, "WebBrowser {lighthouse & harbour - Search}");
+                Assert.Contains("TextBox Text \"http://www.bing.com/search?q=lighthouse%20%26%20harbour\"", Until(phone, "Border RefreshPage"));
+                string results = phone.Do("web dump");
+                Assert.Contains("About the harbour", results);
+                Assert.DoesNotContain("No results", results);
+            }
+        }
+
+        [Fact]
+        public void VisitedAddressIsSuggestedAndPicked()
+        {
+            using (HostSession phone = Started())
+            {
+                Open(phone, "www.example.com", "WebBrowser {Example Home}");
+                phone.Do("back");
+                string screen = phone.Do("type EnterURLTextBox ex", "dump");
+                Assert.Contains("MainPivot", screen);
+                Assert.Contains("popup", screen);
+                Assert.Contains("TextBlock \"http://www.example.com/\"", screen);
+                Assert.Contains("urlToLoad=http%3A%2F%2Fwww.example.com%2F", phone.Do("tap \"http://www.example.com/\""));
+                Until(phone, "WebBrowser {Example Home}");
+            }
+        }
+
+        [Fact]
+        public void LinksAndFormsLoadTheirPages()
+        {
+            using (HostSession phone = Started())
+            {
+                Open(phone, "www.example.com", "WebBrowser {Example Home}");
+                phone.Do("web tap \"a[href$='form.html']\"");
+                Assert.Contains("TextBox Text \"http://www.example.com/form.html\"", Until(phone, "WebBrowser {Forms}"));
+
+                phone.Do("web type \"input[name=q]\" fresh fish", "web tap \"input[name=go]\"");
+                Until(phone, "WebBrowser {Form received}");
+                string result = phone.Do("web dump");
+                Assert.Contains("Method: GET", result);
+                Assert.Contains("q = fresh fish", result);
+                Assert.Contains("day = sat", result);
+
+                phone.Do("back");
+                Until(phone, "WebBrowser {Forms}");
+                phone.Do("web type \"input[name=name]\" Ada", "web type \"textarea\" Nice boats", "web tap \"input[name=send]\"");
+                Until(phone, "WebBrowser {Form received}");
+                result = phone.Do("web dump");
+                Assert.Contains("Method: POST", result);
+                Assert.Contains("name = Ada", result);
+                Assert.Contains("comment = Nice boats", result);
+            }
+        }
+
+        [Fact]
+        public void BackShowsThePreviousPageFromTheCache()
+        {
+            using (HostSession phone = Started())
+            {
+                Open(phone, "www.example.com/slow", "WebBrowser {Slow page}");
+                string served = phone.Do("web dump");
+                Open(phone, "www.example.com/about.html", "WebBrowser {About the harbour}");
+
+                // At once (the slow page takes seconds from the network), and the same copy.
+                string screen = phone.Do("back", "dump");
+                Assert.Contains("WebBrowser {Slow page}", screen);
+                Assert.Contains("TextBox Text \"http://www.example.com/slow\"", screen);
+                Assert.Equal(served, phone.Do("web dump"));
+                Assert.Contains("navigated: /Views/MainPage.xaml", phone.Do("back"));
+            }
+        }
+
+        [Fact]
+        public void RefreshReloadsAndStopEndsASlowLoad()
+        {
+            using (HostSession phone = Started())
+            {
+                Open(phone, "www.example.com/slow", "WebBrowser {Slow page}");
+                string first = phone.Do("web dump");
+
+                Assert.Contains("Border StopPageLoad", phone.Do("tap RefreshPage", "dump"));
+                Until(phone, "Border RefreshPage");
+                string second = phone.Do("web dump");
+                Assert.Contains("Served at", second);
+                Assert.NotEqual(first, second);
+
+                // Stopped, the load's late answer does not replace the page.
+                phone.Do("tap RefreshPage");
+                string screen = phone.Do("tap StopPageLoad", "dump");
+                Assert.Contains("Border RefreshPage", screen);
+                Assert.DoesNotContain("UrlProgressBar", screen);
+                phone.Do("wait 2500");
+                Assert.Equal(second, phone.Do("web dump"));
+                Assert.Contains("Border RefreshPage", phone.Screen());
+            }
+        }
+
+        [Fact]
+        public void FailedPagesShowTheErrorPanel()
+        {
+            using (HostSession phone = Started())
+            {
+                phone.Do("type EnterURLTextBox www.example.com/missing.html", "key EnterURLTextBox Enter");
+                string screen = Until(phone, "ErrorDescription \"Page not found (404).\"");
+                // A missing page offers a search, not a reload.
+                Assert.Contains("ErrorSearchSiteLocationBlock \"www.example.com/miss...\"", screen);
+                Assert.DoesNotContain("ErrorReloadTextBlock", screen);
+
+                phone.Do("type EnterURLTextBox www.example.com/slow?status=503", "key EnterURLTextBox Enter");
+                Until(phone, "ErrorDescription \"Service unavailable (503).\"");
+                screen = phone.Do("tap ErrorReloadTextBlock", "dump");
+                Assert.DoesNotContain("ErrorMessagePanel", screen);
+                Assert.Contains("Border StopPageLoad", screen);
+                Until(phone, "ErrorDescription \"Service unavailable (503).\"");
+            }
+        }
+
+        [Fact]
+        public void QuickLinksCountOpenAndDelete()
+        {
+            using (HostSession phone = Started())
+            {
+                Open(phone, "https://secure.example.com/", "WebBrowser {Secure Example}");
+                Assert.Equal(1, Visits("secure.example.com"));
+                // Pages of one host are one quick link.
+                Open(phone, "https://secure.example.com/login.html", "WebBrowser {Sign in}");
+                Assert.Equal(2, Visits("secure.example.com"));
+
+                phone.Do("back", "back");
+                Assert.Contains("DisplayNameLabel \"Secure Example\"", phone.Screen());
+                Assert.Contains("urlToLoad=secure.example.com", phone.Do("tap \"Secure Example\""));
+                Until(phone, "WebBrowser {Secure Example}");
+
+                phone.Do("menu \"home\"", "hold \"Secure Example\"");
+                Assert.Contains("urlToLoadInNewWindow=secure.example.com", phone.Do("menu \"open in new window\""));
+                Until(phone, "WebBrowser {Secure Example}");
+                string screen = phone.Do("tap UrlBarMultiWindowButton", "dump");
+                Assert.Contains("CloseSecondTabLabel \"Secure Example\"", screen);
+                Assert.Contains("CloseThirdTabLabel \"Secure Example\"", screen);
+
+                phone.Do("back", "menu \"home\"", "hold \"Secure Example\"", "answer ok");
+                Assert.Contains("messagebox: Delete quick link?", phone.Do("menu \"delete\""));
+                screen = phone.Screen();
+                Assert.DoesNotContain("Secure Example", screen);
+                Assert.Contains("DisplayNameLabel \"Vendor Portal\"", screen);
+
+                phone.Do("answer cancel", "menu \"delete all quick links\"");
+                Assert.Contains("DisplayNameLabel \"Vendor Portal\"", phone.Screen());
+                Assert.Contains("-> OK", phone.Do("answer ok", "menu \"delete all quick links\""));
+                // Only the data savings tile stays.
+                Assert.Equal(new[] { "data savings" }, Regex.Matches(phone.Screen(), "DisplayNameLabel \"([^\"]*)\"").Select(m => m.Groups[1].Value));
+                Assert.Equal(0, Visits("secure.example.com"));
+            }
+        }
+
+        [Fact]
+        public void LoadsAreCountedInTheDataSavings()
+        {
+            using (HostSession phone = Started())
+            {
+                Open(phone, "www.example.com/gallery.html", "WebBrowser {Gallery}");
+                int first = BrowsingKilobytes(phone);
+                Assert.True(first > 0);
+                Assert.Matches("DataUsageSavedPercentage \"\\d+%\"", phone.Do("menu \"data usage\"", "dump"));
+                phone.Do("back");
+
+                Open(phone, "www.example.com/news/", "WebBrowser {Example News}");
+                Assert.True(BrowsingKilobytes(phone) > first);
+            }
+        }
+
+        private HostSession Started()
+        {
+            HostSession phone = new HostSession(m_servers.Servers);
+            phone.FirstRun();
+            return phone;
+        }
+
+        private static void Open(HostSession phone, string address, string shown)
+        {
+            phone.Do("type EnterURLTextBox " + address, "key EnterURLTextBox Enter");
+            Until(phone, shown);
+            Until(phone, "Border RefreshPage");
+        }
+
+        /// <summary>Lets the phone run until the screen shows the text; returns the screen.</summary>
+        private static string Until(HostSession phone, string text, int ms = 10000)
+        {
+            for (int waited = 0; ; waited += 200)
+            {
+                string seen = phone.Screen();
+                if (seen.Contains(text))
+                {
+                    return seen;
+                }
+                Assert.True(waited < ms, "not shown: " + text + "\n" + seen);
+                phone.Do("wait 200");
+            }
+        }
+
+        /// <summary>"Total browsing" of the data counters page (opened from the page menu and left again).</summary>
+        private static int BrowsingKilobytes(HostSession phone)
+        {
+            string screen = phone.Do("menu \"data usage\"", "tap \"data counters\"", "dump");
+            phone.Do("back", "back");
+            return int.Parse(Regex.Match(screen, "DataUsageTotalBrowsingCount \"(\\d+) KB\"").Groups[1].Value);
+        }
+
+        /// <summary>The stored visit count of the quick link of that host (0 when there is none).</summary>
+        private static int Visits(string host)
+        {
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+            using (Stream file = store.OpenFile("Elvelix.sdf", FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (JsonDocument db = JsonDocument.Parse(file))
+            {
+                return db.RootElement.GetProperty("Tables").GetProperty("VisitedItem").GetProperty("Rows").EnumerateArray()
+                    .Where(row => row.GetProperty("Domain").GetString() == host).Select(row => row.GetProperty("AccessCount").GetInt32()).SingleOrDefault();
+            }
+        }
+    }
+}
