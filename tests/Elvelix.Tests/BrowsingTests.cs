@@ -28,9 +28,9 @@ namespace Elvelix.Tests
             using (HostSession phone = Started())
             {
                 Assert.Contains("navigated: /Views/WebBrowserPage.xaml?urlToLoad=www.example.com", phone.Do("type EnterURLTextBox www.example.com", "key EnterURLTextBox Enter"));
-                Until(phone, "WebBrowser {Example Home}");
+                phone.Until("WebBrowser {Example Home}");
                 // The load ends: no progress bar, the stop button turns back to refresh.
-                string screen = Until(phone, "Border RefreshPage");
+                string screen = phone.Until("Border RefreshPage");
                 Assert.DoesNotContain("UrlProgressBar", screen);
                 Assert.DoesNotContain("StopPageLoad", screen);
                 Assert.Contains("TextBox Text \"http://www.example.com/\"", screen);
@@ -47,8 +47,8 @@ namespace Elvelix.Tests
             {
                 // The words are escaped into one query: "&" does not split it.
                 phone.Do("type EnterURLTextBox lighthouse & harbour", "key EnterURLTextBox Enter");
-                Until(phone, "WebBrowser {lighthouse & harbour - Search}");
-                Assert.Contains("TextBox Text \"http://www.bing.com/search?q=lighthouse%20%26%20harbour\"", Until(phone, "Border RefreshPage"));
+                phone.Until("WebBrowser {lighthouse & harbour - Search}");
+                Assert.Contains("TextBox Text \"http://www.bing.com/search?q=lighthouse%20%26%20harbour\"", phone.Until("Border RefreshPage"));
                 string results = phone.Do("web dump");
                 Assert.Contains("About the harbour", results);
                 Assert.DoesNotContain("No results", results);
@@ -67,7 +67,7 @@ namespace Elvelix.Tests
                 Assert.Contains("popup", screen);
                 Assert.Contains("TextBlock \"http://www.example.com/\"", screen);
                 Assert.Contains("urlToLoad=http%3A%2F%2Fwww.example.com%2F", phone.Do("tap \"http://www.example.com/\""));
-                Until(phone, "WebBrowser {Example Home}");
+                phone.Until("WebBrowser {Example Home}");
             }
         }
 
@@ -78,19 +78,19 @@ namespace Elvelix.Tests
             {
                 Open(phone, "www.example.com", "WebBrowser {Example Home}");
                 phone.Do("web tap \"a[href$='form.html']\"");
-                Assert.Contains("TextBox Text \"http://www.example.com/form.html\"", Until(phone, "WebBrowser {Forms}"));
+                Assert.Contains("TextBox Text \"http://www.example.com/form.html\"", phone.Until("WebBrowser {Forms}"));
 
                 phone.Do("web type \"input[name=q]\" fresh fish", "web tap \"input[name=go]\"");
-                Until(phone, "WebBrowser {Form received}");
+                phone.Until("WebBrowser {Form received}");
                 string result = phone.Do("web dump");
                 Assert.Contains("Method: GET", result);
                 Assert.Contains("q = fresh fish", result);
                 Assert.Contains("day = sat", result);
 
                 phone.Do("back");
-                Until(phone, "WebBrowser {Forms}");
+                phone.Until("WebBrowser {Forms}");
                 phone.Do("web type \"input[name=name]\" Ada", "web type \"textarea\" Nice boats", "web tap \"input[name=send]\"");
-                Until(phone, "WebBrowser {Form received}");
+                phone.Until("WebBrowser {Form received}");
                 result = phone.Do("web dump");
                 Assert.Contains("Method: POST", result);
                 Assert.Contains("name = Ada", result);
@@ -125,7 +125,7 @@ namespace Elvelix.Tests
                 string first = phone.Do("web dump");
 
                 Assert.Contains("Border StopPageLoad", phone.Do("tap RefreshPage", "dump"));
-                Until(phone, "Border RefreshPage");
+                phone.Until("Border RefreshPage");
                 string second = phone.Do("web dump");
                 Assert.Contains("Served at", second);
                 Assert.NotEqual(first, second);
@@ -147,17 +147,17 @@ namespace Elvelix.Tests
             using (HostSession phone = Started())
             {
                 phone.Do("type EnterURLTextBox www.example.com/missing.html", "key EnterURLTextBox Enter");
-                string screen = Until(phone, "ErrorDescription \"Page not found (404).\"");
+                string screen = phone.Until("ErrorDescription \"Page not found (404).\"");
                 // A missing page offers a search, not a reload.
                 Assert.Contains("ErrorSearchSiteLocationBlock \"www.example.com/miss...\"", screen);
                 Assert.DoesNotContain("ErrorReloadTextBlock", screen);
 
                 phone.Do("type EnterURLTextBox www.example.com/slow?status=503", "key EnterURLTextBox Enter");
-                Until(phone, "ErrorDescription \"Service unavailable (503).\"");
+                phone.Until("ErrorDescription \"Service unavailable (503).\"");
                 screen = phone.Do("tap ErrorReloadTextBlock", "dump");
                 Assert.DoesNotContain("ErrorMessagePanel", screen);
                 Assert.Contains("Border StopPageLoad", screen);
-                Until(phone, "ErrorDescription \"Service unavailable (503).\"");
+                phone.Until("ErrorDescription \"Service unavailable (503).\"");
             }
         }
 
@@ -175,11 +175,11 @@ namespace Elvelix.Tests
                 phone.Do("back", "back");
                 Assert.Contains("DisplayNameLabel \"Secure Example\"", phone.Screen());
                 Assert.Contains("urlToLoad=secure.example.com", phone.Do("tap \"Secure Example\""));
-                Until(phone, "WebBrowser {Secure Example}");
+                phone.Until("WebBrowser {Secure Example}");
 
                 phone.Do("menu \"home\"", "hold \"Secure Example\"");
                 Assert.Contains("urlToLoadInNewWindow=secure.example.com", phone.Do("menu \"open in new window\""));
-                Until(phone, "WebBrowser {Secure Example}");
+                phone.Until("WebBrowser {Secure Example}");
                 string screen = phone.Do("tap UrlBarMultiWindowButton", "dump");
                 Assert.Contains("CloseSecondTabLabel \"Secure Example\"", screen);
                 Assert.Contains("CloseThirdTabLabel \"Secure Example\"", screen);
@@ -225,24 +225,10 @@ namespace Elvelix.Tests
         private static void Open(HostSession phone, string address, string shown)
         {
             phone.Do("type EnterURLTextBox " + address, "key EnterURLTextBox Enter");
-            Until(phone, shown);
-            Until(phone, "Border RefreshPage");
+            phone.Until(shown);
+            phone.Until("Border RefreshPage");
         }
 
-        /// <summary>Lets the phone run until the screen shows the text; returns the screen.</summary>
-        private static string Until(HostSession phone, string text, int ms = 10000)
-        {
-            for (int waited = 0; ; waited += 200)
-            {
-                string seen = phone.Screen();
-                if (seen.Contains(text))
-                {
-                    return seen;
-                }
-                Assert.True(waited < ms, "not shown: " + text + "\n" + seen);
-                phone.Do("wait 200");
-            }
-        }
 
         /// <summary>"Total browsing" of the data counters page (opened from the page menu and left again).</summary>
         private static int BrowsingKilobytes(HostSession phone)

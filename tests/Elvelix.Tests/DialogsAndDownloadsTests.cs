@@ -28,11 +28,11 @@ namespace Elvelix.Tests
             {
                 Open(phone, "www.example.com/dialogs.html", "PopupAlertPanelMessage \"Welcome to the harbour!\"");
                 phone.Do("tap PopupAlertPanelYes");
-                Until(phone, "PopupConfirmPanelMessage \"Do you want a boat trip?\"");
+                phone.Until("PopupConfirmPanelMessage \"Do you want a boat trip?\"");
                 phone.Do("tap PopupConfirmPanelYes");
-                Until(phone, "PopupPromptPanelMessage \"What is your name?\"");
+                phone.Until("PopupPromptPanelMessage \"What is your name?\"");
                 phone.Do("type PromptTextBox Ahab", "tap PopupPromptPanelYes");
-                Until(phone, "WebBrowser {Script dialogs}");
+                phone.Until("WebBrowser {Script dialogs}");
                 string page = phone.Do("web dump");
                 Assert.Contains("Boat trip: yes", page);
                 Assert.Contains("Name: Ahab", page);
@@ -47,7 +47,7 @@ namespace Elvelix.Tests
             {
                 Open(phone, "www.example.com", "WebBrowser {Example Home}");
                 phone.Do("web tap \"a[href$='/private/']\"");
-                Until(phone, "BasicAuthPanelTitle \"sign in\"");
+                phone.Until("BasicAuthPanelTitle \"sign in\"");
                 phone.Do("tap BasicAuthPanelNo", "wait 300");
                 string screen = phone.Screen();
                 Assert.DoesNotContain("BasicAuthPanel", screen);
@@ -55,9 +55,9 @@ namespace Elvelix.Tests
 
                 // Asked again (a plain request after the cancel), the right name and password open the page.
                 phone.Do("web tap \"a[href$='/private/']\"");
-                Until(phone, "BasicAuthPanelTitle \"sign in\"");
+                phone.Until("BasicAuthPanelTitle \"sign in\"");
                 phone.Do("type BasicAuthUname guest", "type BasicAuthPass secret", "tap BasicAuthPanelYes");
-                Until(phone, "WebBrowser {Members area}");
+                phone.Until("WebBrowser {Members area}");
                 Assert.Contains("meeting is on Friday", phone.Do("web dump"));
             }
         }
@@ -69,16 +69,16 @@ namespace Elvelix.Tests
             {
                 Open(phone, "www.example.com", "WebBrowser {Example Home}");
                 phone.Do("web tap \"a[href$='badcert.example.com/']\"");
-                Until(phone, "PopupConfirmBadCertificatePanel");
+                phone.Until("PopupConfirmBadCertificatePanel");
                 phone.Do("tap GoBackLink", "wait 300");
                 string screen = phone.Screen();
                 Assert.DoesNotContain("PopupConfirmBadCertificatePanel", screen);
                 Assert.Contains("WebBrowser {Example Home}", screen);
 
                 phone.Do("web tap \"a[href$='badcert.example.com/']\"");
-                Until(phone, "PopupConfirmBadCertificatePanel");
+                phone.Until("PopupConfirmBadCertificatePanel");
                 phone.Do("tap ContinueLink");
-                screen = Until(phone, "WebBrowser {Partner site}");
+                screen = phone.Until("WebBrowser {Partner site}");
                 Assert.Contains("TextBox Text \"https://badcert.example.com/\"", screen);
             }
         }
@@ -91,7 +91,7 @@ namespace Elvelix.Tests
                 Open(phone, "www.example.com", "WebBrowser {Example Home}");
                 // /login moves to https://secure.example.com/login.html; the proxy only fetches https on its secure endpoint.
                 phone.Do("web tap \"a[href$='/login']\"");
-                string screen = Until(phone, "WebBrowser {Sign in}");
+                string screen = phone.Until("WebBrowser {Sign in}");
                 Assert.Contains("TextBox Text \"https://secure.example.com/login.html\"", screen);
             }
         }
@@ -128,7 +128,7 @@ namespace Elvelix.Tests
                 {
                     int start = phone.Output.Length;
                     phone.Do("type EnterURLTextBox www.example.com", "key EnterURLTextBox Enter");
-                    string said = Until(phone, "messagebox:", from: start);
+                    string said = phone.Until("messagebox:", from: start);
                     Assert.Contains("The security key did not match.", said);
                     Assert.DoesNotContain("Example Home", phone.Screen());
                 }
@@ -157,7 +157,7 @@ namespace Elvelix.Tests
                 {
                     m_servers.Servers.HoldHandshakes = false;
                 }
-                string after = Until(phone, "WebBrowser {Example Home}");
+                string after = phone.Until("WebBrowser {Example Home}");
                 Assert.DoesNotContain("SecureRequestPanel", after);
             }
         }
@@ -171,19 +171,19 @@ namespace Elvelix.Tests
                 File.Delete(saved);
                 Open(phone, "www.example.com", "WebBrowser {Example Home}");
                 phone.Do("web tap \"a[href$='notes.txt']\"");
-                Until(phone, "DownloadFilename \"notes.txt\"");
+                phone.Until("DownloadFilename \"notes.txt\"");
                 phone.Do("tap cancel");
                 Assert.DoesNotContain("DownloadDecision", phone.Screen());
                 phone.Do("web tap \"a[href$='notes.txt']\"");
-                Until(phone, "DownloadFilename \"notes.txt\"");
+                phone.Until("DownloadFilename \"notes.txt\"");
                 // A tap beside the panel closes it too.
                 phone.Do("tap DownloadDecision");
                 Assert.DoesNotContain("DownloadDecision", phone.Screen());
 
                 phone.Do("web tap \"a[href$='notes.txt']\"");
-                Until(phone, "DownloadFilename \"notes.txt\"");
+                phone.Until("DownloadFilename \"notes.txt\"");
                 phone.Do("tap DownloadToSkydriveButton");
-                Until(phone, "ToastMessageMessage \"File saved to SkyDrive.\"");
+                phone.Until("ToastMessageMessage \"File saved to SkyDrive.\"");
                 Assert.StartsWith("Visitor notes", File.ReadAllText(saved));
                 phone.Do("close");
                 Assert.True((long)Setting("TotalSkydriveDataUsedSetting") > 0);
@@ -199,10 +199,10 @@ namespace Elvelix.Tests
                 File.Delete(saved);
                 Open(phone, "www.example.com/gallery.html", "WebBrowser {Gallery}");
                 phone.Do("web hold \"img[alt='The harbour at dawn']\"", "menu \"save image to phone\"");
-                Until(phone, "ToastMessageMessage \"Image saved to the phone.\"");
+                phone.Until("ToastMessageMessage \"Image saved to the phone.\"");
 
                 phone.Do("web hold \"img[alt='The harbour at dawn']\"", "menu \"save image to SkyDrive\"");
-                Until(phone, "ToastMessageMessage \"File saved to SkyDrive.\"");
+                phone.Until("ToastMessageMessage \"File saved to SkyDrive.\"");
                 phone.Do("close");
 
                 byte[] onPhone;
@@ -231,23 +231,9 @@ namespace Elvelix.Tests
         private static void Open(HostSession phone, string address, string shown)
         {
             phone.Do("type EnterURLTextBox " + address, "key EnterURLTextBox Enter");
-            Until(phone, shown);
+            phone.Until(shown);
         }
 
-        /// <summary>Lets the phone run until the screen (or what was printed from index from on) shows the text; returns it.</summary>
-        private static string Until(HostSession phone, string text, int ms = 10000, int from = -1)
-        {
-            for (int waited = 0; ; waited += 200)
-            {
-                string seen = from >= 0 ? phone.Output.Substring(from) : phone.Screen();
-                if (seen.Contains(text))
-                {
-                    return seen;
-                }
-                Assert.True(waited < ms, "not shown: " + text + "\n" + seen);
-                phone.Do("wait 200");
-            }
-        }
 
         /// <summary>A stored app setting, read after the app has closed.</summary>
         private static object Setting(string key)

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using PhoneHost;
 using StubServers;
+using Xunit;
 
 namespace Elvelix.Tests
 {
@@ -42,6 +43,24 @@ namespace Elvelix.Tests
         public void FirstRun()
         {
             Do("tap accept", "tap next", "tap next", "tap next", "tap done");
+        }
+
+        /// <summary>
+        /// Lets the phone run until what the command prints (the screen by default), or what was printed from index from of
+        /// Output on, shows the text; returns that.
+        /// </summary>
+        public string Until(string text, string command = "dump", int ms = 15000, int from = -1)
+        {
+            for (int waited = 0; ; waited += 200)
+            {
+                string seen = from >= 0 ? Output.Substring(from) : Do(command);
+                if (seen.Contains(text))
+                {
+                    return seen;
+                }
+                Assert.True(waited < ms, "not shown: " + text + "\n" + seen);
+                Do("wait 200");
+            }
         }
 
         public void Dispose()

@@ -30,23 +30,23 @@ namespace Elvelix.Tests
             {
                 Open(phone, "www.example.com/about.html", "WebBrowser {About the harbour}");
                 phone.Do("web hold h1");
-                Until(phone, "SmartTextBorderLabel \"search \"About the harbour\"\"");
+                phone.Until("SmartTextBorderLabel \"search \"About the harbour\"\"");
                 // Tapping the page deselects: the button goes.
                 phone.Do("web tap h1", "wait 200");
                 Assert.DoesNotContain("SmartTextBorder", phone.Screen());
 
                 phone.Do("web hold h1");
-                Until(phone, "SmartTextBorder");
+                phone.Until("SmartTextBorder");
                 Assert.Contains("navigated: /Views/SmartTextPage.xaml?text=About%20the%20harbour", phone.Do("tap SmartTextBorder"));
-                Until(phone, "SmartTextResult1");
+                phone.Until("SmartTextResult1");
                 string screen = phone.Screen();
                 Assert.Contains("Pivot SmartTextPivot [selected 0] {bing | wikipedia | youtube}", screen);
                 Assert.Contains("TextBlock \"Example Home\"", screen);
                 phone.Do("select SmartTextPivot 2");
-                Until(phone, "SmartTextResult0");
+                phone.Until("SmartTextResult0");
 
                 Assert.Contains("navigated: /Views/WebBrowserPage.xaml", phone.Do("tap SmartTextResult1"));
-                Until(phone, "WebBrowser {Example Home}");
+                phone.Until("WebBrowser {Example Home}");
             }
         }
 
@@ -59,7 +59,7 @@ namespace Elvelix.Tests
                 phone.Do("menu translate");
                 Assert.Contains("TranslatePanelListLabel \"translate to\"", phone.Screen());
                 phone.Do("tap French");
-                Until(phone, "[fr] About the harbour", "web dump");
+                phone.Until("[fr] About the harbour", "web dump");
                 string page = phone.Do("web dump");
                 Assert.Contains("[fr] The old lighthouse has guarded the harbour since 1872.", page);
                 Assert.DoesNotContain("TranslatePanel", phone.Screen());
@@ -76,7 +76,7 @@ namespace Elvelix.Tests
                 Assert.Contains("navigated: /Views/PlayVideoBrowserPage.xaml?videourl=http://www.example.com/media/harbour.mp4",
                     phone.Do("web tap \"img[data-dv-video]\""));
                 // The player shows once its frame has loaded.
-                Until(phone, "WebBrowser PlayVideoBrowser");
+                phone.Until("WebBrowser PlayVideoBrowser");
             }
         }
 
@@ -86,7 +86,7 @@ namespace Elvelix.Tests
             using (HostSession phone = Started())
             {
                 Open(phone, "www.example.com/about.html", "WebBrowser {About the harbour}");
-                Until(phone, "Grid ControlPanel [y 390]");
+                phone.Until("Grid ControlPanel [y 390]");
                 phone.Do("tap ControlPanel");
                 string screen = phone.Screen();
                 Assert.Contains("Grid ControlPanel\n", screen.Replace("\r", ""));
@@ -100,11 +100,11 @@ namespace Elvelix.Tests
             using (HostSession phone = Started())
             {
                 Open(phone, "www.example.com", "WebBrowser {Example Home}");
-                Until(phone, "image \"Example logo\": picture", "web dump");
+                phone.Until("image \"Example logo\": picture", "web dump");
                 phone.Do("menu settings", "tap ImageSettingsTextBlock", "select ImageQualityPicker 0", "back");
                 Assert.Contains("ImageCurrentSettingTextBlock \"no images\"", phone.Screen());
                 phone.Do("back", "tap RefreshPage");
-                Until(phone, "image \"Example logo\": colour #", "web dump");
+                phone.Until("image \"Example logo\": colour #", "web dump");
                 phone.Do("close");
                 Assert.Matches("\"AcaImageQualitySetting\",\"Type\":\"[^\"]*\",\"Value\":0\\}", ReadStore("__ApplicationSettings"));
             }
@@ -156,11 +156,11 @@ namespace Elvelix.Tests
                 phone.Do("tap \"show tips\"");
                 Assert.Contains("TipsPopupControl", phone.Screen());
                 phone.Do("back", "tap \"terms and privacy\"", "tap PrivacyPolicyTextBlock");
-                Until(phone, "WebBrowser {Terms of use}");
+                phone.Until("WebBrowser {Terms of use}");
                 phone.Do("back", "back", "tap \"improvement program\"", "tap \"more information online\"");
-                Until(phone, "WebBrowser {Privacy details}");
+                phone.Until("WebBrowser {Privacy details}");
                 phone.Do("back", "back", "tap support");
-                Until(phone, "WebBrowser {Browser help}");
+                phone.Until("WebBrowser {Browser help}");
             }
         }
 
@@ -171,7 +171,7 @@ namespace Elvelix.Tests
             {
                 Open(phone, "www.example.com/gallery.html", "WebBrowser {Gallery}");
                 // Loaded to its end (the bar then goes full screen), when the load's size is counted.
-                Until(phone, "Grid ControlPanel [y 390]");
+                phone.Until("Grid ControlPanel [y 390]");
                 phone.Do("menu \"data usage\"");
                 string screen = phone.Screen();
                 int saved = int.Parse(Regex.Match(screen, "DataUsageSavedPercentage \"([0-9]+)%\"").Groups[1].Value);
@@ -211,7 +211,7 @@ namespace Elvelix.Tests
                 Open(phone, "www.example.com/about.html", "WebBrowser {About the harbour}");
                 // The first page load brings the start page package.
                 UntilStored(phone, UpdateDone);
-                Until(phone, "Grid ControlPanel [y 390]");
+                phone.Until("Grid ControlPanel [y 390]");
                 phone.Do("tap ControlPanel", "type EnterURLTextBox " + Constants.BackdoorPageEntryKey, "key EnterURLTextBox Enter");
                 string screen = phone.Screen();
                 Assert.Contains("Pivot PivotControl [selected 0] {proxy | start page}", screen);
@@ -219,10 +219,10 @@ namespace Elvelix.Tests
                 Assert.Contains("ListPicker ACAContentDeliveryTypePicker [selected 0]\n                  TextBlock \"XHTML\"", screen.Replace("\r", ""));
 
                 phone.Do("tap TestDeviceButton");
-                Until(phone, "TestDeviceMessage \"Successfully registered\"");
+                phone.Until("TestDeviceMessage \"Successfully registered\"");
                 Assert.Contains("TestDeviceButton \"Unregister test device\"", phone.Screen());
                 phone.Do("tap TestDeviceButton");
-                Until(phone, "TestDeviceMessage \"Successfully unregistered\"");
+                phone.Until("TestDeviceMessage \"Successfully unregistered\"");
 
                 // Forced again, the package is unpacked again over the first one.
                 phone.Do("select PivotControl 1", "tap OTAForceUpdate");
@@ -246,7 +246,7 @@ namespace Elvelix.Tests
                     + "{\"Key\":\"AcaImageQualitySetting\",\"Type\":\"System.Int32, System.Private.CoreLib\",\"Value\":5}]");
                 phone.Do("launch");
                 phone.FirstRun();
-                Until(phone, "DisplayNameLabel \"Vendor Portal\"");
+                phone.Until("DisplayNameLabel \"Vendor Portal\"");
                 Assert.Contains("app crashed: KeyNotFoundException", phone.Do("menu settings"));
                 Assert.Contains("SettingsPage_Loaded", ReadStore("LittleWatson.txt"));
 
@@ -292,7 +292,7 @@ namespace Elvelix.Tests
         {
             HostSession phone = new HostSession(m_servers.Servers);
             phone.FirstRun();
-            Until(phone, "DisplayNameLabel \"Vendor Portal\"");
+            phone.Until("DisplayNameLabel \"Vendor Portal\"");
             return phone;
         }
 
@@ -308,21 +308,9 @@ namespace Elvelix.Tests
         private static void Open(HostSession phone, string url, string expected)
         {
             phone.Do("type EnterURLTextBox " + url, "key EnterURLTextBox Enter");
-            Until(phone, expected);
+            phone.Until(expected);
         }
 
-        /// <summary>Lets the phone run until the screen (or what the command prints) shows the text.</summary>
-        private static void Until(HostSession phone, string text, string command = "dump", int ms = 15000)
-        {
-            string shown = "";
-            for (int waited = 0; waited < ms; waited += 200)
-            {
-                shown = phone.Do(command);
-                if (shown.Contains(text)) return;
-                phone.Do("wait 200");
-            }
-            Assert.Fail("never shown: " + text + "\n" + shown);
-        }
 
         private static long Kb(string screen, string name)
         {

@@ -27,7 +27,7 @@ namespace Elvelix.Tests
             {
                 Open(phone, "www.example.com", "WebBrowser {Example Home}");
                 phone.Do("web tap \"a[href$='about.html']\"");
-                Until(phone, "WebBrowser {About the harbour}");
+                phone.Until("WebBrowser {About the harbour}");
 
                 string screen = phone.Do("tap UrlBarMultiWindowButton", "dump");
                 Assert.Contains("MultiTabTitle \"open windows\"", screen);
@@ -65,7 +65,7 @@ namespace Elvelix.Tests
                 Open(phone, "www.example.com", "WebBrowser {Example Home}");
                 Assert.Contains("MenuItem \"open in new window\"", phone.Do("web hold \"a[href$='gallery.html']\"", "dump"));
                 phone.Do("menu \"open in new window\"");
-                Until(phone, "WebBrowser {Gallery}");
+                phone.Until("WebBrowser {Gallery}");
                 Assert.Contains("The boat Marta.", phone.Do("web dump"));
 
                 string screen = phone.Do("tap UrlBarMultiWindowButton", "dump");
@@ -81,7 +81,7 @@ namespace Elvelix.Tests
             {
                 Open(phone, "www.example.com", "WebBrowser {Example Home}");
                 phone.Do("web hold \"a[href$='gallery.html']\"", "menu \"open in new window\"");
-                Until(phone, "WebBrowser {Gallery}");
+                phone.Until("WebBrowser {Gallery}");
                 phone.Do("tap UrlBarMultiWindowButton", "tap SecondWindowThumbnail");
 
                 phone.Do("deactivate", "activate");
@@ -103,10 +103,10 @@ namespace Elvelix.Tests
                 Assert.Contains("CloseSecondTabLabel \"Example Home\"", screen);
                 Assert.Contains("CloseThirdTabLabel \"Gallery\"", screen);
                 phone.Do("tap SecondWindowThumbnail");
-                Until(phone, "WebBrowser {Example Home}");
+                phone.Until("WebBrowser {Example Home}");
                 Assert.Contains("Welcome to the example harbour town site.", phone.Do("web dump"));
                 phone.Do("tap UrlBarMultiWindowButton", "tap ThirdWindowThumbnail");
-                Until(phone, "WebBrowser {Gallery}");
+                phone.Until("WebBrowser {Gallery}");
             }
         }
 
@@ -189,7 +189,7 @@ namespace Elvelix.Tests
                 }
 
                 Assert.Contains("navigated: /Views/WebBrowserPage.xaml?loadTileCode=", phone.Do("tile 1"));
-                Until(phone, "WebBrowser {Gallery}");
+                phone.Until("WebBrowser {Gallery}");
                 Assert.Contains("TextBox Text \"http://www.example.com/gallery.html\"", phone.Screen());
             }
         }
@@ -204,7 +204,7 @@ namespace Elvelix.Tests
                 for (int tabs = 2; tabs <= 6; tabs++)
                 {
                     phone.Do("web hold \"a[href$='gallery.html'], a[href='http://www.example.com/']\"", "menu \"open in new window\"");
-                    Until(phone, tabs % 2 == 0 ? "WebBrowser {Gallery}" : "WebBrowser {Example Home}");
+                    phone.Until(tabs % 2 == 0 ? "WebBrowser {Gallery}" : "WebBrowser {Example Home}");
                 }
                 Assert.Contains("MenuItem \"open in new window\" (disabled)", phone.Do("web hold \"a\"", "dump"));
                 phone.Do("back");
@@ -240,25 +240,11 @@ namespace Elvelix.Tests
         private static void Open(HostSession phone, string address, string shown)
         {
             phone.Do("type EnterURLTextBox " + address, "key EnterURLTextBox Enter");
-            Until(phone, shown);
+            phone.Until(shown);
             // The load has ended (the page menu's items are enabled again).
-            Until(phone, "Border RefreshPage");
+            phone.Until("Border RefreshPage");
         }
 
-        /// <summary>Lets the phone run until the screen shows the text.</summary>
-        private static void Until(HostSession phone, string text, int ms = 10000)
-        {
-            for (int waited = 0; ; waited += 200)
-            {
-                string seen = phone.Screen();
-                if (seen.Contains(text))
-                {
-                    return;
-                }
-                Assert.True(waited < ms, "not shown: " + text + "\n" + seen);
-                phone.Do("wait 200");
-            }
-        }
 
         /// <summary>The saved pages in isolated storage: folders holding a saved document.</summary>
         private static int SavedFolders()
