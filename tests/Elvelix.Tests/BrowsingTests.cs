@@ -25,7 +25,7 @@ namespace Elvelix.Tests
         [Fact]
         public void TypedAddressShowsThePageThroughTheProxy()
         {
-            using (HostSession phone = Started())
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
                 Assert.Contains("navigated: /Views/WebBrowserPage.xaml?urlToLoad=www.example.com", phone.Do("type EnterURLTextBox www.example.com", "key EnterURLTextBox Enter"));
                 phone.Until("WebBrowser {Example Home}");
@@ -43,7 +43,7 @@ namespace Elvelix.Tests
         [Fact]
         public void TextThatIsNotAnAddressIsSearched()
         {
-            using (HostSession phone = Started())
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
                 // The words are escaped into one query: "&" does not split it.
                 phone.Do("type EnterURLTextBox lighthouse & harbour", "key EnterURLTextBox Enter");
@@ -58,7 +58,7 @@ namespace Elvelix.Tests
         [Fact]
         public void VisitedAddressIsSuggestedAndPicked()
         {
-            using (HostSession phone = Started())
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
                 Open(phone, "www.example.com", "WebBrowser {Example Home}");
                 phone.Do("back");
@@ -74,7 +74,7 @@ namespace Elvelix.Tests
         [Fact]
         public void LinksAndFormsLoadTheirPages()
         {
-            using (HostSession phone = Started())
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
                 Open(phone, "www.example.com", "WebBrowser {Example Home}");
                 phone.Do("web tap \"a[href$='form.html']\"");
@@ -101,7 +101,7 @@ namespace Elvelix.Tests
         [Fact]
         public void BackShowsThePreviousPageFromTheCache()
         {
-            using (HostSession phone = Started())
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
                 Open(phone, "www.example.com/slow", "WebBrowser {Slow page}");
                 string served = phone.Do("web dump");
@@ -119,7 +119,7 @@ namespace Elvelix.Tests
         [Fact]
         public void RefreshReloadsAndStopEndsASlowLoad()
         {
-            using (HostSession phone = Started())
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
                 Open(phone, "www.example.com/slow", "WebBrowser {Slow page}");
                 string first = phone.Do("web dump");
@@ -144,7 +144,7 @@ namespace Elvelix.Tests
         [Fact]
         public void FailedPagesShowTheErrorPanel()
         {
-            using (HostSession phone = Started())
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
                 phone.Do("type EnterURLTextBox www.example.com/missing.html", "key EnterURLTextBox Enter");
                 string screen = phone.Until("ErrorDescription \"Page not found (404).\"");
@@ -164,7 +164,7 @@ namespace Elvelix.Tests
         [Fact]
         public void QuickLinksCountOpenAndDelete()
         {
-            using (HostSession phone = Started())
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
                 Open(phone, "https://secure.example.com/", "WebBrowser {Secure Example}");
                 Assert.Equal(1, Visits("secure.example.com"));
@@ -202,7 +202,7 @@ namespace Elvelix.Tests
         [Fact]
         public void LoadsAreCountedInTheDataSavings()
         {
-            using (HostSession phone = Started())
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
                 Open(phone, "www.example.com/gallery.html", "WebBrowser {Gallery}");
                 int first = BrowsingKilobytes(phone);
@@ -213,13 +213,6 @@ namespace Elvelix.Tests
                 Open(phone, "www.example.com/news/", "WebBrowser {Example News}");
                 Assert.True(BrowsingKilobytes(phone) > first);
             }
-        }
-
-        private HostSession Started()
-        {
-            HostSession phone = new HostSession(m_servers.Servers);
-            phone.FirstRun();
-            return phone;
         }
 
         private static void Open(HostSession phone, string address, string shown)

@@ -24,7 +24,7 @@ namespace Elvelix.Tests
         [Fact]
         public void ScriptDialogAnswersReachThePage()
         {
-            using (HostSession phone = Started())
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
                 Open(phone, "www.example.com/dialogs.html", "PopupAlertPanelMessage \"Welcome to the harbour!\"");
                 phone.Do("tap PopupAlertPanelYes");
@@ -43,7 +43,7 @@ namespace Elvelix.Tests
         [Fact]
         public void SignInOpensTheMembersPageAndCancelStays()
         {
-            using (HostSession phone = Started())
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
                 Open(phone, "www.example.com", "WebBrowser {Example Home}");
                 phone.Do("web tap \"a[href$='/private/']\"");
@@ -65,7 +65,7 @@ namespace Elvelix.Tests
         [Fact]
         public void UntrustedCertificateGoesBackOrOn()
         {
-            using (HostSession phone = Started())
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
                 Open(phone, "www.example.com", "WebBrowser {Example Home}");
                 phone.Do("web tap \"a[href$='badcert.example.com/']\"");
@@ -86,7 +86,7 @@ namespace Elvelix.Tests
         [Fact]
         public void HttpPageMovedToHttpsLoadsThroughTheSecureEndpoint()
         {
-            using (HostSession phone = Started())
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
                 Open(phone, "www.example.com", "WebBrowser {Example Home}");
                 // /login moves to https://secure.example.com/login.html; the proxy only fetches https on its secure endpoint.
@@ -99,7 +99,7 @@ namespace Elvelix.Tests
         [Fact]
         public void RefusedKeyAndSkewedClockAreMendedByTheProxy()
         {
-            using (HostSession phone = Started())
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
                 phone.Do("close");
                 byte[] oldId = (byte[])Setting("AcaDeviceIdSetting");
@@ -121,7 +121,7 @@ namespace Elvelix.Tests
         [Fact]
         public void DeniedDeviceIsTold()
         {
-            using (HostSession phone = Started())
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
                 m_servers.Servers.DenyDevices = true;
                 try
@@ -165,7 +165,7 @@ namespace Elvelix.Tests
         [Fact]
         public void FileLinkGoesToSkyDrive()
         {
-            using (HostSession phone = Started())
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
                 string saved = Path.Combine(m_servers.Servers.SkyDriveFolder, "notes.txt");
                 File.Delete(saved);
@@ -193,7 +193,7 @@ namespace Elvelix.Tests
         [Fact]
         public void HeldImageGoesToThePhoneAndToSkyDrive()
         {
-            using (HostSession phone = Started())
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
                 string saved = Path.Combine(m_servers.Servers.SkyDriveFolder, "harbour.jpg");
                 File.Delete(saved);
@@ -218,14 +218,6 @@ namespace Elvelix.Tests
                 Assert.True((long)Setting("TotalImageDownloadDataUsedSetting") > 0);
                 Assert.True((long)Setting("TotalSkydriveDataUsedSetting") > 0);
             }
-        }
-
-        /// <summary>A fresh phone past the first-run screens, with its device id and key from the handshake.</summary>
-        private HostSession Started()
-        {
-            HostSession phone = new HostSession(m_servers.Servers);
-            phone.FirstRun();
-            return phone;
         }
 
         private static void Open(HostSession phone, string address, string shown)

@@ -39,6 +39,14 @@ namespace Elvelix.Tests
             get { return m_out.ToString(); }
         }
 
+        /// <summary>A freshly installed app, launched and past the first-run screens.</summary>
+        public static HostSession Started(Servers servers)
+        {
+            HostSession phone = new HostSession(servers);
+            phone.FirstRun();
+            return phone;
+        }
+
         /// <summary>Accepts the EULA and goes through the first-run tips.</summary>
         public void FirstRun()
         {

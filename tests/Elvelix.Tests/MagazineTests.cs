@@ -24,9 +24,8 @@ namespace Elvelix.Tests
         [Fact]
         public void ToastAddsTheSiteWithItsPictureButNotABlacklistedOne()
         {
-            using (HostSession phone = new HostSession(m_servers.Servers))
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
-                phone.FirstRun();
                 Open(phone, "www.bing.com");
                 Assert.DoesNotContain(Offer, phone.Screen());
                 Assert.DoesNotContain("messagebox", phone.Do("answer ok", "menu \"add to magazine\""));
@@ -46,9 +45,8 @@ namespace Elvelix.Tests
         [Fact]
         public void MagazinePageShowsTheStoriesAndLeadsToThem()
         {
-            using (HostSession phone = new HostSession(m_servers.Servers))
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
-                phone.FirstRun();
                 Open(phone, "www.example.com");
                 Assert.Contains("Add Example Home to your magazine? -> OK", phone.Do("answer ok", "menu \"add to magazine\"", "wait 1500"));
                 Assert.Matches("NewBadgeBorder\\s+TextBlock TitleLabel \"Example News\"", Magazine(phone));
@@ -80,9 +78,8 @@ namespace Elvelix.Tests
         [Fact]
         public void MagazinesAreDeletedAfterTheConfirmBoxes()
         {
-            using (HostSession phone = new HostSession(m_servers.Servers))
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
-                phone.FirstRun();
                 Open(phone, "www.example.com/news/");
                 phone.Do("answer ok", "tap ToastMessagePopup", "wait 1500");
                 Assert.Contains("TitleLabel \"Conversations\"", Magazine(phone));
@@ -106,9 +103,8 @@ namespace Elvelix.Tests
         [Fact]
         public void TipAndEmptyMagazineLeadToTheSampleSites()
         {
-            using (HostSession phone = new HostSession(m_servers.Servers))
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
-                phone.FirstRun();
                 phone.Do("wait 2000", "select MainPivot 1");
                 Assert.Contains("navigated: /Views/AddingToMagazinePage.xaml", phone.Do("tap \"see how\""));
                 Assert.Contains("urlToLoad=http://www.example.com/news/", phone.Do("tap \"www.example.com/news\"", "wait 2000"));
@@ -124,9 +120,8 @@ namespace Elvelix.Tests
         [Fact]
         public void StarterFeedIsPreloadedAndRefreshedOverWiFi()
         {
-            using (HostSession phone = new HostSession(m_servers.Servers))
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
-                phone.FirstRun();
                 phone.Do("wait 5500");
                 string screen = Magazine(phone);
                 Assert.Contains("TitleLabel \"Conversations\"", screen);
@@ -148,9 +143,8 @@ namespace Elvelix.Tests
         [Fact]
         public void MagazineSettingsAreReadAndSaved()
         {
-            using (HostSession phone = new HostSession(m_servers.Servers))
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
-                phone.FirstRun();
                 phone.Do("menu settings", "tap MagazineSettingsTextBlock");
                 string screen = phone.Screen();
                 Assert.Contains("EnableRssToastToggle \"On\" [on]", screen);
@@ -175,9 +169,8 @@ namespace Elvelix.Tests
         [Fact]
         public void SitesAlreadyInTheMagazineOrRefusedAreNotOfferedAgain()
         {
-            using (HostSession phone = new HostSession(m_servers.Servers))
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
-                phone.FirstRun();
                 phone.Do("wait 4500");
                 Open(phone, "conversations.contoso.example");
                 Assert.DoesNotContain(Offer, phone.Screen());

@@ -290,8 +290,7 @@ namespace Elvelix.Tests
         /// <summary>A fresh phone past the first run, once its quick links are filled (the first-run thread is done).</summary>
         private HostSession Started()
         {
-            HostSession phone = new HostSession(m_servers.Servers);
-            phone.FirstRun();
+            HostSession phone = HostSession.Started(m_servers.Servers);
             phone.Until("DisplayNameLabel \"Vendor Portal\"");
             return phone;
         }

@@ -23,7 +23,7 @@ namespace Elvelix.Tests
         [Fact]
         public void TabViewAddsSwitchesAndClosesTabs()
         {
-            using (HostSession phone = Started(m_servers.Servers))
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
                 Open(phone, "www.example.com", "WebBrowser {Example Home}");
                 phone.Do("web tap \"a[href$='about.html']\"");
@@ -60,7 +60,7 @@ namespace Elvelix.Tests
         [Fact]
         public void LinkHeldOpensInANewTab()
         {
-            using (HostSession phone = Started(m_servers.Servers))
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
                 Open(phone, "www.example.com", "WebBrowser {Example Home}");
                 Assert.Contains("MenuItem \"open in new window\"", phone.Do("web hold \"a[href$='gallery.html']\"", "dump"));
@@ -77,7 +77,7 @@ namespace Elvelix.Tests
         [Fact]
         public void TabsComeBackAfterDeactivationAndRelaunch()
         {
-            using (HostSession phone = Started(m_servers.Servers))
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
                 Open(phone, "www.example.com", "WebBrowser {Example Home}");
                 phone.Do("web hold \"a[href$='gallery.html']\"", "menu \"open in new window\"");
@@ -115,7 +115,7 @@ namespace Elvelix.Tests
         {
             // Servers of its own, stopped before the saved page is opened: it must come from the phone alone.
             using (Servers servers = Servers.Start(new ServerSettings()))
-            using (HostSession phone = Started(servers))
+            using (HostSession phone = HostSession.Started(servers))
             {
                 Open(phone, "www.example.com/gallery.html", "WebBrowser {Gallery}");
                 phone.Do("menu \"save page\"");
@@ -142,7 +142,7 @@ namespace Elvelix.Tests
         [Fact]
         public void SavedPagesAreDeletedOneOrAll()
         {
-            using (HostSession phone = Started(m_servers.Servers))
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
                 Open(phone, "www.example.com/gallery.html", "WebBrowser {Gallery}");
                 phone.Do("menu \"save page\"");
@@ -168,7 +168,7 @@ namespace Elvelix.Tests
         [Fact]
         public void ShareLaunchesTheShareTask()
         {
-            using (HostSession phone = Started(m_servers.Servers))
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
                 Open(phone, "www.example.com/gallery.html", "WebBrowser {Gallery}");
                 Assert.Contains("launched: ShareLinkTask Title=Gallery LinkUri=http://www.example.com/gallery.html", phone.Do("menu \"share\""));
@@ -178,7 +178,7 @@ namespace Elvelix.Tests
         [Fact]
         public void PinnedPageOpensFromItsStartTile()
         {
-            using (HostSession phone = Started(m_servers.Servers))
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
                 Open(phone, "www.example.com/gallery.html", "WebBrowser {Gallery}");
                 phone.Do("menu \"pin to start\"");
@@ -197,7 +197,7 @@ namespace Elvelix.Tests
         [Fact]
         public void SixTabsAtMost()
         {
-            using (HostSession phone = Started(m_servers.Servers))
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
                 Open(phone, "www.example.com", "WebBrowser {Example Home}");
                 // Home and gallery link to each other: each new tab opens the other one.
@@ -218,7 +218,7 @@ namespace Elvelix.Tests
         [Fact]
         public void SavingAPageAgainAsksAndKeepsOneCopy()
         {
-            using (HostSession phone = Started(m_servers.Servers))
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
                 Open(phone, "www.example.com/gallery.html", "WebBrowser {Gallery}");
                 phone.Do("menu \"save page\"");
@@ -228,13 +228,6 @@ namespace Elvelix.Tests
                 phone.Do("menu \"home\"", "select MainPivot 2");
                 Assert.Single(phone.Screen().Split('\n').Where(l => l.Contains("TextBlock \"Gallery\"")));
             }
-        }
-
-        private static HostSession Started(Servers servers)
-        {
-            HostSession phone = new HostSession(servers);
-            phone.FirstRun();
-            return phone;
         }
 
         private static void Open(HostSession phone, string address, string shown)
