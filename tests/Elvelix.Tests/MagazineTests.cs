@@ -107,8 +107,8 @@ namespace Elvelix.Tests
             {
                 phone.Do("wait 2000", "select MainPivot 1");
                 Assert.Contains("navigated: /Views/AddingToMagazinePage.xaml", phone.Do("tap \"see how\""));
-                Assert.Contains("urlToLoad=http://www.example.com/news/", phone.Do("tap \"www.example.com/news\"", "wait 2000"));
-                Assert.Contains("WebBrowser {Example News}", phone.Screen());
+                Assert.Contains("urlToLoad=http://www.contoso.example/", phone.Do("tap \"www.contoso.example\"", "wait 2000"));
+                Assert.Contains("WebBrowser {Contoso}", phone.Screen());
                 phone.Do("back", "tap \"got it\"", "select MainPivot 1", "tap MagazineTipClose");
                 Assert.DoesNotContain("MagazineTips", phone.Screen());
 
