@@ -1,8 +1,6 @@
 // Stand-in for the Nokia NPS survey library (Nokia.NPS.NPSConfig, NPSLauncher; namespace NPSSurvey): launching the
-// survey records it (NPSLauncher.Launched) and raises NPSLauncher.SurveyLaunched for the host to show; no survey page or
-// network here.
+// survey raises NPSLauncher.SurveyLaunched for the host to show; no survey page or network here.
 using System;
-using System.Collections.Generic;
 using Microsoft.Phone.Controls;
 using NPSSurvey;
 
@@ -30,19 +28,12 @@ namespace Nokia.NPS
 
     public static class NPSLauncher
     {
-        /// <summary>The surveys launched, oldest first.</summary>
-        public static readonly List<Survey> Launched = new List<Survey>();
-
         public static event EventHandler<SurveyLaunchedEventArgs> SurveyLaunched;
 
         public static void LaunchNPS(NPSConfig config)
         {
             if (config == null) throw new ArgumentNullException("config");
             Survey s = new Survey(config);
-            lock (Launched)
-            {
-                Launched.Add(s);
-            }
             EventHandler<SurveyLaunchedEventArgs> h = SurveyLaunched;
             if (h != null) h(null, new SurveyLaunchedEventArgs(s));
         }

@@ -72,7 +72,7 @@ namespace PhoneHost
             Pump(1500);
         }
 
-        /// <summary>Carries out one command line of DESIGN.md's table (close, launch and tile are PhoneProcess's).</summary>
+        /// <summary>Carries out one command line of the README's list (close, launch and tile are PhoneProcess's).</summary>
         public void Execute(string line)
         {
             List<string> a = Split(line);

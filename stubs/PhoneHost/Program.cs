@@ -1,5 +1,5 @@
 // The phone host: starts the servers' replacement in this process, launches the app and reads user actions from
-// standard input (the commands of DESIGN.md), printing what the screen shows.
+// standard input (the commands the README lists), printing what the screen shows.
 // Usage: PhoneHost [--reset] [--maker NAME]   (--reset: a fresh phone, with empty isolated storage)
 using System;
 using System.Collections;
@@ -24,17 +24,11 @@ namespace PhoneHost
         {
             m_out = output;
             m_servers = servers;
-            ServicePointManager.ServerCertificateValidationCallback = (s, cert, chain, errors) => true;
+            ServicePointManager.ServerCertificateValidationCallback = servers.IsOwnCertificate;
         }
 
         /// <summary>The device maker of the device profile ("NOKIA" by default).</summary>
         public string Maker { get; set; }
-
-        /// <summary>The running app's Phone (in its own load context), for in-process checks.</summary>
-        public object Current
-        {
-            get { return m_phone; }
-        }
 
         /// <summary>Wipes the phone's isolated storage (the app as just installed).</summary>
         public static void Reset()
@@ -163,6 +157,8 @@ namespace PhoneHost
                     phone.Execute(line);
                 }
             }
+            // The app's process ends with the app, whatever threads it left running.
+            Environment.Exit(0);
             return 0;
         }
     }

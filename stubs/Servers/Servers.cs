@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -104,6 +105,12 @@ namespace StubServers
                 map[pair.Key] = "127.0.0.1:" + pair.Value[0];
             }
             HostMap = map;
+        }
+
+        /// <summary>A client's certificate check that trusts these servers' own certificate only.</summary>
+        public bool IsOwnCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
+        {
+            return certificate != null && certificate.GetRawCertData().AsSpan().SequenceEqual(Certificate.RawData);
         }
 
         /// <summary>

@@ -17,7 +17,7 @@ namespace Elvelix.Tests
         public ServersFixture()
         {
             Servers = Servers.Start(new ServerSettings());
-            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+            ServicePointManager.ServerCertificateValidationCallback = Servers.IsOwnCertificate;
             WebBrowser.MapUri = Servers.MapUri;
         }
 

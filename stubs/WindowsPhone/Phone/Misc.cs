@@ -40,11 +40,10 @@ namespace System.Windows
         public MessageBoxResult Result { get; private set; }
     }
 
-    /// <summary>A modal message: the host answers through Answers (OK when empty); each box is kept in History and raised as Shown.</summary>
+    /// <summary>A modal message: the host answers through Answers (OK when empty); each box is raised as Shown.</summary>
     public sealed class MessageBox
     {
         private static readonly Queue<MessageBoxResult> s_answers = new Queue<MessageBoxResult>();
-        private static readonly List<MessageBoxShownEventArgs> s_history = new List<MessageBoxShownEventArgs>();
 
         private MessageBox()
         {
@@ -61,17 +60,6 @@ namespace System.Windows
             }
         }
 
-        public static IList<MessageBoxShownEventArgs> History
-        {
-            get
-            {
-                lock (s_history)
-                {
-                    return new List<MessageBoxShownEventArgs>(s_history);
-                }
-            }
-        }
-
         public static MessageBoxResult Show(string messageBoxText)
         {
             return Show(messageBoxText, string.Empty, MessageBoxButton.OK);
@@ -85,10 +73,6 @@ namespace System.Windows
                 if (s_answers.Count > 0) result = s_answers.Dequeue();
             }
             MessageBoxShownEventArgs shown = new MessageBoxShownEventArgs(messageBoxText, caption, button, result);
-            lock (s_history)
-            {
-                s_history.Add(shown);
-            }
             EventHandler<MessageBoxShownEventArgs> h = Shown;
             if (h != null) h(null, shown);
             return result;

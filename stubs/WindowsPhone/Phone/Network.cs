@@ -1,5 +1,4 @@
-// Stand-in for the phone's Microsoft.Phone.Net.NetworkInformation: the connection type, which the host sets
-// (NetworkInterface.HostNetworkType, Wi-Fi unless told otherwise).
+// Stand-in for the phone's Microsoft.Phone.Net.NetworkInformation: the connection type (always Wi-Fi here).
 using System;
 
 namespace Microsoft.Phone.Net.NetworkInformation
@@ -16,12 +15,9 @@ namespace Microsoft.Phone.Net.NetworkInformation
 
     public static class NetworkInterface
     {
-        /// <summary>The connection the device has (host-facing).</summary>
-        public static NetworkInterfaceType HostNetworkType = NetworkInterfaceType.Wireless80211;
-
         public static NetworkInterfaceType NetworkInterfaceType
         {
-            get { return HostNetworkType; }
+            get { return NetworkInterfaceType.Wireless80211; }
         }
     }
 }
