@@ -1086,21 +1086,20 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
         }
 
         /// <summary>
-        /// On .NET, HttpWebRequest.Abort throws for a request that has its request stream but no response yet; aborted
-        /// once, it returns at once the next time, so the stop is run again until it gets through.
+        /// Runs a stop of the user agent or the connection manager. On .NET, HttpWebRequest.Abort of a POST whose request
+        /// stream was asked for but which was not sent yet (the user stops right after a load started) cancels the stream
+        /// and marks the request aborted, then throws: it cancels a send that never began. The connection manager still
+        /// holds the request; a second abort of it returns at once, so the stop is run once more to finish.
         /// </summary>
         private static void StopRequests(Action stop)
         {
-            for (int attempt = 0; ; attempt++)
+            try
             {
-                try
-                {
-                    stop();
-                    return;
-                }
-                catch (NullReferenceException) when (attempt < 10)
-                {
-                }
+                stop();
+            }
+            catch (NullReferenceException)
+            {
+                stop();
             }
         }
 

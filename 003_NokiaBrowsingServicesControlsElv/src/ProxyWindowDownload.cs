@@ -87,8 +87,8 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
         /// <param name="isfs">isolated storage stream</param>
         public void Fetch(string filename, int pageId, string contentLocation, IsolatedStorageFileStream isfs)
         {
-            // The caller owns opening isfs; this class closes it and its writer only after a
-            // completed load, so on failure the stream stays open.
+            // The caller owns opening isfs; this class closes it and its writer when the load
+            // ends, completed or failed.
             m_filename = filename;
             m_isfs = isfs;
             m_binaryWriter = new BinaryWriter(m_isfs);
@@ -107,7 +107,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
             m_userAgentProxy.DownloadBinaryWriter = m_binaryWriter;
 
             // Event 4 starts the load of contentLocation; the result callback waits for the
-            // matching code 4 as the finished state.
+            // download's end, code 19 (completed) or 5 (failed).
             m_userAgentProxy.Event(4, contentLocation, pageId, -1, null);
         }
 

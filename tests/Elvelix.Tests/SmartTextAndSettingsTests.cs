@@ -211,8 +211,8 @@ namespace Elvelix.Tests
                 Open(phone, "www.example.com/about.html", "WebBrowser {About the harbour}");
                 // The first page load brings the start page package.
                 UntilStored(phone, UpdateDone);
-                phone.Until("Grid ControlPanel [y 390]");
-                phone.Do("tap ControlPanel", "type EnterURLTextBox " + Constants.BackdoorPageEntryKey, "key EnterURLTextBox Enter");
+                // The code opens the backdoor from the main page's address bar.
+                phone.Do("back", "type EnterURLTextBox " + Constants.BackdoorPageEntryKey, "key EnterURLTextBox Enter");
                 string screen = phone.Screen();
                 Assert.Contains("Pivot PivotControl [selected 0] {proxy | start page}", screen);
                 // The one content delivery type there is, as stored.
@@ -227,7 +227,7 @@ namespace Elvelix.Tests
                 // Forced again, the package is unpacked again over the first one.
                 phone.Do("select PivotControl 1", "tap OTAForceUpdate");
                 UntilStored(phone, UpdateDone);
-                phone.Do("select PivotControl 0", "tap \"reset data counters\"", "back", "back");
+                phone.Do("select PivotControl 0", "tap \"reset data counters\"", "back");
                 screen = phone.Screen();
                 Assert.Contains("DisplayNameLabel \"Conversations\"", screen);
                 Assert.DoesNotContain("DisplayNameLabel \"Facebook\"", screen);

@@ -680,7 +680,7 @@ namespace Elvelix.Views
                 // This exact text opens the backdoor settings page instead of loading a page.
                 // OnBackKeyPress keeps the user from backing out of it unless the app was started
                 // from a tile.
-                if (this.UniversalBar.GetEnterURLTextBox().Text == Constants.BackdoorPageEntryKey)
+                if (this.UniversalBar.GetEnterURLTextBox().Text == "#BACKDOOR_CODE_PLACEHOLDER")
                 {
                     NavigationService.Navigate(new Uri("/Views/BackdoorSettingsPage.xaml", UriKind.Relative));
                 }

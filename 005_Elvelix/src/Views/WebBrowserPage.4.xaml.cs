@@ -392,8 +392,8 @@ namespace Elvelix.Views
             ToastMessagePopup.Tap -= this.rssFoundToast_Tap;
             Border clickedControl = sender as Border;
             RssFeed feed = (RssFeed)clickedControl.DataContext;
-            // A tap with no feed, or a feed with no feed address, does nothing. The Uri
-            // constructor below needs a non-blank address.
+            // A feed with no feed address does nothing. The Uri constructor below needs a
+            // non-blank address.
             if(String.IsNullOrWhiteSpace(feed.rssUrl))
                 return;
 
