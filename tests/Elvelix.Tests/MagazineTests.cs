@@ -184,6 +184,22 @@ namespace Elvelix.Tests
             }
         }
 
+        [Fact]
+        public void DeletedFeedIsOfferedAndAddedAgainThoughAnotherPageNamedIt()
+        {
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
+            {
+                phone.Do("wait 4500");
+                Open(phone, "www.contoso.example");
+                Magazine(phone);
+                phone.Do("answer ok", "menu \"delete all magazines\"");
+                Open(phone, "conversations.contoso.example");
+                Assert.Contains(Offer, phone.Screen());
+                phone.Do("answer ok", "tap ToastMessagePopup", "wait 1500");
+                Assert.Contains("TitleLabel \"Conversations\"", Magazine(phone));
+            }
+        }
+
         private static void Open(HostSession phone, string url)
         {
             phone.Do("type EnterURLTextBox " + url, "key EnterURLTextBox Enter", "wait 2500");

@@ -657,12 +657,12 @@ namespace Elvelix.Models
                 lock (this)
                 {
                     // Every history item is scanned, and matching uses the "rss:" + FullUrl prefix
-                    // of the RssItem's Url.
+                    // of the RssItem's Url, or a duplicate (state 4) of the same RssUrl.
                     var itemToUpdate = from HistoryItem h in App.GetMagazineDBContext().HistoryItems select h;
                     foreach (HistoryItem item in itemToUpdate)
                     {
                         // referencing HistoryItem
-                        if (rssItem.Url.StartsWith("rss:" + item.FullUrl))
+                        if (rssItem.Url.StartsWith("rss:" + item.FullUrl) || (item.MagazineState == 4 && item.RssUrl == rssItem.RssUrl))
                         {
                             // Resets the history item to state 0 and count 0, so a magazine marked
                             // as a duplicate becomes normal again once its tile is removed.
