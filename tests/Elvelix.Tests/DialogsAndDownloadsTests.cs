@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
+using StubServers;
 using Xunit;
 
 namespace Elvelix.Tests
@@ -116,6 +117,24 @@ namespace Elvelix.Tests
                 Assert.True(key.Length >= 8);
                 Assert.InRange((long)Setting("AcaDeviceOffsetSetting"), -120000L, 120000L);
             }
+        }
+
+        [Fact]
+        public void KeptTabStoresTheKeyOfNewServers()
+        {
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
+            {
+                Open(phone, "www.example.com", "WebBrowser {Example Home}");
+            }
+            string key = (string)Setting("AcaDeviceKeySetting");
+            // Launched again on servers that never gave the stored key: the kept tab is refused and handshakes.
+            using (Servers servers = Servers.Start(new ServerSettings()))
+            using (HostSession phone = new HostSession(servers, reset: false))
+            {
+                phone.Do("tap UrlBarMultiWindowButton", "tap SecondWindowThumbnail");
+                phone.Until("WebBrowser {Example Home}");
+            }
+            Assert.NotEqual(key, (string)Setting("AcaDeviceKeySetting"));
         }
 
         [Fact]

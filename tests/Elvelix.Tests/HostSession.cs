@@ -12,10 +12,10 @@ namespace Elvelix.Tests
         private readonly StringWriter m_out = new StringWriter();
         private readonly PhoneProcess m_phone;
 
-        /// <summary>A freshly installed app (empty isolated storage), launched unless told not to.</summary>
-        public HostSession(Servers servers, string maker = null, bool launch = true)
+        /// <summary>A freshly installed app (empty isolated storage unless reset is false), launched unless told not to.</summary>
+        public HostSession(Servers servers, string maker = null, bool launch = true, bool reset = true)
         {
-            PhoneProcess.Reset();
+            if (reset) PhoneProcess.Reset();
             m_phone = new PhoneProcess(TextWriter.Synchronized(m_out), servers) { Maker = maker };
             if (launch) m_phone.Launch();
         }

@@ -394,6 +394,12 @@ namespace Elvelix.Views
                 new ProxyWindowDV2XHTML.ProxyWindowEventHandler(ProxyWindowNavigatedEvent);
             window.NavigationFailed +=
                 new ProxyWindowDV2XHTML.ProxyWindowEventHandler(ProxyWindowNavigationFailedEvent);
+            window.NewDeviceId +=
+                new ProxyWindowDV2XHTML.ProxyWindowEventHandler(ProxyWindowNewDeviceIdEvent);
+            window.NewDeviceKey +=
+                new ProxyWindowDV2XHTML.ProxyWindowEventHandler(ProxyWindowNewDeviceKeyEvent);
+            window.NewDeviceUtc +=
+                new ProxyWindowDV2XHTML.ProxyWindowEventHandler(ProxyWindowNewDeviceUtcEvent);
             window.NewDeviceOffset +=
                 new ProxyWindowDV2XHTML.ProxyWindowEventHandler(ProxyWindowNewDeviceOffsetEvent);
             window.ProxyAuthUpdate +=
@@ -416,6 +422,10 @@ namespace Elvelix.Views
                 new ProxyWindowDV2XHTML.ProxyWindowEventHandler(ProxyWindowPlayVideoEvent);
             window.BasicAuthDialog +=
                 new ProxyWindowDV2XHTML.ProxyWindowEventHandler(ProxyWindowBasicAuthEvent);
+            window.ProxySecureTokenRequestFailed +=
+                new ProxyWindowDV2XHTML.ProxyWindowEventHandler(ProxyWindowSecureKeyRequestFailedEvent);
+            window.ProxyAuthDeny +=
+                new ProxyWindowDV2XHTML.ProxyWindowEventHandler(ProxyWindowProxyAuthDenyEvent);
             window.OfflineRequest +=
                 new ProxyWindowDV2XHTML.ProxyWindowEventHandler(this.ProxyWindowOfflineRequestEvent);
             window.RequestDeferredForSecureId +=

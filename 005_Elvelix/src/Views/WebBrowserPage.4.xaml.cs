@@ -37,6 +37,9 @@ namespace Elvelix.Views
             window.Navigated -= ProxyWindowNavigatedEvent;
             window.GotDocumentSize -= ProxyWindowGotDocumentSize;
             window.NavigationFailed -= ProxyWindowNavigationFailedEvent;
+            window.NewDeviceId -= ProxyWindowNewDeviceIdEvent;
+            window.NewDeviceKey -= ProxyWindowNewDeviceKeyEvent;
+            window.NewDeviceUtc -= ProxyWindowNewDeviceUtcEvent;
             window.NewDeviceOffset -= ProxyWindowNewDeviceOffsetEvent;
             window.ProxyAuthUpdate -= ProxyWindowProxyAuthUpdate;
             window.DownloadOption -= ProxyWindowDownloadOptionEvent;

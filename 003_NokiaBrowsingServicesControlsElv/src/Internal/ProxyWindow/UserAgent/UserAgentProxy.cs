@@ -1008,8 +1008,10 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Internal.ProxyWindow.UserAgen
                 return false;
             }
 
-            // A normal reply arrived, so there is no longer a page to replay after a handshake.
+            // A normal reply arrived, so there is no longer a page to replay after a handshake, and a
+            // later refusal may start a handshake again.
             prevURI = null;
+            m_reRequestCount = 0;
 
             if (m_isBasicAuthResponse)
             {
