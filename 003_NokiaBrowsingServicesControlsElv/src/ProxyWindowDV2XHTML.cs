@@ -868,8 +868,8 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
             {
                 case UserAgentProxy.PAGELOAD_DONE:
                     UserAgentProxy.Payload payload = ua.GetPayload();
-                    // In whole KB (rounded up), as the page's data counters and the uncompressed size it turns into KB.
-                    e.PayloadSize = (payload.DataHttpResponseHeaders + payload.DataChunkHeaders + payload.DataMainDocument + payload.DataImages + 1023) / 1024;
+                    // In whole KB (truncated), as the page turns the uncompressed size into KB for its data counters.
+                    e.PayloadSize = (payload.DataHttpResponseHeaders + payload.DataChunkHeaders + payload.DataMainDocument + payload.DataImages) / 1024;
                     e.UncompressedSize = ua.GetUncompressedSize();
                     Deployment.Current.Dispatcher.BeginInvoke(() =>
                     {

@@ -473,6 +473,7 @@ namespace Elvelix
             UniversalBar.MenuItemClicked += MenuItem_Tap;
 
             UniversalBar.IsFullScreenEnabled = false;
+            App.updateDataSavingsPercent();
 
             // Clears any transition arguments left by the previous page.
             UniversalBar.PageTransitionEventArgs = null;
@@ -570,8 +571,6 @@ namespace Elvelix
                     this.arrangeLandscapeOrientation();
                 }
             }
-
-            App.updateDataSavingsPercent();
 
             TileUtils.UpdateApplicationTile();
 

@@ -207,10 +207,13 @@ namespace Elvelix.Tests
                 Open(phone, "www.example.com/gallery.html", "WebBrowser {Gallery}");
                 int first = BrowsingKilobytes(phone);
                 Assert.True(first > 0);
-                Assert.Matches("DataUsageSavedPercentage \"\\d+%\"", phone.Do("menu \"data usage\"", "dump"));
-                phone.Do("back");
 
-                Open(phone, "www.example.com/news/", "WebBrowser {Example News}");
+                Open(phone, "www.example.com", "WebBrowser {Example Home}");
+                // Back (to the gallery, then home), the data savings quick link shows the data usage page's figure, above
+                // zero: a page is counted in the same KB sent as received.
+                string saved = Regex.Match(phone.Do("back", "back", "dump"), "NoteLabel \"([1-9][0-9]*%)").Groups[1].Value;
+                Assert.NotEqual("", saved);
+                Assert.Contains("DataUsageSavedPercentage \"" + saved + "\"", phone.Do("tap \"data savings\"", "dump", "back"));
                 Assert.True(BrowsingKilobytes(phone) > first);
             }
         }
