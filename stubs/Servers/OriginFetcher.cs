@@ -72,7 +72,7 @@ namespace StubServers
         /// </summary>
         private bool CheckCertificate(HttpRequestMessage message, X509Certificate2 certificate, X509Chain chain, SslPolicyErrors errors)
         {
-            if (certificate == null || !certificate.RawData.SequenceEqual(m_servers.Certificate.RawData))
+            if (!m_servers.IsOwnCertificate(message, certificate, chain, errors))
             {
                 return false;
             }

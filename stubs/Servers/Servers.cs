@@ -44,6 +44,10 @@ namespace StubServers
         internal string DataFolder { get; private set; }
         internal string ContentFolder { get; private set; }
         internal X509Certificate2 Certificate { get; private set; }
+
+        // One certificate for every start in this process, as a server keeps its certificate over a restart: a client that
+        // trusts it trusts restarted servers too.
+        private static readonly X509Certificate2 s_certificate = MakeCertificate();
         internal OriginFetcher Fetcher { get; private set; }
         internal SiteIndex Index { get; private set; }
 
@@ -72,7 +76,7 @@ namespace StubServers
             SkyDriveFolder = Path.Combine(DataFolder, "skydrive");
             Directory.CreateDirectory(SkyDriveFolder);
             ContentFolder = Path.Combine(AppContext.BaseDirectory, "data");
-            Certificate = MakeCertificate();
+            Certificate = s_certificate;
             Fetcher = new OriginFetcher(this);
             Index = new SiteIndex(Path.Combine(ContentFolder, "site"));
 

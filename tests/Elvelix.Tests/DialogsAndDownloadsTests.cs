@@ -128,19 +128,11 @@ namespace Elvelix.Tests
             }
             string key = (string)Setting("AcaDeviceKeySetting");
             // Launched again on servers that never gave the stored key: the kept tab is refused and handshakes.
-            try
+            using (Servers servers = Servers.Start(new ServerSettings()))
+            using (HostSession phone = new HostSession(servers, reset: false))
             {
-                using (Servers servers = Servers.Start(new ServerSettings()))
-                using (HostSession phone = new HostSession(servers, reset: false))
-                {
-                    phone.Do("tap UrlBarMultiWindowButton", "tap SecondWindowThumbnail");
-                    phone.Until("WebBrowser {Example Home}");
-                }
-            }
-            finally
-            {
-                // The host trusted the new servers' certificate: the shared servers' one again for the next tests.
-                System.Net.ServicePointManager.ServerCertificateValidationCallback = m_servers.Servers.IsOwnCertificate;
+                phone.Do("tap UrlBarMultiWindowButton", "tap SecondWindowThumbnail");
+                phone.Until("WebBrowser {Example Home}");
             }
             Assert.NotEqual(key, (string)Setting("AcaDeviceKeySetting"));
         }
