@@ -21,6 +21,14 @@ namespace StubServers
             "support.example", "www.vendor.example", "m.vendor.example"
         };
 
+        // The part of the local sites each smart text service searches: pages whose address, after http://, starts with one
+        // of these. A service not named here searches every site, as a web search does.
+        internal static readonly Dictionary<string, string[]> SmartTextSites = new Dictionary<string, string[]>
+        {
+            { "wikipedia", new[] { "www.example.com/about.html", "support.example/", "support.contoso.example/" } },
+            { "youtube", new[] { "www.example.com/video.html" } }
+        };
+
         // Outside host names served by the Windows Live sign-in stand-in.
         internal static readonly string[] SignInHosts = { "login.live.com" };
 

@@ -68,9 +68,10 @@ namespace StubServers
         }
 
         /// <summary>
-        /// Pages whose title or text holds every word of the query, the most mentions first.
+        /// Pages whose title or text holds every word of the query, the most mentions first; with sites, only pages whose
+        /// address after http:// starts with one of them.
         /// </summary>
-        public List<Entry> Search(string query, int max)
+        public List<Entry> Search(string query, int max, string[] sites = null)
         {
             string[] words = Words(query);
             if (words.Length == 0)
@@ -78,6 +79,7 @@ namespace StubServers
                 return new List<Entry>();
             }
             return m_pages
+                .Where(p => sites == null || sites.Any(site => p.Url.StartsWith("http://" + site, StringComparison.Ordinal)))
                 .Where(p => words.All(w => (p.Title + " " + p.Text).IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0))
                 .OrderByDescending(p => words.Sum(w => Regex.Matches(p.Title + " " + p.Text, Regex.Escape(w), RegexOptions.IgnoreCase).Count))
                 .Take(max)

@@ -1,7 +1,7 @@
 // Stand-in for the WASP API server: the start page package (a ZIP built from data/startpage/), the black/white lists
-// (data/bwlists/), magazine feeds read from the sites' RSS, smart text results from the site index, the update manager
-// (versions in data/update/versions.txt, test devices kept in the data folder) and the upload of a file into the
-// SkyDrive folder after the sign-in service has accepted the user's code.
+// (data/bwlists/), magazine feeds read from the sites' RSS, smart text results from the part of the site index each
+// service searches, the update manager (versions in data/update/versions.txt, test devices kept in the data folder) and
+// the upload of a file into the SkyDrive folder after the sign-in service has accepted the user's code.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -294,7 +294,9 @@ namespace StubServers
         {
             string text = context.Request.Query["text"].ToString();
             string service = context.Request.Query["service"].ToString();
-            List<SiteIndex.Entry> results = m_servers.Index.Search(text, 8);
+            string[] sites;
+            ServerSettings.SmartTextSites.TryGetValue(service, out sites);
+            List<SiteIndex.Entry> results = m_servers.Index.Search(text, 8, sites);
 
             XElement list = new XElement(Xaml + "ListBox");
             if (results.Count == 0)

@@ -89,12 +89,22 @@ namespace Elvelix.Tests
 
                 phone.Do("back");
                 phone.Until("WebBrowser {Forms}");
-                phone.Do("web type \"input[name=name]\" Ada", "web type \"textarea\" Nice boats", "web tap \"input[name=send]\"");
+                phone.Do("web type \"input[name=name]\" Ada", "web type \"textarea\" Nice boats", "web tap \"input[name=news]\"", "web tap \"input[name=send]\"");
                 phone.Until("WebBrowser {Form received}");
                 result = phone.Do("web dump");
                 Assert.Contains("Method: POST", result);
                 Assert.Contains("name = Ada", result);
                 Assert.Contains("comment = Nice boats", result);
+                Assert.Contains("news = yes", result);
+
+                // A second tap clears the box again.
+                phone.Do("back");
+                phone.Until("WebBrowser {Forms}");
+                phone.Do("web type \"input[name=name]\" Bo", "web tap \"input[name=news]\"", "web tap \"input[name=news]\"", "web tap \"input[name=send]\"");
+                phone.Until("WebBrowser {Form received}");
+                result = phone.Do("web dump");
+                Assert.Contains("name = Bo", result);
+                Assert.DoesNotContain("news", result);
             }
         }
 

@@ -38,15 +38,31 @@ namespace Elvelix.Tests
                 phone.Do("web hold h1");
                 phone.Until("SmartTextBorder");
                 Assert.Contains("navigated: /Views/SmartTextPage.xaml?text=About%20the%20harbour", phone.Do("tap SmartTextBorder"));
-                phone.Until("SmartTextResult1");
-                string screen = phone.Screen();
+                string screen = phone.Until("SmartTextResult1");
                 Assert.Contains("Pivot SmartTextPivot [selected 0] {bing | wikipedia | youtube}", screen);
                 Assert.Contains("TextBlock \"Example Home\"", screen);
+                // Each service searches its own part of the sites.
+                phone.Do("select SmartTextPivot 1");
+                screen = phone.Until("SmartTextResult0");
+                Assert.DoesNotContain("Example Home", screen);
                 phone.Do("select SmartTextPivot 2");
-                phone.Until("SmartTextResult0");
+                phone.Until("No youtube results for \"About the harbour\"");
 
+                phone.Do("select SmartTextPivot 0");
                 Assert.Contains("navigated: /Views/WebBrowserPage.xaml", phone.Do("tap SmartTextResult1"));
                 phone.Until("WebBrowser {Example Home}");
+
+                Open(phone, "www.example.com/video.html", "WebBrowser {Harbour video}");
+                phone.Do("web hold h1");
+                phone.Until("SmartTextBorder");
+                phone.Do("tap SmartTextBorder");
+                phone.Until("SmartTextResult0");
+                phone.Do("select SmartTextPivot 1");
+                phone.Until("No wikipedia results for \"Harbour video\"");
+                phone.Do("select SmartTextPivot 2");
+                screen = phone.Until("SmartTextResult0");
+                Assert.Contains("TextBlock \"Harbour video\"", screen);
+                Assert.DoesNotContain("SmartTextResult1", screen);
             }
         }
 

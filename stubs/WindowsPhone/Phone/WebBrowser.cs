@@ -137,13 +137,30 @@ namespace Microsoft.Phone.Controls
             }
         }
 
-        /// <summary>Taps the first element matching the CSS selector: a click event; a link or submit button without a handler that cancels it acts as in a browser.</summary>
+        /// <summary>Taps the first element matching the CSS selector: a click event; a link, submit button, checkbox or radio button without a handler that cancels it acts as in a browser.</summary>
         public bool Tap(string selector)
         {
             IElement element = Find(selector);
+            // A checkbox toggles and a radio button is checked before the click event, and goes back when a handler cancels it.
+            IHtmlInputElement box = element as IHtmlInputElement;
+            bool ticks = box != null && (box.Type == "checkbox" || box.Type == "radio");
+            bool was = ticks && box.IsChecked;
+            if (ticks)
+            {
+                box.IsChecked = box.Type == "radio" || !was;
+            }
             if (element == null || !Dispatch(element, "mouseevent", "click"))
             {
+                if (ticks)
+                {
+                    box.IsChecked = was;
+                }
                 return element != null;
+            }
+            if (ticks)
+            {
+                Dispatch(element, "event", "input");
+                Dispatch(element, "event", "change");
             }
             IHtmlAnchorElement link = Closest<IHtmlAnchorElement>(element);
             IHtmlFormElement form = Closest<IHtmlFormElement>(element);
