@@ -195,12 +195,12 @@ namespace Elvelix.Tests
                 Assert.Contains("CloseThirdTabLabel \"Secure Example\"", screen);
 
                 phone.Do("back", "menu \"home\"", "hold \"Secure Example\"", "answer ok");
-                Assert.Contains("messagebox: Delete quick link?", phone.Do("menu \"delete\""));
+                Assert.Matches("messagebox: Delete quick link\\? \\|.* -> OK", phone.Do("menu \"delete\""));
                 screen = phone.Screen();
                 Assert.DoesNotContain("Secure Example", screen);
                 Assert.Contains("DisplayNameLabel \"Vendor Portal\"", screen);
 
-                phone.Do("answer cancel", "menu \"delete all quick links\"");
+                Assert.Contains("-> Cancel", phone.Do("answer cancel", "menu \"delete all quick links\""));
                 Assert.Contains("DisplayNameLabel \"Vendor Portal\"", phone.Screen());
                 Assert.Contains("-> OK", phone.Do("answer ok", "menu \"delete all quick links\""));
                 // Only the data savings tile stays.

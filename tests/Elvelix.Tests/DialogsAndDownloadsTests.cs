@@ -102,8 +102,10 @@ namespace Elvelix.Tests
         {
             using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
+                Open(phone, "www.example.com", "WebBrowser {Example Home}");
                 phone.Do("close");
-                byte[] oldId = (byte[])Setting("AcaDeviceIdSetting");
+                string old = HostSession.StoredDevice();
+                Assert.Contains(old, m_servers.IssuedDevices());
                 // The stored key is one the proxy never gave, and the phone's clock is an hour ahead.
                 Store("AcaDeviceKeySetting", WrongKey);
                 Store("AcaDeviceOffsetSetting", 3600000L);
@@ -111,10 +113,10 @@ namespace Elvelix.Tests
                 Open(phone, "www.example.com", "WebBrowser {Example Home}");
                 phone.Do("close");
 
-                Assert.False(oldId.SequenceEqual((byte[])Setting("AcaDeviceIdSetting")));
-                string key = (string)Setting("AcaDeviceKeySetting");
-                Assert.NotEqual(WrongKey, key);
-                Assert.True(key.Length >= 8);
+                // A new id and key, as the servers issued them.
+                string device = HostSession.StoredDevice();
+                Assert.NotEqual(old.Split(' ')[0], device.Split(' ')[0]);
+                Assert.Contains(device, m_servers.IssuedDevices());
                 Assert.InRange((long)Setting("AcaDeviceOffsetSetting"), -120000L, 120000L);
             }
         }
@@ -167,9 +169,8 @@ namespace Elvelix.Tests
                 try
                 {
                     phone.FirstRun();
-                    phone.Do("type EnterURLTextBox www.example.com", "key EnterURLTextBox Enter", "wait 300");
-                    string screen = phone.Screen();
-                    Assert.Contains("SecureRequestPanel", screen);
+                    phone.Do("type EnterURLTextBox www.example.com", "key EnterURLTextBox Enter");
+                    string screen = phone.Until("SecureRequestPanel");
                     Assert.DoesNotContain("Example Home", screen);
                 }
                 finally

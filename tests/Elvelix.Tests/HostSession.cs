@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.IO.IsolatedStorage;
+using System.Security.Cryptography;
+using System.Text;
 using PhoneHost;
 using StubServers;
 using Xunit;
@@ -69,6 +72,51 @@ namespace Elvelix.Tests
                 Assert.True(waited < ms, "not shown: " + text + "\n" + seen);
                 Do("wait 200");
             }
+        }
+
+        /// <summary>Lets the phone run until the condition holds (what the app stored, say); fails after ms.</summary>
+        public void Until(Func<bool> condition, string what, int ms = 15000)
+        {
+            for (int waited = 0; !condition(); waited += 200)
+            {
+                Assert.True(waited < ms, "not done: " + what);
+                Do("wait 200");
+            }
+        }
+
+        /// <summary>
+        /// Lets the phone run until the app has saved the device key that the servers issued last, after the issued first
+        /// ones (the app's threads outlive a close, so a save must be over before the next test's phone starts).
+        /// </summary>
+        public void UntilNewDeviceSaved(ServersFixture servers, int issued)
+        {
+            Until(() =>
+            {
+                string[] lines = servers.IssuedDevices();
+                try
+                {
+                    return lines.Length > issued && StoredDevice().EndsWith(" " + lines[lines.Length - 1].Split(' ')[1]);
+                }
+                catch (Exception)
+                {
+                    // The settings are being written.
+                    return false;
+                }
+            }, "a new device key saved");
+        }
+
+        /// <summary>
+        /// The device id and key the app stored, as "id key" like the lines of the servers' devices.txt, the id unprotected
+        /// as App.AppSettings reads it. Read while the app is closed (it saves them then).
+        /// </summary>
+        public static string StoredDevice()
+        {
+            IsolatedStorageSettings.Unload();
+            IsolatedStorageSettings settings = IsolatedStorageSettings.ApplicationSettings;
+            byte[] id = settings.Contains("AcaDeviceIdSetting") ? ProtectedData.Unprotect((byte[])settings["AcaDeviceIdSetting"], null) : new byte[0];
+            string key = settings.Contains("AcaDeviceKeySetting") ? (string)settings["AcaDeviceKeySetting"] : "";
+            IsolatedStorageSettings.Unload();
+            return Encoding.UTF8.GetString(id) + " " + key;
         }
 
         public void Dispose()

@@ -26,16 +26,14 @@ namespace Elvelix.Tests
         {
             using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
-                Open(phone, "www.bing.com");
-                Assert.DoesNotContain(Offer, phone.Screen());
-                Assert.DoesNotContain("messagebox", phone.Do("answer ok", "menu \"add to magazine\""));
+                Open(phone, "www.bing.com", "WebBrowser {Search}");
+                Assert.DoesNotContain(Offer, Settled(phone));
+                Assert.DoesNotContain("messagebox", phone.Do("menu \"add to magazine\""));
 
-                Open(phone, "www.example.com/news/");
-                Assert.Contains(Offer, phone.Screen());
-                Assert.Contains("messagebox: add to magazine | Add www.example.com to your magazine? -> OK",
-                    phone.Do("answer ok", "tap ToastMessagePopup", "wait 1500"));
+                Open(phone, "www.example.com/news/", "WebBrowser {Example News}");
+                Assert.Contains("messagebox: add to magazine | Add www.example.com to your magazine? -> OK", AnswerOffer(phone, "ok"));
 
-                string screen = Magazine(phone);
+                string screen = Magazine(phone, NewsFolder);
                 Assert.Contains("TitleLabel \"Example News\"", screen);
                 Assert.Contains("ArticleSummaryLabel \"New pier opens\"", screen);
                 Assert.True(Read(NewsFolder + "firstImage.img").Length > 0);
@@ -47,26 +45,26 @@ namespace Elvelix.Tests
         {
             using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
-                Open(phone, "www.example.com");
-                Assert.Contains("Add Example Home to your magazine? -> OK", phone.Do("answer ok", "menu \"add to magazine\"", "wait 1500"));
-                Assert.Matches("NewBadgeBorder\\s+TextBlock TitleLabel \"Example News\"", Magazine(phone));
+                Open(phone, "www.example.com", "WebBrowser {Example Home}");
+                Assert.Contains("Add Example Home to your magazine? -> OK", phone.Do("answer ok", "menu \"add to magazine\""));
+                Assert.Matches("NewBadgeBorder\\s+TextBlock TitleLabel \"Example News\"", Magazine(phone, NewsFolder));
 
-                Assert.Contains("navigated: /Views/MagazinePage.xaml", phone.Do("tap \"Example News\"", "wait 1500"));
-                string screen = phone.Screen();
+                Assert.Contains("navigated: /Views/MagazinePage.xaml", phone.Do("tap \"Example News\""));
+                string screen = phone.Until("\"2/2\"");
                 Assert.Contains("\"1/2\"", screen);
                 Assert.Contains("\"New pier opens\"", screen);
                 Assert.Contains("\"The new pier opened on Monday with a brass band.\"", screen);
                 Assert.Contains("\"2/2\"", screen);
                 Assert.Contains("\"Lighthouse tours this summer\"", screen);
 
+                // The clock moves on first, so that the refreshed content's write time differs.
                 DateTimeOffset fetched = WriteTime(NewsFolder + "content");
-                phone.Do("wait 1100", "menu refresh", "wait 1500");
-                Assert.True(WriteTime(NewsFolder + "content") > fetched);
-                Assert.DoesNotContain("refresh (disabled)", phone.Screen());
+                phone.Do("wait 1100", "menu refresh");
+                phone.Until(() => WriteTime(NewsFolder + "content") > fetched && !phone.Screen().Contains("refresh (disabled)"), "refreshed");
 
                 Assert.Contains("launched: ShareLinkTask Title=New pier opens LinkUri=http://www.example.com/news/article-1.html", phone.Do("menu share"));
-                phone.Do("tap \"read more\"", "wait 2000");
-                Assert.Contains("WebBrowser {New pier opens}", phone.Screen());
+                phone.Do("tap \"read more\"");
+                phone.Until("WebBrowser {New pier opens}");
                 Assert.Contains("navigated: /Views/MagazinePage.xaml", phone.Do("back"));
                 Assert.Contains("\"Lighthouse tours this summer\"", phone.Screen());
 
@@ -80,14 +78,16 @@ namespace Elvelix.Tests
         {
             using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
-                Open(phone, "www.example.com/news/");
-                phone.Do("answer ok", "tap ToastMessagePopup", "wait 1500");
-                Assert.Contains("TitleLabel \"Conversations\"", Magazine(phone));
+                Open(phone, "www.example.com/news/", "WebBrowser {Example News}");
+                Assert.Contains("Add www.example.com to your magazine? -> OK", AnswerOffer(phone, "ok"));
+                string screen = Magazine(phone, NewsFolder, StarterFolder);
+                Assert.Contains("TitleLabel \"Conversations\"", screen);
+                Assert.Contains("TitleLabel \"Example News\"", screen);
 
                 Assert.Contains("Delete magazine? | This magazine will be removed. -> Cancel", phone.Do("hold \"Conversations\"", "answer cancel", "menu delete"));
                 Assert.Contains("TitleLabel \"Conversations\"", phone.Screen());
-                phone.Do("hold \"Conversations\"", "answer ok", "menu delete");
-                string screen = phone.Screen();
+                Assert.Contains("Delete magazine? | This magazine will be removed. -> OK", phone.Do("hold \"Conversations\"", "answer ok", "menu delete"));
+                screen = phone.Screen();
                 Assert.DoesNotContain("TitleLabel \"Conversations\"", screen);
                 Assert.Contains("TitleLabel \"Example News\"", screen);
                 Assert.False(Exists(StarterFolder + "content"));
@@ -105,14 +105,15 @@ namespace Elvelix.Tests
         {
             using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
-                phone.Do("wait 2000", "select MainPivot 1");
+                phone.Do("select MainPivot 1");
+                phone.Until("see how");
                 Assert.Contains("navigated: /Views/AddingToMagazinePage.xaml", phone.Do("tap \"see how\""));
-                Assert.Contains("urlToLoad=http://www.contoso.example/", phone.Do("tap \"www.contoso.example\"", "wait 2000"));
-                Assert.Contains("WebBrowser {Contoso}", phone.Screen());
+                Assert.Contains("urlToLoad=http://www.contoso.example/", phone.Do("tap \"www.contoso.example\""));
+                phone.Until("WebBrowser {Contoso}");
                 phone.Do("back", "tap \"got it\"", "select MainPivot 1", "tap MagazineTipClose");
                 Assert.DoesNotContain("MagazineTips", phone.Screen());
 
-                phone.Do("answer ok", "menu \"delete all magazines\"");
+                Assert.Contains("Delete all magazines? | All magazines will be removed. -> OK", phone.Do("answer ok", "menu \"delete all magazines\""));
                 Assert.Contains("navigated: /Views/AddingToMagazinePage.xaml", phone.Do("tap \"See how to add sites to your magazine.\""));
             }
         }
@@ -122,8 +123,7 @@ namespace Elvelix.Tests
         {
             using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
-                phone.Do("wait 5500");
-                string screen = Magazine(phone);
+                string screen = Magazine(phone, StarterFolder);
                 Assert.Contains("TitleLabel \"Conversations\"", screen);
                 Assert.Contains("ArticleSummaryLabel \"Phones on the ferry\"", screen);
                 Assert.DoesNotContain("Reading news offline", Text(StarterFolder + "content"));
@@ -134,8 +134,8 @@ namespace Elvelix.Tests
                 IsolatedStorageSettings.ApplicationSettings["MagazineWiFiPrecachingTimerSetting"] = 1;
                 IsolatedStorageSettings.ApplicationSettings.Save();
                 IsolatedStorageSettings.Unload();
-                phone.Do("launch", "wait 7500");
-                Assert.Contains("Reading news offline", Text(StarterFolder + "content"));
+                phone.Do("launch");
+                phone.Until(() => Holds(StarterFolder + "content", "Reading news offline"), "the starter feed refreshed");
                 Assert.Matches("NewBadgeBorder\\s+TextBlock TitleLabel \"Conversations\"", Magazine(phone));
             }
         }
@@ -160,8 +160,8 @@ namespace Elvelix.Tests
 
                 // Without notifications the site is not offered, but the menu still adds it.
                 phone.Do("back", "back");
-                Open(phone, "www.example.com/news/");
-                Assert.DoesNotContain(Offer, phone.Screen());
+                Open(phone, "www.example.com/news/", "WebBrowser {Example News}");
+                Assert.DoesNotContain(Offer, Settled(phone));
                 Assert.Contains("-> OK", phone.Do("answer ok", "menu \"add to magazine\""));
             }
         }
@@ -171,15 +171,14 @@ namespace Elvelix.Tests
         {
             using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
-                phone.Do("wait 4500");
-                Open(phone, "conversations.contoso.example");
-                Assert.DoesNotContain(Offer, phone.Screen());
+                Magazine(phone, StarterFolder);
+                Open(phone, "conversations.contoso.example", "WebBrowser {Conversations}");
+                Assert.DoesNotContain(Offer, Settled(phone));
 
-                Open(phone, "www.example.com/news/");
-                Assert.Contains(Offer, phone.Screen());
-                Assert.Contains("-> Cancel", phone.Do("answer cancel", "tap ToastMessagePopup", "wait 500"));
-                Open(phone, "www.example.com/news/");
-                Assert.DoesNotContain(Offer, phone.Screen());
+                Open(phone, "www.example.com/news/", "WebBrowser {Example News}");
+                Assert.Contains("Add www.example.com to your magazine? -> Cancel", AnswerOffer(phone, "cancel"));
+                Open(phone, "www.example.com/news/", "WebBrowser {Example News}");
+                Assert.DoesNotContain(Offer, Settled(phone));
                 Assert.DoesNotContain("Example News", Magazine(phone));
             }
         }
@@ -189,28 +188,61 @@ namespace Elvelix.Tests
         {
             using (HostSession phone = HostSession.Started(m_servers.Servers))
             {
-                phone.Do("wait 4500");
-                Open(phone, "www.contoso.example");
+                Magazine(phone, StarterFolder);
+                Open(phone, "www.contoso.example", "WebBrowser {Contoso}");
                 Magazine(phone);
-                phone.Do("answer ok", "menu \"delete all magazines\"");
-                Open(phone, "conversations.contoso.example");
-                Assert.Contains(Offer, phone.Screen());
-                phone.Do("answer ok", "tap ToastMessagePopup", "wait 1500");
-                Assert.Contains("TitleLabel \"Conversations\"", Magazine(phone));
+                Assert.Contains("-> OK", phone.Do("answer ok", "menu \"delete all magazines\""));
+                Open(phone, "conversations.contoso.example", "WebBrowser {Conversations}");
+                Assert.Contains("Add conversations.contoso.example to your magazine? -> OK", AnswerOffer(phone, "ok"));
+                Assert.Contains("TitleLabel \"Conversations\"", Magazine(phone, StarterFolder));
             }
         }
 
-        private static void Open(HostSession phone, string url)
+        private static void Open(HostSession phone, string url, string expected)
         {
-            phone.Do("type EnterURLTextBox " + url, "key EnterURLTextBox Enter", "wait 2500");
+            phone.Do("type EnterURLTextBox " + url, "key EnterURLTextBox Enter");
+            phone.Until(expected);
         }
 
-        /// <summary>Back to the main page (from the browser) and its magazine pivot.</summary>
-        private static string Magazine(HostSession phone)
+        /// <summary>The screen once the page's feed check has had the time an offer takes (to see that none comes).</summary>
+        private static string Settled(HostSession phone)
         {
-            if (!phone.Screen().Contains("(MainPage)")) phone.Do("menu home");
+            return phone.Do("wait 1500", "dump");
+        }
+
+        /// <summary>Waits for the offer, answers it and taps it; returns what that printed (the box and its answer).</summary>
+        private static string AnswerOffer(HostSession phone, string answer)
+        {
+            phone.Until(Offer);
+            return phone.Do("answer " + answer, "tap ToastMessagePopup");
+        }
+
+        /// <summary>
+        /// Back to the main page (from the browser) and its magazine pivot, once the feeds of these folders are stored (a
+        /// tile added from a page follows its content at once).
+        /// </summary>
+        private static string Magazine(HostSession phone, params string[] folders)
+        {
+            foreach (string folder in folders)
+            {
+                phone.Until(() => Exists(folder + "content"), folder);
+            }
+            if (!phone.Screen().Contains("(MainPage)")) phone.Do("wait 300", "menu home");
             phone.Do("select MainPivot 1");
             return phone.Screen();
+        }
+
+        private static bool Holds(string path, string text)
+        {
+            try
+            {
+                return Text(path).Contains(text);
+            }
+            catch (IOException)
+            {
+                // Being written.
+                return false;
+            }
         }
 
         private static bool Exists(string path)

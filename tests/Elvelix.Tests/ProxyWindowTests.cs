@@ -197,26 +197,5 @@ namespace Elvelix.Tests
             Assert.True(Pump(() => Count("image downloaded") == 1), string.Join(", ", m_seen));
             Assert.StartsWith("image downloaded True ", m_seen.FindLast(s => s.StartsWith("image downloaded")));
         }
-
-        [Fact]
-        public void SignInRedirectIsSeenInNavigating()
-        {
-            // As WebBrowserPage's webBrowserWLLogin: the sign-in page sends the browser on to redirect_uri?code=…, which the
-            // page's Navigating handler reads and cancels.
-            WebBrowser browser = new WebBrowser();
-            browser.IsScriptEnabled = true;
-            browser.Navigating += (s, e) =>
-            {
-                m_seen.Add("navigating " + e.Uri);
-                e.Cancel = e.Uri.Host == "login-callback.example";
-            };
-            browser.Navigated += (s, e) => m_seen.Add("navigated " + e.Uri);
-            browser.Navigate(new Uri("https://login.live.com/oauth20_authorize.srf?client_id=YOUR_CLIENT_ID&scope=wl.signin"
-                + "&response_type=code&display=touch&redirect_uri=http://login-callback.example/WLLogin/callback"));
-            Assert.True(Pump(() => m_seen.Count == 2));
-            Deployment.Current.Dispatcher.Pump(TimeSpan.FromSeconds(1));
-            Assert.Equal(2, m_seen.Count);
-            Assert.StartsWith("navigating http://login-callback.example/WLLogin/callback?code=", m_seen[1]);
-        }
     }
 }

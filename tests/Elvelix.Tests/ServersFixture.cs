@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using Microsoft.Phone.Controls;
 using StubServers;
@@ -14,9 +15,11 @@ namespace Elvelix.Tests
     {
         public Servers Servers { get; private set; }
 
+        private readonly string m_dataFolder = Path.Combine(Path.GetTempPath(), "elvelix-servers-" + Path.GetRandomFileName());
+
         public ServersFixture()
         {
-            Servers = Servers.Start(new ServerSettings());
+            Servers = Servers.Start(new ServerSettings { DataFolder = m_dataFolder });
             ServicePointManager.ServerCertificateValidationCallback = Servers.IsOwnCertificate;
             WebBrowser.MapUri = Servers.MapUri;
         }
@@ -25,6 +28,14 @@ namespace Elvelix.Tests
         {
             WebBrowser.MapUri = null;
             Servers.Dispose();
+            Directory.Delete(m_dataFolder, true);
+        }
+
+        /// <summary>The device ids and keys the servers' handshake has issued, as "id key" lines.</summary>
+        public string[] IssuedDevices()
+        {
+            string file = Path.Combine(m_dataFolder, "devices.txt");
+            return File.Exists(file) ? File.ReadAllLines(file) : new string[0];
         }
     }
 

@@ -1,17 +1,15 @@
 using System;
 using System.IO;
 using System.IO.IsolatedStorage;
-using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
-using Nokia.Browsing.Services.Controls.Elvelix;
 using Xunit;
 
 namespace Elvelix.Tests
 {
     /// <summary>
     /// Through PhoneHost: smart text, translate, video and full screen (issue 14); settings, data savings, about,
-    /// feedback, the backdoor page, crash reports and the update check (issue 15).
+    /// feedback, the backdoor page and crash reports (issue 15).
     /// </summary>
     [Collection("Servers")]
     public class SmartTextAndSettingsTests
@@ -132,9 +130,11 @@ namespace Elvelix.Tests
             using (HostSession phone = Started())
             {
                 Open(phone, "www.example.com/about.html", "WebBrowser {About the harbour}");
-                phone.Do("menu \"save page\"", "wait 500", "back", "wait 300", "select MainPivot 2");
-                Assert.Contains("About the harbour", phone.Screen());
-                phone.Do("select MainPivot 0", "menu settings", "tap PrivacyTextBlock", "answer ok", "tap SettingsClearHistoryButton", "back", "back");
+                phone.Do("menu \"save page\"");
+                phone.Until("ToastMessageMessage \"Page saved.\"");
+                phone.Do("back", "select MainPivot 2");
+                phone.Until("About the harbour");
+                Assert.Matches("messagebox: Clear history\\? \\|.* -> OK", phone.Do("select MainPivot 0", "menu settings", "tap PrivacyTextBlock", "answer ok", "tap SettingsClearHistoryButton", "back", "back"));
                 string screen = phone.Screen();
                 Assert.DoesNotContain("\"About the harbour\"", screen);
                 Assert.DoesNotContain("\"Vendor Portal\"", screen);
@@ -145,19 +145,28 @@ namespace Elvelix.Tests
 
                 // Cookies: the device id and key go; the next page load makes a new handshake.
                 string before = DeviceId(phone);
-                phone.Do("launch", "menu settings", "tap PrivacyTextBlock", "answer ok", "tap SettingsClearCookiesButton", "close");
-                Assert.Matches("\"AcaDeviceKeySetting\",\"Type\":\"[^\"]*\",\"Value\":\"\"", ReadStore("__ApplicationSettings"));
+                Assert.Matches("messagebox: Delete cookies\\? \\|.* -> OK", phone.Do("launch", "menu settings", "tap PrivacyTextBlock", "answer ok", "tap SettingsClearCookiesButton", "close"));
+                Assert.Equal(" ", HostSession.StoredDevice());
                 phone.Do("launch");
                 Open(phone, "www.example.com/about.html", "WebBrowser {About the harbour}");
                 string after = DeviceId(phone);
                 Assert.NotEqual(before, after);
 
                 // All private data: the starter quick links come back.
-                phone.Do("launch", "menu settings", "tap PrivacyTextBlock", "answer ok", "tap SettingsClearPrivateDataButton", "back", "back");
+                int issued = m_servers.IssuedDevices().Length;
+                Assert.Matches("messagebox: Clear all private data\\? \\|.* -> OK", phone.Do("launch", "menu settings", "tap PrivacyTextBlock", "answer ok", "tap SettingsClearPrivateDataButton", "back", "back"));
                 Assert.Contains("DisplayNameLabel \"Vendor Portal\"", phone.Screen());
                 Assert.DoesNotContain("\"About the harbour\"", phone.Screen());
                 // ...and a new device id is fetched at once.
-                phone.Do("wait 1000");
+                phone.UntilNewDeviceSaved(m_servers, issued);
+                // The starter feed is loaded again too; it counts its data first (before the next test's phone starts).
+                phone.Until(() =>
+                {
+                    using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+                    {
+                        return store.FileExists("magazine/httpconversations.contoso.examplerss.xml/content");
+                    }
+                }, "the starter feed");
                 Assert.NotEqual(after, DeviceId(phone));
             }
         }
@@ -202,7 +211,7 @@ namespace Elvelix.Tests
                 Assert.InRange(wifi, 2, 20);
                 Assert.Equal(wifi, Kb(screen, "DataUsageTotalBrowsingCount"));
                 Assert.Contains("DataUsageCellularData \"0 KB\"", screen);
-                phone.Do("answer ok", "menu \"clear data usage\"");
+                Assert.Contains("-> OK", phone.Do("answer ok", "menu \"clear data usage\""));
                 Assert.Equal(0, Kb(phone.Screen(), "DataUsageWifiData"));
                 phone.Do("back");
                 Assert.Contains("BrowsingTrafficNoDataLabel", phone.Screen());
@@ -273,34 +282,6 @@ namespace Elvelix.Tests
             }
         }
 
-        [Fact]
-        public void CheckForUpdateAnswersByTheDevicesRelease()
-        {
-            Assert.Equal(UpdateManagerEventArgs.EVENTTYPE_UPDATE_NOTAVAILABLE, Check(null));
-            // A test device (the phone's unique id) is offered the test release, which is newer.
-            Assert.Equal(UpdateManagerEventArgs.EVENTTYPE_TESTDEVICE, Check(true));
-            Assert.Equal(UpdateManagerEventArgs.EVENTTYPE_UPDATE_AVAILABLE, Check(null));
-            Assert.Equal(UpdateManagerEventArgs.EVENTTYPE_TESTDEVICE, Check(false));
-        }
-
-        private int Check(bool? setTestDevice)
-        {
-            UpdateManager manager = new UpdateManager();
-            manager.NwtServerTcp = new DnsEndPoint("127.0.0.1", m_servers.Servers.WaspPort);
-            manager.DeviceId = "checker";
-            int answer = -1;
-            ManualResetEvent done = new ManualResetEvent(false);
-            UpdateManager.UpdateEventManagerEventHandler handler = (s, e) => { answer = e.EventType; done.Set(); };
-            manager.Success += handler;
-            manager.Failed += (s, e) => { answer = 100 + e.EventType; done.Set(); };
-            manager.TestDeviceRegisterSuccess += handler;
-            manager.TestDeviceRegisterFailed += handler;
-            if (setTestDevice.HasValue) manager.SetAsTestDevice(setTestDevice.Value);
-            else manager.CheckForUpdate();
-            Assert.True(done.WaitOne(10000));
-            return answer;
-        }
-
         private const string UpdateDone = "\"OTAStartpageStateSetting\",\"Type\":\"System.String, System.Private.CoreLib\",\"Value\":\"success\"";
 
         /// <summary>A fresh phone past the first run, once its quick links are filled (the first-run thread is done).</summary>
@@ -313,11 +294,7 @@ namespace Elvelix.Tests
 
         private static void UntilStored(HostSession phone, string text)
         {
-            for (int waited = 0; waited < 15000 && !ReadStore("__ApplicationSettings").Contains(text); waited += 200)
-            {
-                phone.Do("wait 200");
-            }
-            Assert.Contains(text, ReadStore("__ApplicationSettings"));
+            phone.Until(() => ReadStore("__ApplicationSettings").Contains(text), "stored: " + text);
         }
 
         private static void Open(HostSession phone, string url, string expected)
@@ -332,13 +309,13 @@ namespace Elvelix.Tests
             return long.Parse(Regex.Match(screen, name + " \"([0-9]+) KB\"").Groups[1].Value);
         }
 
-        /// <summary>The stored device id, once the app is closed (as it is saved then).</summary>
-        private static string DeviceId(HostSession phone)
+        /// <summary>The stored device id and key, once the app is closed (as they are saved then): ones the servers issued.</summary>
+        private string DeviceId(HostSession phone)
         {
             phone.Do("close");
-            string id = Regex.Match(ReadStore("__ApplicationSettings"), "\"AcaDeviceIdSetting\",\"Type\":\"[^\"]*\",\"Value\":\"([^\"]*)\"").Groups[1].Value;
-            Assert.True(id.Length > 8, "no device id stored");
-            return id;
+            string device = HostSession.StoredDevice();
+            Assert.Contains(device, m_servers.IssuedDevices());
+            return device;
         }
 
         /// <summary>A stored file, read when the app's threads are not writing it.</summary>

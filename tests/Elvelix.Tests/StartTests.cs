@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.IO.IsolatedStorage;
-using System.Linq;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Elvelix.Tests
@@ -21,6 +19,7 @@ namespace Elvelix.Tests
         [Fact]
         public void FirstLaunchThenRelaunch()
         {
+            int issued = m_servers.IssuedDevices().Length;
             using (HostSession phone = new HostSession(m_servers.Servers))
             {
                 string screen = phone.Screen();
@@ -28,25 +27,20 @@ namespace Elvelix.Tests
                 phone.Do("tap accept");
                 Assert.Contains("TipsPopupControl", phone.Screen());
                 phone.Do("tap next", "tap next", "tap next", "tap done");
-                phone.Do("wait 7000");
-                screen = phone.Screen();
+                screen = phone.Until("DisplayNameLabel \"Vendor Portal\"");
                 Assert.DoesNotContain("popup", screen);
-                foreach (string link in new[] { "Vendor Portal", "Facebook", "Twitter", "Youtube", "Wikipedia", "Windows Live", "Yahoo" })
+                foreach (string link in new[] { "Facebook", "Twitter", "Youtube", "Wikipedia", "Windows Live", "Yahoo" })
                 {
                     Assert.Contains("DisplayNameLabel \"" + link + "\"", screen);
                 }
 
-                // In the background: the device-ID handshake, the blacklist and the starter feed.
+                // In the background: the blacklist, the starter feed and the device-ID handshake.
+                phone.Until(() => Stored("bwlists/magazine-domain-blacklist") && Stored("magazine/httpconversations.contoso.examplerss.xml/content"),
+                    "blacklist and starter feed");
+                phone.UntilNewDeviceSaved(m_servers, issued);
                 Assert.Contains("badcert", ReadStore("bwlists/magazine-domain-blacklist"));
-                using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
-                {
-                    Assert.NotEmpty(store.GetDirectoryNames("magazine/*"));
-                }
-
                 phone.Do("close");
-                string settings = ReadStore("__ApplicationSettings");
-                Assert.Matches("\"AcaDeviceIdSetting\",\"Type\":\"[^\"]*\",\"Value\":\"[^\"]{8,}\"", settings);
-                Assert.Matches("\"AcaDeviceKeySetting\",\"Type\":\"[^\"]*\",\"Value\":\"[^\"]{8,}\"", settings);
+                Assert.Contains(HostSession.StoredDevice(), m_servers.IssuedDevices());
                 phone.Do("launch");
                 screen = phone.Screen();
                 Assert.DoesNotContain("EulaPopupControl", screen);
@@ -63,6 +57,14 @@ namespace Elvelix.Tests
                 Assert.Contains("UnsupportedDevicePopupControl", screen);
                 Assert.DoesNotContain("EulaPopupControl", screen);
                 Assert.DoesNotContain("MainPivot", screen);
+            }
+        }
+
+        private static bool Stored(string path)
+        {
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                return store.FileExists(path);
             }
         }
 

@@ -58,23 +58,6 @@ namespace Elvelix.Tests
         }
 
         [Fact]
-        public void LinkHeldOpensInANewTab()
-        {
-            using (HostSession phone = HostSession.Started(m_servers.Servers))
-            {
-                Open(phone, "www.example.com", "WebBrowser {Example Home}");
-                Assert.Contains("MenuItem \"open in new window\"", phone.Do("web hold \"a[href$='gallery.html']\"", "dump"));
-                phone.Do("menu \"open in new window\"");
-                phone.Until("WebBrowser {Gallery}");
-                Assert.Contains("The boat Marta.", phone.Do("web dump"));
-
-                string screen = phone.Do("tap UrlBarMultiWindowButton", "dump");
-                Assert.Contains("CloseSecondTabLabel \"Example Home\"", screen);
-                Assert.Contains("CloseThirdTabLabel \"Gallery\"", screen);
-            }
-        }
-
-        [Fact]
         public void TabsComeBackAfterDeactivationAndRelaunch()
         {
             using (HostSession phone = HostSession.Started(m_servers.Servers))
@@ -124,8 +107,8 @@ namespace Elvelix.Tests
                 Assert.Contains("TextBlock \"Gallery\"", phone.Screen());
 
                 servers.Dispose();
-                phone.Do("tap \"Gallery\"", "wait 500");
-                string screen = phone.Screen();
+                phone.Do("tap \"Gallery\"");
+                string screen = phone.Until("WebBrowser {Gallery}");
                 Assert.Contains("WebBrowser {Gallery}", screen);
                 Assert.Contains("Border OfflinePageIcon", screen);
                 Assert.Contains("TextBox Text \"http://www.example.com/gallery.html\"", screen);

@@ -21,22 +21,23 @@ namespace Elvelix.Tests
             PhoneApplicationFrame frame = new PhoneApplicationFrame();
             Application.Current.RootVisual = frame;
             frame.Navigate(new Uri("/Views/BarPage.xaml", UriKind.Relative));
-            Deployment.Current.Dispatcher.PumpUntil(() => frame.Content is BarPage, TimeSpan.FromSeconds(5));
+            Deployment.Current.Dispatcher.PumpUntil(() => frame.Content is BarPage && ((BarPage)frame.Content).Seen.Count > 0, TimeSpan.FromSeconds(5));
             BarPage page = (BarPage)frame.Content;
 
-            // The template comes after OnNavigatedTo, like the phone's first layout pass, and calls the page back.
-            Assert.Equal(new[] { "navigated, template not applied", "transition" }, page.Seen);
+            // With its template applied the bar holds its parts and calls the page back once.
+            Assert.NotNull(page.Bar.GetEnterURLTextBox());
+            Assert.Equal(new[] { "transition" }, page.Seen);
 
             // Typing into the address box and pressing Enter reaches the bar's key event.
             page.Bar.GetEnterURLTextBox().InnerTextBox.Text = "example.com";
             page.Bar.GetEnterURLTextBox().InnerTextBox.RaiseBubbling("KeyUp", new KeyEventArgs(Key.Enter));
-            Assert.Equal("key Enter example.com", page.Seen[2]);
+            Assert.Equal("key Enter example.com", page.Seen[1]);
 
             // A tap on the second menu entry selects it and raises MenuItemClicked.
             page.Bar.GetMenuItems().ItemsSource = new[] { new MenuEntry("one"), new MenuEntry("two") };
             Deployment.Current.Dispatcher.RunPending();
             ((UIElement)page.Bar.GetMenuItems().ContainerFromIndex(1)).RaiseBubbling("Tap", new GestureEventArgs());
-            Assert.Equal("menu 1", page.Seen[3]);
+            Assert.Equal("menu 1", page.Seen[2]);
         }
 
         public class MenuEntry

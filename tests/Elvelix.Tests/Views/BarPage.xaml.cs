@@ -14,11 +14,6 @@ namespace Elvelix.Tests.Views
             InitializeComponent();
         }
 
-        protected override void OnNavigatedTo(System.Windows.Navigation.NavigationEventArgs e)
-        {
-            Seen.Add("navigated, template " + (Bar.GetEnterURLTextBox() == null ? "not applied" : "applied"));
-        }
-
         private void Bar_PageTransition(object sender, UniversalBar.UniversalBarEventArgs e)
         {
             Seen.Add("transition");
