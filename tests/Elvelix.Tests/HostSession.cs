@@ -84,6 +84,15 @@ namespace Elvelix.Tests
             }
         }
 
+        /// <summary>Whether the phone's isolated storage holds the file.</summary>
+        public static bool Stored(string path)
+        {
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                return store.FileExists(path);
+            }
+        }
+
         /// <summary>
         /// Lets the phone run until the app has saved the device key that the servers issued last, after the issued first
         /// ones (the app's threads outlive a close, so a save must be over before the next test's phone starts).

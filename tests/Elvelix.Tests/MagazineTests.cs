@@ -90,13 +90,13 @@ namespace Elvelix.Tests
                 screen = phone.Screen();
                 Assert.DoesNotContain("TitleLabel \"Conversations\"", screen);
                 Assert.Contains("TitleLabel \"Example News\"", screen);
-                Assert.False(Exists(StarterFolder + "content"));
+                Assert.False(HostSession.Stored(StarterFolder + "content"));
 
                 Assert.Contains("Delete all magazines? | All magazines will be removed. -> OK", phone.Do("answer ok", "menu \"delete all magazines\""));
                 screen = phone.Screen();
                 Assert.DoesNotContain("MagazineTile", screen);
                 Assert.Contains("NoMagazineMessage", screen);
-                Assert.False(Exists(NewsFolder + "content"));
+                Assert.False(HostSession.Stored(NewsFolder + "content"));
             }
         }
 
@@ -225,7 +225,7 @@ namespace Elvelix.Tests
         {
             foreach (string folder in folders)
             {
-                phone.Until(() => Exists(folder + "content"), folder);
+                phone.Until(() => HostSession.Stored(folder + "content"), folder);
             }
             if (!phone.Screen().Contains("(MainPage)")) phone.Do("wait 300", "menu home");
             phone.Do("select MainPivot 1");
@@ -242,14 +242,6 @@ namespace Elvelix.Tests
             {
                 // Being written.
                 return false;
-            }
-        }
-
-        private static bool Exists(string path)
-        {
-            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
-            {
-                return store.FileExists(path);
             }
         }
 

@@ -160,13 +160,7 @@ namespace Elvelix.Tests
                 // ...and a new device id is fetched at once.
                 phone.UntilNewDeviceSaved(m_servers, issued);
                 // The starter feed is loaded again too; it counts its data first (before the next test's phone starts).
-                phone.Until(() =>
-                {
-                    using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
-                    {
-                        return store.FileExists("magazine/httpconversations.contoso.examplerss.xml/content");
-                    }
-                }, "the starter feed");
+                phone.Until(() => HostSession.Stored("magazine/httpconversations.contoso.examplerss.xml/content"), "the starter feed");
                 Assert.NotEqual(after, DeviceId(phone));
             }
         }

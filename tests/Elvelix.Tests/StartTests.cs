@@ -35,7 +35,7 @@ namespace Elvelix.Tests
                 }
 
                 // In the background: the blacklist, the starter feed and the device-ID handshake.
-                phone.Until(() => Stored("bwlists/magazine-domain-blacklist") && Stored("magazine/httpconversations.contoso.examplerss.xml/content"),
+                phone.Until(() => HostSession.Stored("bwlists/magazine-domain-blacklist") && HostSession.Stored("magazine/httpconversations.contoso.examplerss.xml/content"),
                     "blacklist and starter feed");
                 phone.UntilNewDeviceSaved(m_servers, issued);
                 Assert.Contains("badcert", ReadStore("bwlists/magazine-domain-blacklist"));
@@ -57,14 +57,6 @@ namespace Elvelix.Tests
                 Assert.Contains("UnsupportedDevicePopupControl", screen);
                 Assert.DoesNotContain("EulaPopupControl", screen);
                 Assert.DoesNotContain("MainPivot", screen);
-            }
-        }
-
-        private static bool Stored(string path)
-        {
-            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
-            {
-                return store.FileExists(path);
             }
         }
 
