@@ -80,18 +80,21 @@ namespace Elvelix.Tests
                 phone.Do("web tap \"a[href$='form.html']\"");
                 Assert.Contains("TextBox Text \"http://www.example.com/form.html\"", phone.Until("WebBrowser {Forms}"));
 
-                phone.Do("web type \"input[name=q]\" fresh fish", "web tap \"input[name=go]\"");
-                phone.Until("WebBrowser {Form received}");
-                string result = phone.Do("web dump");
+                // Fills in and sends the shown form; returns what the server received.
+                Func<string[], string> send = commands =>
+                {
+                    phone.Do(commands);
+                    phone.Until("WebBrowser {Form received}");
+                    return phone.Do("web dump");
+                };
+                string result = send(new[] { "web type \"input[name=q]\" fresh fish", "web tap \"input[name=go]\"" });
                 Assert.Contains("Method: GET", result);
                 Assert.Contains("q = fresh fish", result);
                 Assert.Contains("day = sat", result);
 
                 phone.Do("back");
                 phone.Until("WebBrowser {Forms}");
-                phone.Do("web type \"input[name=name]\" Ada", "web type \"textarea\" Nice boats", "web tap \"input[name=news]\"", "web tap \"input[name=send]\"");
-                phone.Until("WebBrowser {Form received}");
-                result = phone.Do("web dump");
+                result = send(new[] { "web type \"input[name=name]\" Ada", "web type \"textarea\" Nice boats", "web tap \"input[name=news]\"", "web tap \"input[name=send]\"" });
                 Assert.Contains("Method: POST", result);
                 Assert.Contains("name = Ada", result);
                 Assert.Contains("comment = Nice boats", result);
@@ -100,9 +103,7 @@ namespace Elvelix.Tests
                 // A second tap clears the box again.
                 phone.Do("back");
                 phone.Until("WebBrowser {Forms}");
-                phone.Do("web type \"input[name=name]\" Bo", "web tap \"input[name=news]\"", "web tap \"input[name=news]\"", "web tap \"input[name=send]\"");
-                phone.Until("WebBrowser {Form received}");
-                result = phone.Do("web dump");
+                result = send(new[] { "web type \"input[name=name]\" Bo", "web tap \"input[name=news]\"", "web tap \"input[name=news]\"", "web tap \"input[name=send]\"" });
                 Assert.Contains("name = Bo", result);
                 Assert.DoesNotContain("news", result);
             }

@@ -117,7 +117,7 @@ namespace Elvelix.Tests
                 string device = HostSession.StoredDevice();
                 Assert.NotEqual(old.Split(' ')[0], device.Split(' ')[0]);
                 Assert.Contains(device, m_servers.IssuedDevices());
-                Assert.InRange((long)Setting("AcaDeviceOffsetSetting"), -120000L, 120000L);
+                Assert.InRange((long)HostSession.Setting("AcaDeviceOffsetSetting"), -120000L, 120000L);
             }
         }
 
@@ -128,7 +128,7 @@ namespace Elvelix.Tests
             {
                 Open(phone, "www.example.com", "WebBrowser {Example Home}");
             }
-            string key = (string)Setting("AcaDeviceKeySetting");
+            string key = (string)HostSession.Setting("AcaDeviceKeySetting");
             // Launched again on servers that never gave the stored key: the kept tab is refused and handshakes.
             using (Servers servers = Servers.Start(new ServerSettings()))
             using (HostSession phone = new HostSession(servers, reset: false))
@@ -136,7 +136,7 @@ namespace Elvelix.Tests
                 phone.Do("tap UrlBarMultiWindowButton", "tap SecondWindowThumbnail");
                 phone.Until("WebBrowser {Example Home}");
             }
-            Assert.NotEqual(key, (string)Setting("AcaDeviceKeySetting"));
+            Assert.NotEqual(key, (string)HostSession.Setting("AcaDeviceKeySetting"));
         }
 
         [Fact]
@@ -206,7 +206,7 @@ namespace Elvelix.Tests
                 phone.Until("ToastMessageMessage \"File saved to SkyDrive.\"");
                 Assert.StartsWith("Visitor notes", File.ReadAllText(saved));
                 phone.Do("close");
-                Assert.True((long)Setting("TotalSkydriveDataUsedSetting") > 0);
+                Assert.True((long)HostSession.Setting("TotalSkydriveDataUsedSetting") > 0);
             }
         }
 
@@ -235,8 +235,8 @@ namespace Elvelix.Tests
                 }
                 Assert.True(onPhone.Length > 1000);
                 Assert.Equal(File.ReadAllBytes(saved), onPhone);
-                Assert.True((long)Setting("TotalImageDownloadDataUsedSetting") > 0);
-                Assert.True((long)Setting("TotalSkydriveDataUsedSetting") > 0);
+                Assert.True((long)HostSession.Setting("TotalImageDownloadDataUsedSetting") > 0);
+                Assert.True((long)HostSession.Setting("TotalSkydriveDataUsedSetting") > 0);
             }
         }
 
@@ -246,17 +246,7 @@ namespace Elvelix.Tests
             phone.Until(shown);
         }
 
-
-        /// <summary>A stored app setting, read after the app has closed.</summary>
-        private static object Setting(string key)
-        {
-            IsolatedStorageSettings.Unload();
-            IsolatedStorageSettings settings = IsolatedStorageSettings.ApplicationSettings;
-            object value = settings.Contains(key) ? settings[key] : null;
-            IsolatedStorageSettings.Unload();
-            return value;
-        }
-
+        /// <summary>Stores an app setting while the app is closed.</summary>
         private static void Store(string key, object value)
         {
             IsolatedStorageSettings.Unload();

@@ -120,12 +120,18 @@ namespace Elvelix.Tests
         /// </summary>
         public static string StoredDevice()
         {
+            byte[] id = (byte[])Setting("AcaDeviceIdSetting");
+            return (id == null ? "" : Encoding.UTF8.GetString(ProtectedData.Unprotect(id, null))) + " " + (string)Setting("AcaDeviceKeySetting");
+        }
+
+        /// <summary>One of the app's stored settings (null when it has none), read afresh from its file.</summary>
+        public static object Setting(string key)
+        {
             IsolatedStorageSettings.Unload();
             IsolatedStorageSettings settings = IsolatedStorageSettings.ApplicationSettings;
-            byte[] id = settings.Contains("AcaDeviceIdSetting") ? ProtectedData.Unprotect((byte[])settings["AcaDeviceIdSetting"], null) : new byte[0];
-            string key = settings.Contains("AcaDeviceKeySetting") ? (string)settings["AcaDeviceKeySetting"] : "";
+            object value = settings.Contains(key) ? settings[key] : null;
             IsolatedStorageSettings.Unload();
-            return Encoding.UTF8.GetString(id) + " " + key;
+            return value;
         }
 
         public void Dispose()
