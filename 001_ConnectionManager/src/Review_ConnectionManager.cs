@@ -240,7 +240,10 @@ namespace ConnectionManager
 			// AsyncState holds the WebRequestData passed in StartRequest.
 			WebRequestData state = (WebRequestData)async.AsyncState;
 			state.webRequest.Abort();
-			activeRequests.Remove(state);
+			lock (activeRequests)
+			{
+				activeRequests.Remove(state);
+			}
 
 			// Fills the freed slot from the queue.
 			runRequests();
@@ -248,16 +251,22 @@ namespace ConnectionManager
 
 		public void Stop(WebRequestData x)
 		{
-			if (!requestQueue.Remove(x))
+			lock (requestQueue)
 			{
-				try
+				lock (activeRequests)
 				{
-					x.webRequest.Abort();
-					activeRequests.Remove(x);
-				}
-				catch
-				{
+					if (!requestQueue.Remove(x))
+					{
+						try
+						{
+							x.webRequest.Abort();
+							activeRequests.Remove(x);
+						}
+						catch
+						{
 
+						}
+					}
 				}
 			}
 		}

@@ -111,6 +111,55 @@ namespace Elvelix.Tests
             Assert.DoesNotContain("t1c", started);
         }
 
+        [Fact]
+        public void RequestsFinishedOnPoolThreadsWhileOthersAreQueuedAllRun()
+        {
+            // Each request's response callback ends it with Remove on a pool thread, as the clients do, while this thread
+            // queues more. A port nobody listens on answers each request at once with a refusal.
+            TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            int port = ((IPEndPoint)closed.LocalEndpoint).Port;
+            closed.Stop();
+            ConnectionManager.ConnectionManager cm = new ConnectionManager.ConnectionManager();
+            List<Exception> errors = new List<Exception>();
+            int finished = 0;
+            for (int i = 0; i < 5000; i++)
+            {
+                HttpWebRequest r = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + port + "/" + i);
+                cm.AddToQueue(new WebRequestData
+                {
+                    webRequest = r,
+                    priority = i % 8,
+                    callback = ar =>
+                    {
+                        try
+                        {
+                            try
+                            {
+                                r.EndGetResponse(ar);
+                            }
+                            catch (WebException)
+                            {
+                            }
+                            cm.Remove(ar);
+                        }
+                        catch (Exception e)
+                        {
+                            lock (errors) errors.Add(e);
+                        }
+                        Interlocked.Increment(ref finished);
+                    }
+                });
+            }
+            DateTime end = DateTime.UtcNow.AddSeconds(30);
+            while (Volatile.Read(ref finished) < 5000 && DateTime.UtcNow < end)
+            {
+                Thread.Sleep(20);
+            }
+            Assert.Empty(errors);
+            Assert.Equal(5000, Volatile.Read(ref finished));
+        }
+
         private static string[] Sorted(List<string> started, int firstSorted)
         {
             List<string> head = started.GetRange(0, firstSorted);
