@@ -31,10 +31,11 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
                     {
                         if (_classInstance == null)
                         {
-                            _classInstance = new ClientSideDv2xhtmlInject();
-                            // The file is read before the getter returns, so GetInject never sees
-                            // an unread instance on this path.
-                            _classInstance.ReadFile();
+                            // The file is read before the instance is published, so a thread that
+                            // skips the lock never sees an unread instance.
+                            ClientSideDv2xhtmlInject instance = new ClientSideDv2xhtmlInject();
+                            instance.ReadFile();
+                            _classInstance = instance;
                         }
                     }
                 }

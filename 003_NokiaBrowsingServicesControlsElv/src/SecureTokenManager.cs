@@ -134,6 +134,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
             catch (Exception)
             {
                 connectionManager.Stop((int)ConnectionManager.ConnectionManager.RequestType.TokenRequest);
+                NotifyFailure(this, "");
             }
         }
 
@@ -156,6 +157,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
             catch (Exception)
             {
                 connectionManager.Stop((int)ConnectionManager.ConnectionManager.RequestType.TokenRequest);
+                NotifyFailure(this, "");
             }
         }
 
@@ -194,16 +196,20 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
                         }
 
 
-                        // The clock value is raised only when present; without it the updater's
-                        // count never reaches zero.
+                        // The clock value is raised only when present; without it the request is
+                        // reported as failed, so the updater's count still ends at zero.
                         if (newDeviceUTC != null)
                         {
                             UpdateDeviceUTC(this, newDeviceUTC);
                         }
+                        else
+                        {
+                            NotifyFailure(this, "");
+                        }
                         break;
-                    // A non-200 status raises no event and no failure, so waiting callers are
-                    // never told.
+                    // Another 2xx status is reported as a failure, so waiting callers are told.
                     default:
+                        NotifyFailure(this, "");
                         break;
                 }
             }

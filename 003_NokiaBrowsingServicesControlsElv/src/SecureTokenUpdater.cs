@@ -42,10 +42,10 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
             secureTokenManager.UpdateDeviceKey += new SecureTokenManager.SecureTokenManagerEventHandler(UpdateNewDeviceKey);
             secureTokenManager.UpdateDeviceUTC += new SecureTokenManager.SecureTokenManagerEventHandler(UpdateNewDeviceUTC);
             secureTokenManager.NotifyFailure += new SecureTokenManager.SecureTokenManagerEventHandler(SecureRequestFailed);
-            secureTokenManager.RequestSecureToken(connectionManager);
-            // The count is set after the request is queued; three matches the id, key and clock
-            // events.
+            // The count is set before the request is queued, so an answer or failure that comes at
+            // once is counted; three matches the id, key and clock events.
             secureRequestAwaitingResponse = 3;
+            secureTokenManager.RequestSecureToken(connectionManager);
         }
 
         public void UpdateNewDeviceId(Object sender, String aData)

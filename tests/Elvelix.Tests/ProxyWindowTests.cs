@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO.IsolatedStorage;
 using System.Net;
+using System.Net.Sockets;
 using System.Windows;
 using System.Windows.Input;
 using Microsoft.Phone.Controls;
@@ -152,6 +153,33 @@ namespace Elvelix.Tests
             Shown(window, "Example News");
             window.DeleteTab(1);
             Assert.Equal(new List<int> { 0 }, window.GetWindowIDs());
+        }
+
+        [Fact]
+        public void LoadsAndDownloadsThatGetNoReplyFail()
+        {
+            ProxyWindowDV2XHTML window = NewWindow(4);
+            WebBrowser browser = window.GetWebBrowser();
+            Load(window, "http://www.example.com/", "Example Home");
+            Shown(window, "Example Home");
+
+            // An address without a scheme cannot be signed for the proxy: the load fails.
+            window.Navigate(new Uri("www.example.com/about.html", UriKind.Relative));
+            Assert.True(Pump(() => Count("failed") == 1), string.Join(", ", m_seen));
+
+            // A proxy that refuses the connection: the load fails, and so does saving the shown picture.
+            TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            window.ProxyServerTCP = new DnsEndPoint("127.0.0.1", ((IPEndPoint)closed.LocalEndpoint).Port);
+            closed.Stop();
+            window.Navigate(new Uri("http://www.example.com/about.html"));
+            Assert.True(Pump(() => Count("failed") == 2), string.Join(", ", m_seen));
+            Assert.True(browser.Hold("img[data-dv-img='0']"));
+            Assert.True(Pump(() => ContextMenuService.OpenMenu != null));
+            ((MenuItem)ContextMenuService.OpenMenu.Items[0]).RaiseBubbling("Tap", new GestureEventArgs());
+            Assert.True(Pump(() => Count("image downloaded") == 1), string.Join(", ", m_seen));
+            Assert.Equal("image downloaded False 0", m_seen.FindLast(s => s.StartsWith("image downloaded")));
+            Assert.Equal(1, Count("navigated"));
         }
 
         [Fact]

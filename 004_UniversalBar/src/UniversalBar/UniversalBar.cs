@@ -977,9 +977,10 @@ namespace UniversalBar
                     break;
 
                 case MENU_ITEMS:
-                    // The 174 threshold is tested first, so any downward drag over 174 from the
-                    // menu lands on the entry bar.
-                    if (Math.Abs(e.VerticalChange) > VISIBLE_TO_MENU_DIFFERENTIAL && e.VerticalChange > 0)
+                    // A downward drag over 174 from the menu lands on the entry bar, unless full
+                    // screen is enabled and the drag is over 369, which goes to full screen.
+                    if (Math.Abs(e.VerticalChange) > VISIBLE_TO_MENU_DIFFERENTIAL && e.VerticalChange > 0
+                        && !(fullScreenEnabled && e.VerticalChange > MENU_TO_FULLSCREEN_DIFFERENTIAL))
                     {
                         ToEntryBarViewable();
                     }

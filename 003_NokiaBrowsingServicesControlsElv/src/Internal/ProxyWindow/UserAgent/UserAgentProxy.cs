@@ -423,13 +423,6 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Internal.ProxyWindow.UserAgen
         /// </summary>
         private void Navigate()
         {
-            // Prev URI can be used in 'Device ID Handshake'
-            if (!string.IsNullOrWhiteSpace(m_reqAddress) 
-                && (m_reqAddress != "https://htdocs/device_ID"))
-            {
-                prevURI = new Uri(m_reqAddress);
-            }
-
             PayloadData = new Payload();
             m_chunkDataStream = new MemoryStream();
             m_uncompressedStream = new MemoryStream();
@@ -519,6 +512,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Internal.ProxyWindow.UserAgen
                 // Response state from the previous request is cleared, so its headers cannot be
                 // mistaken for this reply's. -1 marks the uncompressed size as unknown.
                 m_responseHttpHeaderContentType = "";
+                m_responseHttpHeaderContentLength = 0;
                 m_responseHttpHeaderContentLocation = "";
                 m_responseHttpHeaderTransferEncoding = "";
                 m_responseHttpHeaderGarbeviaEventType = "";
@@ -543,6 +537,15 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Internal.ProxyWindow.UserAgen
                 m_isConfirmResponse = false;
                 m_isPromptResponse = false;
                 m_isConfirmBadCertificateResponse = false;
+
+                // Prev URI can be used in 'Device ID Handshake'. It is read here, after m_userStopped
+                // is cleared, so an address the Uri class cannot read, such as one without a scheme,
+                // is reported as failure "NAV-01" instead of thrown to the caller.
+                if (!string.IsNullOrWhiteSpace(m_reqAddress) 
+                    && (m_reqAddress != "https://htdocs/device_ID"))
+                {
+                    prevURI = new Uri(m_reqAddress);
+                }
 
                 // A handshake request is treated as proxy authentication when its reply headers
                 // are processed.
@@ -789,8 +792,15 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Internal.ProxyWindow.UserAgen
                 {
                     return;
                 }
+                // A request that got no reply (timeout, DNS failure, refused connection) is reported
+                // as failed, unless Stop or a newer request has replaced it.
                 if (ex.Response == null)
                 {
+                    if (((ResponseState)asynchronousResult.AsyncState).requestId == currentRequestId)
+                    {
+                        WebClientClose();
+                        CommonProcessRequestFailed("WCRC-02: " + ex.Message);
+                    }
                     return;
                 }
                 // Error statuses that carry a response are handled by status code. 407 and 401
