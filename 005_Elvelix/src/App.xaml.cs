@@ -677,7 +677,11 @@ namespace Elvelix
                 PhoneApplicationService.Current.State["CurrentURL"] = string.Empty;
                 PhoneApplicationService.Current.State["CurrentTitle"] = Labels.DefaultTabTitle;
                 PhoneApplicationService.Current.State["CurrentProxyWindowId"] = -1;
-                PhoneApplicationService.Current.State["NextAvailableProxyWindowId"] = 0;
+                // Restored tabs with none active (a blank tab is not saved) keep the next free id.
+                if (!PhoneApplicationService.Current.State.ContainsKey("NextAvailableProxyWindowId"))
+                {
+                    PhoneApplicationService.Current.State["NextAvailableProxyWindowId"] = 0;
+                }
 
             }
         }

@@ -923,7 +923,7 @@ namespace Elvelix
                     return;
                 }
                 AnalyticsUtils.LogEvent("Explore Tile Tapped", null);
-                NavigationService.Navigate(new Uri("/Views/WebBrowserPage.xaml" + "?urlToLoad=" + passedData.Url, UriKind.Relative));
+                NavigationService.Navigate(new Uri("/Views/WebBrowserPage.xaml" + "?urlToLoad=" + Uri.EscapeDataString(passedData.Url), UriKind.Relative));
             }
         }
 
@@ -1244,13 +1244,13 @@ namespace Elvelix
                 App.AppSettings.secureTokenUpdater = new SecureTokenUpdater(new DnsEndPoint(App.AppSettings.AcaHostName, Convert.ToInt32(App.AppSettings.AcaRequestPort)), new DnsEndPoint(App.AppSettings.AcaHostName, Convert.ToInt32(App.AppSettings.AcaSecureRequestPort)), App.GetConnectionManager());
                 Thread DBThread = new Thread(new ThreadStart(App.AppSettings.secureTokenUpdater.requestSecureToken));
                 DBThread.Name = "GetSecureToken";
-                DBThread.Start();
-                // Subscribes right after the thread starts. Each handler removes itself after its
-                // first value, so each subscription fires only once.
+                // Subscribes before the thread starts, so a fast reply is not missed. Each handler
+                // removes itself after its first value, so each subscription fires only once.
                 App.AppSettings.secureTokenUpdater.NewDeviceId += new SecureTokenUpdater.SecureTokenUpdaterEventHandler(UpdateNewDeviceIdEvent);
                 App.AppSettings.secureTokenUpdater.NewDeviceKey += new SecureTokenUpdater.SecureTokenUpdaterEventHandler(UpdateNewDeviceKeyEvent);
                 App.AppSettings.secureTokenUpdater.NewDeviceUTC += new SecureTokenUpdater.SecureTokenUpdaterEventHandler(UpdateNewDeviceUtcEvent);
                 App.AppSettings.secureTokenUpdater.NewDeviceUpdateComplete += new SecureTokenUpdater.SecureTokenUpdaterEventHandler(SecureIdRequestPending); 
+                DBThread.Start();
             }
         }
 
@@ -1673,7 +1673,7 @@ namespace Elvelix
         {
             AnalyticsUtils.LogEvent("New Tab Created from Quick Links", null);
             var menuItem = sender as Microsoft.Phone.Controls.MenuItem;
-            NavigationService.Navigate(new Uri("/Views/WebBrowserPage.xaml?urlToLoadInNewWindow=" + (menuItem.DataContext as VisitedItem).Url, UriKind.Relative));
+            NavigationService.Navigate(new Uri("/Views/WebBrowserPage.xaml?urlToLoadInNewWindow=" + Uri.EscapeDataString((menuItem.DataContext as VisitedItem).Url), UriKind.Relative));
         }
 
         private void magazineList_Loaded(object sender, RoutedEventArgs e)

@@ -211,6 +211,22 @@ namespace Elvelix.Tests
         }
 
         [Fact]
+        public void QuickLinkAddressesKeepTheirQuery()
+        {
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
+            {
+                // The first page load brings the start page package; its search quick link has a query of two parameters.
+                Open(phone, "www.example.com", "WebBrowser {Example Home}");
+                phone.Until(() => "success".Equals(HostSession.Setting("OTAStartpageStateSetting")), "the start page package");
+                phone.Do("back", "tap \"Search\"");
+                Assert.Contains("TextBox Text \"http://www.bing.com/search?form=start&q=harbour\"", phone.Until("WebBrowser {harbour - Search}"));
+                phone.Do("menu \"home\"", "hold \"Search\"");
+                Assert.Contains("urlToLoadInNewWindow=http%3A%2F%2Fwww.bing.com%2Fsearch%3Fform%3Dstart%26q%3Dharbour", phone.Do("menu \"open in new window\""));
+                phone.Until("WebBrowser {harbour - Search}");
+            }
+        }
+
+        [Fact]
         public void LoadsAreCountedInTheDataSavings()
         {
             using (HostSession phone = HostSession.Started(m_servers.Servers))

@@ -230,6 +230,10 @@ namespace Elvelix.Tests
                 Open(phone, "www.example.com/about.html", "WebBrowser {About the harbour}");
                 // The first page load brings the start page package.
                 UntilStored(phone, UpdateDone);
+                // A quick link of the package, visited, stays when the package is unpacked again (below).
+                Open(phone, "conversations.contoso.example", "WebBrowser {Conversations}");
+                phone.Until("Border RefreshPage");
+                phone.Do("back");
                 // The code opens the backdoor from the main page's address bar.
                 phone.Do("back", "type EnterURLTextBox " + Constants.BackdoorPageEntryKey, "key EnterURLTextBox Enter");
                 string screen = phone.Screen();

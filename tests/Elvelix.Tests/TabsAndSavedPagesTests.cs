@@ -90,6 +90,14 @@ namespace Elvelix.Tests
                 Assert.Contains("Welcome to the example harbour town site.", phone.Do("web dump"));
                 phone.Do("tap UrlBarMultiWindowButton", "tap ThirdWindowThumbnail");
                 phone.Until("WebBrowser {Gallery}");
+
+                // Closed on a blank new tab (not kept, so no kept tab is active): back again, a new tab takes an id of its own.
+                phone.Do("tap UrlBarMultiWindowButton", "tap AddNewWindowIndicator", "close", "launch", "tap UrlBarMultiWindowButton", "tap AddNewWindowIndicator");
+                Open(phone, "www.example.com/about.html", "WebBrowser {About the harbour}");
+                screen = phone.Do("tap UrlBarMultiWindowButton", "dump");
+                Assert.Contains("CloseSecondTabLabel \"Example Home\"", screen);
+                Assert.Contains("CloseThirdTabLabel \"Gallery\"", screen);
+                Assert.Contains("CloseFourthTabLabel \"About the harbour\"", screen);
             }
         }
 

@@ -358,6 +358,9 @@ namespace Elvelix.Models
                             InitialAccessCount = queryInner.First().AccessCount - queryInner.First().InitialAccessCount;
                             foreach (VisitedItem vIt in queryInner)
                                 VisitedItems.DeleteOnSubmit(vIt);
+                            // Submitted here, so AddVisitedItem below does not find the old row
+                            // by its domain and skip the insert.
+                            SubmitChanges();
                         }
 
                         // The view count is the JSON order plus any earned views, and the initial
@@ -585,9 +588,9 @@ namespace Elvelix.Models
 
                 foreach (TileItem item in query)
                 {
-                    // A tile counts as in use when its navigation uri contains the tile code as
-                    // text. This is a substring test, so code 1 also matches a uri holding 12.
-                    ShellTile matchingTile = ShellTile.ActiveTiles.FirstOrDefault(y => y.NavigationUri.ToString().Contains(Convert.ToString(item.TileCode)));
+                    // A tile counts as in use when its navigation uri ends with its tile code as
+                    // CreatePinnedSiteTile writes it, so code 1 does not match a uri holding 12.
+                    ShellTile matchingTile = ShellTile.ActiveTiles.FirstOrDefault(y => y.NavigationUri.ToString().EndsWith("loadTileCode=" + Convert.ToString(item.TileCode)));
                     if (matchingTile == null)
                     {
                         // deleteTileItem submits each delete on its own, so the rows are removed

@@ -109,11 +109,9 @@ namespace Elvelix.Models
             {
                 if (magazineAccessCount != value)
                 {
-                    // Notifies "AccessCount", not "MagazineAccessCount", so listeners must match
-                    // the shorter name.
-                    NotifyPropertyChanging("AccessCount");
+                    NotifyPropertyChanging("MagazineAccessCount");
                     magazineAccessCount = value;
-                    NotifyPropertyChanged("AccessCount");
+                    NotifyPropertyChanged("MagazineAccessCount");
                 }
             }
         }

@@ -22,11 +22,9 @@ namespace Elvelix.Models
             {
                 if (title != value)
                 {
-                    // The notified name is lowercase "title", not "Title"; a listener matching on
-                    // the property name will not see this change.
-                    NotifyPropertyChanging("title");
+                    NotifyPropertyChanging("Title");
                     title = value;
-                    NotifyPropertyChanged("title");
+                    NotifyPropertyChanged("Title");
                 }
             }
         }
@@ -123,11 +121,9 @@ namespace Elvelix.Models
             {
                 if (rssOrder != value)
                 {
-                    // Notifies "Order" rather than "RssOrder", so a listener filtering on the
-                    // property name must use "Order".
-                    NotifyPropertyChanging("Order");
+                    NotifyPropertyChanging("RssOrder");
                     rssOrder = value;
-                    NotifyPropertyChanged("Order");
+                    NotifyPropertyChanged("RssOrder");
                 }
             }
         }
@@ -166,10 +162,9 @@ namespace Elvelix.Models
             {
                 if (updated != value)
                 {
-                    // Lowercase "updated" is notified here, not "Updated".
-                    NotifyPropertyChanging("updated");
+                    NotifyPropertyChanging("Updated");
                     updated = value;
-                    NotifyPropertyChanged("updated");
+                    NotifyPropertyChanged("Updated");
                 }
             }
         }

@@ -149,9 +149,7 @@ namespace Elvelix.Models
                 {
                     NotifyPropertyChanging("Handler");
                     _handler = value;
-                    // The change event names "canBeDeleted", not "Handler", so a binding to
-                    // Handler is not refreshed.
-                    NotifyPropertyChanged("canBeDeleted");
+                    NotifyPropertyChanged("Handler");
                 }
             }
         }

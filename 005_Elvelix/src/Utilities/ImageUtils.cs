@@ -147,10 +147,12 @@ namespace Elvelix.Utilities
             using (var iso = IsolatedStorageFile.GetUserStoreForApplication())
             {
                 // CreateFile overwrites an existing file of the same name.
-                IsolatedStorageFileStream strimi = iso.CreateFile(name);
-                WriteableBitmap j = new WriteableBitmap(img);
-                j.SaveJpeg(strimi, j.PixelWidth, j.PixelHeight, 0, 85);
-                strimi.Close();
+                using (IsolatedStorageFileStream strimi = iso.CreateFile(name))
+                {
+                    WriteableBitmap j = new WriteableBitmap(img);
+                    j.SaveJpeg(strimi, j.PixelWidth, j.PixelHeight, 0, 85);
+                    strimi.Close();
+                }
             }
             return;
         }

@@ -157,11 +157,13 @@ namespace Elvelix.Utilities
         {
             try
             {
-                IsolatedStorageFile isoFile = IsolatedStorageFile.GetUserStoreForApplication();
-                // CreateDirectory also succeeds when the folder exists and creates missing parent
-                // folders. Only the two exceptions caught below become false, and others reach the
-                // caller.
-                isoFile.CreateDirectory(name);
+                using (IsolatedStorageFile isoFile = IsolatedStorageFile.GetUserStoreForApplication())
+                {
+                    // CreateDirectory also succeeds when the folder exists and creates missing parent
+                    // folders. Only the two exceptions caught below become false, and others reach the
+                    // caller.
+                    isoFile.CreateDirectory(name);
+                }
                 return true;
             }
             catch (IsolatedStorageException)

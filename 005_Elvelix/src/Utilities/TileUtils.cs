@@ -79,9 +79,9 @@ namespace Elvelix.Utilities
             int duplicateCode = App.GetDBContext().TileItemExists(url);
             if (duplicateCode != -1)
             {
-                // A plain substring check, so code 1 also matches tiles whose code contains a 1,
-                // such as 12.
-                ShellTile tileToDelete = ShellTile.ActiveTiles.FirstOrDefault(x => ((Uri)x.NavigationUri).ToString().Contains(Convert.ToString(duplicateCode)));
+                // The whole code at the end of the uri, so code 1 does not match a tile whose code
+                // is 12.
+                ShellTile tileToDelete = ShellTile.ActiveTiles.FirstOrDefault(x => ((Uri)x.NavigationUri).ToString().EndsWith("loadTileCode=" + Convert.ToString(duplicateCode)));
                 if (tileToDelete != null)
                 {
                     tileToDelete.Delete();

@@ -186,6 +186,11 @@ namespace Elvelix.Utilities
                                 break;
                             }
                         }
+                        else
+                        {
+                            // An empty part, as in "1.2.3.", is no address.
+                            return false;
+                        }
                     }
                 }
             }
@@ -201,12 +206,17 @@ namespace Elvelix.Utilities
         /// <returns></returns>
         public static bool TextFilterUrls(string search, string value)
         {
-            if (value != null)
+            Uri uri;
+            // A value that is not an absolute address does not match.
+            if (value != null && Uri.TryCreate(value, UriKind.Absolute, out uri))
             {
-                // Compare domains
+                // Compare domains; a host with no dot is compared whole
                 string domain;
-                domain = new Uri(value).Host;
-                domain = domain.Substring(0, domain.LastIndexOf("."));
+                domain = uri.Host;
+                if (domain.LastIndexOf(".") != -1)
+                {
+                    domain = domain.Substring(0, domain.LastIndexOf("."));
+                }
                 if (domain.Contains(search))
                 {
                     return true;
@@ -300,7 +310,10 @@ namespace Elvelix.Utilities
                         email.To = string.Empty;
                         email.Subject = "Nokia Elvelix auto-generated problem report";
                         email.Body = contents;
-                        SafeDeleteFile(IsolatedStorageFile.GetUserStoreForApplication());
+                        using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+                        {
+                            SafeDeleteFile(store);
+                        }
                         email.Show();
                     }
                 }
@@ -310,7 +323,10 @@ namespace Elvelix.Utilities
             }
             finally
             {
-                SafeDeleteFile(IsolatedStorageFile.GetUserStoreForApplication());
+                using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+                {
+                    SafeDeleteFile(store);
+                }
             }
         }
 

@@ -32,7 +32,7 @@ namespace Elvelix.Views
         {
             base.OnNavigatedTo(e);
             // Screen name is recorded for analytics events logged from this page.
-            AnalyticsUtils.UpdateCurrentScreen("Image quality settings");
+            AnalyticsUtils.UpdateCurrentScreen("About");
         }
 
         private void PhoneApplicationPage_Loaded(object sender, RoutedEventArgs e)

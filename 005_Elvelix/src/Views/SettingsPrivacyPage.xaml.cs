@@ -173,11 +173,10 @@ namespace Elvelix.Views
                // update the key
                App.AppSettings.secureTokenUpdater = new SecureTokenUpdater(new DnsEndPoint(App.AppSettings.AcaHostName, Convert.ToInt32(App.AppSettings.AcaRequestPort)), 
                    new DnsEndPoint(App.AppSettings.AcaHostName, Convert.ToInt32(App.AppSettings.AcaSecureRequestPort)), App.GetConnectionManager());
-               // The token request starts before its handlers are attached below, so a very fast
-               // reply could be missed.
+               // The token request starts only after its handlers are attached below, so a very
+               // fast reply is not missed.
                Thread t = new Thread(App.AppSettings.secureTokenUpdater.requestSecureToken);
                t.Name = "GetSecureToken";
-               t.Start();
 
                //stop all application requests until we have got new keys.
                if (App.ProxyWindow != null)
@@ -191,6 +190,7 @@ namespace Elvelix.Views
                App.AppSettings.secureTokenUpdater.NewDeviceKey += new SecureTokenUpdater.SecureTokenUpdaterEventHandler(this.UpdateNewDeviceKeyEvent);
                App.AppSettings.secureTokenUpdater.NewDeviceUTC += new SecureTokenUpdater.SecureTokenUpdaterEventHandler(this.UpdateNewDeviceUtcEvent);
                App.AppSettings.secureTokenUpdater.NewDeviceUpdateComplete += new SecureTokenUpdater.SecureTokenUpdaterEventHandler(this.SecureIdRequestPending);
+               t.Start();
            }
        }
 

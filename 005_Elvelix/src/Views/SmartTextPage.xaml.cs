@@ -24,12 +24,12 @@ namespace Elvelix.Views
         }
 
         /// <summary>
-        /// The finalizer calls Dispose(true), so the SmartText object may be disposed from the
+        /// The finalizer calls Dispose(false), so the SmartText object is not touched from the
         /// finalizer thread.
         /// </summary>
         ~SmartTextPage()
         {
-            this.Dispose(true);
+            this.Dispose(false);
         }
 
         protected override void OnNavigatedTo(NavigationEventArgs e)
