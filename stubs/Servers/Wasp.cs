@@ -24,6 +24,8 @@ namespace StubServers
     {
         private static readonly XNamespace Xaml = "http://schemas.microsoft.com/winfx/2006/xaml/presentation";
         private static readonly HttpClient SignInClient = new HttpClient();
+        // The largest feed picture sent inline in the magazine's reply.
+        private const int InlinePictureLimit = 8192;
 
         private readonly Servers m_servers;
         private readonly string m_testDevicesFile;
@@ -48,6 +50,9 @@ namespace StubServers
                     break;
                 case "/api/xml/tag/wp.loadMagazine":
                     await LoadMagazine(context);
+                    break;
+                case "/api/picture":
+                    await Picture(context);
                     break;
                 case "/api/xml/tag/wp.queryMagazine":
                     await QueryMagazine(context);
@@ -248,14 +253,20 @@ namespace StubServers
                     new XElement("summary", Regex.Replace(summary.Body.TextContent, @"\s+", " ").Trim()),
                     new XElement("link", ((string)item.Element("link") ?? "").Trim()));
 
-                // The item's picture: an image enclosure, else the first image of its description; sent inline.
+                // The item's picture: an image enclosure, else the first image of its description; sent inline, or, when
+                // it is too big for that or could not be fetched, as its address at the picture service for the phone to fetch.
                 XElement enclosure = item.Elements("enclosure").FirstOrDefault(e => ((string)e.Attribute("type") ?? "").StartsWith("image/"));
                 IElement img = summary.QuerySelector("img[src]");
                 string imageUrl = enclosure != null ? (string)enclosure.Attribute("url") : img != null ? img.GetAttribute("src") : null;
                 byte[] image = imageUrl != null ? await FetchImage(new Uri(feed.Item1, imageUrl)) : null;
-                if (image != null)
+                if (image != null && image.Length <= InlinePictureLimit)
                 {
                     entry.Add(new XElement("image", Convert.ToBase64String(image)));
+                }
+                else if (imageUrl != null)
+                {
+                    entry.Add(new XElement("image", new XAttribute("url", context.Request.Scheme + "://" + context.Request.Host + "/api/picture?url="
+                        + Uri.EscapeDataString(new Uri(feed.Item1, imageUrl).AbsoluteUri))));
                 }
                 channel.Add(entry);
             }
@@ -275,6 +286,14 @@ namespace StubServers
             {
                 return null;
             }
+        }
+
+        /// <summary>A feed picture that the magazine sent by its address (404 when it cannot be fetched).</summary>
+        private async Task Picture(HttpContext context)
+        {
+            Uri url;
+            byte[] image = Uri.TryCreate(context.Request.Query["url"], UriKind.Absolute, out url) ? await FetchImage(url) : null;
+            await Servers.Reply(context, image != null ? 200 : 404, image != null ? "image/jpeg" : "text/plain", image ?? Encoding.UTF8.GetBytes("Not Found"));
         }
 
         private async Task QueryMagazine(HttpContext context)

@@ -13,6 +13,7 @@ namespace Elvelix.Tests
         private const string Offer = "ToastMessageMessage \"This site can be added to your magazine.\"";
         private const string NewsFolder = "magazine/httpwww.example.comnewsfeed.xml/";
         private const string StarterFolder = "magazine/httpconversations.contoso.examplerss.xml/";
+        private const string PhotosFolder = "magazine/httpwww.example.comphotosfeed.xml/";
 
         private readonly ServersFixture m_servers;
 
@@ -74,6 +75,31 @@ namespace Elvelix.Tests
         }
 
         [Fact]
+        public void PicturesSentByAddressAreFetchedEachWholeThoughOneIsMissing()
+        {
+            using (HostSession phone = HostSession.Started(m_servers.Servers))
+            {
+                Open(phone, "www.example.com/photos/", "WebBrowser {Photos}");
+                Assert.Contains("Add www.example.com to your magazine? -> OK", AnswerOffer(phone, "ok"));
+                Magazine(phone, PhotosFolder);
+                Assert.Contains("navigated: /Views/MagazinePage.xaml", phone.Do("tap \"Photos\""));
+
+                // The phone fetches the stories' pictures itself: the missing one is passed over, the ones after it are stored
+                // as the server sent them.
+                using (System.Net.Http.HttpClient client = new System.Net.Http.HttpClient())
+                {
+                    foreach (string picture in new[] { "nets.jpg", "gulls.jpg" })
+                    {
+                        string address = "http%3A%2F%2Fwww.example.com%2Fimages%2F" + picture;
+                        byte[] served = client.GetByteArrayAsync("http://127.0.0.1:" + m_servers.Servers.WaspPort + "/api/picture?url=" + address).Result;
+                        phone.Until(() => Holds(PhotosFolder + "pictureurl=" + address, served), picture);
+                    }
+                }
+                phone.Until(() => !phone.Screen().Contains("ProgressBar"), "the progress bar hidden");
+            }
+        }
+
+        [Fact]
         public void MagazinesAreDeletedAfterTheConfirmBoxes()
         {
             using (HostSession phone = HostSession.Started(m_servers.Servers))
@@ -108,7 +134,7 @@ namespace Elvelix.Tests
                 phone.Do("select MainPivot 1");
                 phone.Until("see how");
                 Assert.Contains("navigated: /Views/AddingToMagazinePage.xaml", phone.Do("tap \"see how\""));
-                Assert.Contains("urlToLoad=http://www.contoso.example/", phone.Do("tap \"www.contoso.example\""));
+                Assert.Contains("urlToLoad=http%3A%2F%2Fwww.contoso.example%2F", phone.Do("tap \"www.contoso.example\""));
                 phone.Until("WebBrowser {Contoso}");
                 phone.Do("back", "tap \"got it\"", "select MainPivot 1", "tap MagazineTipClose");
                 Assert.DoesNotContain("MagazineTips", phone.Screen());
@@ -237,6 +263,19 @@ namespace Elvelix.Tests
             try
             {
                 return Text(path).Contains(text);
+            }
+            catch (IOException)
+            {
+                // Being written.
+                return false;
+            }
+        }
+
+        private static bool Holds(string path, byte[] data)
+        {
+            try
+            {
+                return HostSession.Stored(path) && Read(path).SequenceEqual(data);
             }
             catch (IOException)
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Text.RegularExpressions;
@@ -87,7 +88,8 @@ namespace Elvelix.Tests
             {
                 Open(phone, "www.example.com/video.html", "WebBrowser {Harbour video}");
                 Assert.Contains("image \"The harbour\": video", phone.Do("web dump"));
-                Assert.Contains("navigated: /Views/PlayVideoBrowserPage.xaml?videourl=http://www.example.com/media/harbour.mp4",
+                // The video's address reaches the player whole, its own query too.
+                Assert.Contains("navigated: /Views/PlayVideoBrowserPage.xaml?videourl=" + Uri.EscapeDataString("http://www.example.com/media/harbour.mp4?start=10&end=20"),
                     phone.Do("web tap \"img[data-dv-video]\""));
                 // The player shows once its frame has loaded.
                 phone.Until("WebBrowser PlayVideoBrowser");
@@ -100,7 +102,13 @@ namespace Elvelix.Tests
             using (HostSession phone = Started())
             {
                 Open(phone, "www.example.com/about.html", "WebBrowser {About the harbour}");
+                // Back from a page opened over it (before the load's 2 s countdown ends), the countdown starts again at 5 s;
+                // the load's no longer counts.
+                phone.Do("menu settings");
+                Stopwatch back = Stopwatch.StartNew();
+                phone.Do("back");
                 phone.Until("Grid ControlPanel [y 390]");
+                Assert.True(back.ElapsedMilliseconds >= 5000, "full screen after " + back.ElapsedMilliseconds + " ms");
                 phone.Do("tap ControlPanel");
                 string screen = phone.Screen();
                 Assert.Contains("Grid ControlPanel\n", screen.Replace("\r", ""));

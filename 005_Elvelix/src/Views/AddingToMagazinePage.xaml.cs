@@ -24,13 +24,11 @@ namespace Elvelix.Views
         private void TextBlock_Tap(object sender, GestureEventArgs e)
         {
             var item = sender as TextBlock;
-            // Brush comes from the page's resources, which look up through the app resources to
-            // find the theme accent.
-            item.Foreground = (System.Windows.Media.Brush)Resources["PhoneAccentBrush"];
+            // Brush comes from the app resources, which hold the theme accent.
+            item.Foreground = (System.Windows.Media.Brush)Application.Current.Resources["PhoneAccentBrush"];
             var url = item.Tag.ToString();
-            // The URL from the tag is appended without encoding, so any '&' or '#' in it is read
-            // as part of this page's query.
-            NavigationService.Navigate(new Uri("/Views/WebBrowserPage.xaml?urlToLoad=" + url, UriKind.Relative));
+            // The URL from the tag is escaped, so any '&' or '#' in it stays in the value.
+            NavigationService.Navigate(new Uri("/Views/WebBrowserPage.xaml?urlToLoad=" + Uri.EscapeDataString(url), UriKind.Relative));
         }
 
         private void TipsContinueButton_Tap(object sender, GestureEventArgs e)

@@ -113,7 +113,7 @@ namespace Elvelix.Views
             RssFeedItem item = feeds.items[0];
             RssItem[] rss;
             App.GetMagazineDBContext().GetAllRssItems(out rss, "descending", "itemId");
-            var rssQuery = from RssItem rssItem in rss.AsQueryable<RssItem>() where rssItem.Url.StartsWith("rss:" + urlStr) select rssItem;
+            var rssQuery = from RssItem rssItem in rss.AsQueryable<RssItem>() where rssItem.Url.StartsWith("rss:" + urlStr + "content:") select rssItem;
             Grid titleGrid = new Grid();
 
             // "Images/Tiles/rssTile.png" is the default tile, so only a feed with its own tile
@@ -292,7 +292,7 @@ namespace Elvelix.Views
                     RssFeed feedData = MagazineUtils.LoadMagazineContent(rssContentPath, 10);
                     RssItem[] rss;
                     App.GetMagazineDBContext().GetAllRssItems(out rss, "descending", "itemId");
-                    var rssQuery = from RssItem rssItem in rss.AsQueryable<RssItem>() where rssItem.Url.StartsWith("rss:" + urlStr) select rssItem;
+                    var rssQuery = from RssItem rssItem in rss.AsQueryable<RssItem>() where rssItem.Url.StartsWith("rss:" + urlStr + "content:") select rssItem;
                     if (rssQuery.Count() == 1)
                     {
                         feedData.rssUrl = rssQuery.First().RssUrl;
@@ -718,6 +718,21 @@ namespace Elvelix.Views
                 }
                 catch (Exception)
                 {
+                    // An image that cannot be queued is dropped and the next one is tried. The list
+                    // is empty here when the page was left meanwhile.
+                    if (backgroundImages.Count > 0)
+                    {
+                        backgroundImages.RemoveAt(0);
+                    }
+                    if (--itemsLoading <= 0)
+                    {
+                        Deployment.Current.Dispatcher.BeginInvoke(
+                            () =>
+                            {
+                                ProgressBar.Visibility = Visibility.Collapsed;
+                            });
+                    }
+                    GetImages();
                 }
             }
         }
@@ -764,6 +779,8 @@ namespace Elvelix.Views
                             ProgressBar.Visibility = Visibility.Collapsed;
                         });
                 }
+                // A failed image does not stop the ones queued after it.
+                GetImages();
             }
         }
 
@@ -794,6 +811,7 @@ namespace Elvelix.Views
             }
             catch (Exception)
             {
+                itemsLoading--;
                 Deployment.Current.Dispatcher.BeginInvoke(
                     () =>
                     {
@@ -803,11 +821,11 @@ namespace Elvelix.Views
                             ProgressBar.Visibility = Visibility.Collapsed;
                         }
                     });
-            }
 
-            // Each finished or failed download starts the next one, so images are fetched one
-            // after another, never in parallel.
-            GetImages();
+                // Each finished (in ProcessResponse) or failed download starts the next one, so
+                // images are fetched one after another, never in parallel.
+                GetImages();
+            }
         }
 
         private void ProcessResponse(Int64 clen, BackgroundImage bimg)

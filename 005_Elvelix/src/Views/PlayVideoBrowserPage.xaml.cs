@@ -60,7 +60,7 @@ namespace Elvelix.Views
             src += "<body style=\"background-color: #000000;\">\r\n";
             // The URL is attribute-encoded so quotes or angle brackets in it cannot end the src
             // attribute early. The onload Notify call is what drives ScriptNotify.
-            src += "<iframe style=\"position:fixed;width:100%;height:100%;background-color: #000000;\"  id=\"ytplayer\" onload=\"window.external.Notify('loaded');\" frameborder=\"0\" src=\"" + EncodeAttributeValue(playMe) + "\" \r\n";
+            src += "<iframe style=\"position:fixed;width:100%;height:100%;background-color: #000000;\"  id=\"ytplayer\" onload=\"window.external.Notify('loaded');\" frameborder=\"0\" src=\"" + EncodeAttributeValue(playMe) + "\"></iframe>\r\n";
             src += "</body>\r\n";
             src += "</html>\r\n"; 
 

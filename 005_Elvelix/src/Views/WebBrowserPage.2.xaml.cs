@@ -83,7 +83,7 @@ namespace Elvelix.Views
             }
             // The handler unsubscribes so that a later token update does not reload the same URL a
             // second time.
-            App.AppSettings.secureTokenUpdater.NewDeviceId -= UpdateDeviceIdCompleteEvent;
+            App.AppSettings.secureTokenUpdater.NewDeviceUpdateComplete -= UpdateDeviceIdCompleteEvent;
         }
 
         protected override void OnNavigatedFrom(NavigationEventArgs e)

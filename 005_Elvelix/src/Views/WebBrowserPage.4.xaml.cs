@@ -240,9 +240,9 @@ namespace Elvelix.Views
             if (webLength == -1)
             {
                 // A length of -1 means the uncompressed size is unknown, so the load is counted as
-                // uncompressed. The +2 keeps dataLength <= webLength true, so the savings branch
-                // still records it. For example, dataLength 10 gives webLength 12.
-                webLength = dataLength + 2;
+                // uncompressed. Equal lengths keep dataLength <= webLength true, so the savings
+                // branch still records it, with no saving.
+                webLength = dataLength;
             }
             else 
             {
@@ -450,8 +450,8 @@ namespace Elvelix.Views
                 string imagePath = null;
                 if (null != e.Feed.items[0].image)
                 {
-                    // The first item's image comes as Base64 and is written to storage. A failed
-                    // write is ignored, and the tile path still points to that file.
+                    // The first item's image comes as Base64 and is written to storage. After a failed
+                    // write the tile uses the bundled default picture.
                     byte[] imageBytes = System.Convert.FromBase64String(e.Feed.items[0].image);
                     imagePath = MagazineUtils.GetMagazineFirstTileImageFilePath(e.Feed.rssUrl);
                     try
@@ -460,6 +460,7 @@ namespace Elvelix.Views
                     }
                     catch
                     {
+                        imagePath = "Images/Tiles/rssTile.png";
                     }
                 }
                 else

@@ -113,8 +113,8 @@ namespace Elvelix.Views
 
         public void ProxyWindowPlayVideoEvent(object sender, ProxyWindowEventArgs e)
         {
-            // The video URL is appended as it stands, without escaping.
-            NavigationService.Navigate(new Uri("/Views/PlayVideoBrowserPage.xaml?videourl=" + e.videoUrl, UriKind.Relative));
+            // The video URL is escaped, so its own query and fragment stay in the value.
+            NavigationService.Navigate(new Uri("/Views/PlayVideoBrowserPage.xaml?videourl=" + Uri.EscapeDataString(e.videoUrl), UriKind.Relative));
         }
 
         #endregion
@@ -124,13 +124,13 @@ namespace Elvelix.Views
         {
             AnalyticsUtils.LogEvent("Smart Text Opened", null);
 
-            // Escaped before truncating, so the 128-character cap counts encoded characters; a cut
-            // can fall inside a %XX sequence.
-            string encodedLocation = Uri.EscapeUriString(smartTextSelectedText);
+            // The 128-character cap counts encoded characters; the text is shortened before it is
+            // escaped, so no cut falls inside a %XX sequence.
+            string encodedLocation = Uri.EscapeDataString(smartTextSelectedText);
             string truncatedLocation = encodedLocation;
-            if (encodedLocation.Length > 128)
+            for (int length = smartTextSelectedText.Length; truncatedLocation.Length > 128; length--)
             {
-                truncatedLocation = encodedLocation.Substring(0, 128);
+                truncatedLocation = Uri.EscapeDataString(smartTextSelectedText.Substring(0, length - 1));
             }
             NavigationService.Navigate(new Uri("/Views/SmartTextPage.xaml?text=" + truncatedLocation, UriKind.Relative));
 
@@ -194,11 +194,11 @@ namespace Elvelix.Views
         
         private void LoadingTick(object sender, EventArgs e)
         {
-            // Float steps of 0.005 seldom land exactly on 0.3f, so the reset to 0.25 may never
-            // happen.
+            // Float steps of 0.005 seldom land exactly on 0.3f, so the reset to 0.25 comes once the
+            // value reaches it.
             m_loadingValue += 0.005f;
 
-            if(m_loadingValue == 0.3f)
+            if(m_loadingValue >= 0.3f)
                 m_loadingValue = 0.25f;
         }
         #endregion
@@ -253,9 +253,12 @@ namespace Elvelix.Views
 
                 if (query.StartsWith("?code="))
                 {
-                    // The 6 skips the "?code=" prefix; anything after it, such as further
-                    // parameters, stays in code.
+                    // The 6 skips the "?code=" prefix; further parameters after an '&' are
+                    // dropped and the value is decoded.
                     var code = query.Substring(6);
+                    if (code.IndexOf('&') >= 0)
+                        code = code.Substring(0, code.IndexOf('&'));
+                    code = Uri.UnescapeDataString(code);
                     App.AppSettings.WindowsLiveAuthCode = code;
 
                     WindowsLiveLoginProgressBar.IsIndeterminate = false;

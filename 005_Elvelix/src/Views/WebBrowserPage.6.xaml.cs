@@ -203,10 +203,9 @@ SecureRequestPanel = ((System.Windows.Controls.Border)(this.FindName("SecureRequ
                 bool hasMagazineProperties = App.GetMagazineDBContext().GetMagazineProperties(e.ContentLocation, out magazineState, out visitCount);
                 RssItem[] rssItems;
                 App.GetMagazineDBContext().GetAllRssItems(out rssItems, "descending", "itemId");
-                // The feed counts as saved only when exactly one stored item URL starts with
-                // "rss:" plus this page's address. Zero matches or two or more matches both count
-                // as unsaved.
-                bool isFeedSaved = rssItems.AsQueryable().Where(item => item.Url.StartsWith("rss:" + e.ContentLocation)).Count() == 1;
+                // The feed counts as saved when a stored item URL starts with "rss:" plus this
+                // page's address.
+                bool isFeedSaved = rssItems.AsQueryable().Where(item => item.Url.StartsWith("rss:" + e.ContentLocation)).Count() >= 1;
 
                 // Adding to the magazine is enabled only for states 1 and 3.
                 if (magazineState == 1 || magazineState == 3)

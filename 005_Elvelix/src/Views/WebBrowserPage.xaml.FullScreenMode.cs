@@ -40,13 +40,14 @@ namespace Elvelix.Views
         }
 
         /// <summary>
-        /// Drops any existing timer reference and starts a fresh one-shot timer; 5000 ms by default
-        /// before going full screen.
+        /// Stops any existing timer and starts a fresh one-shot timer; 5000 ms by default before
+        /// going full screen.
         /// </summary>
         private void StartFullScreenVisibilityTimer(int delay=5000)
         {
             if (null != fullscreenVisibilityTimer)
             {
+                fullscreenVisibilityTimer.Stop();
                 fullscreenVisibilityTimer = null;
             }
 

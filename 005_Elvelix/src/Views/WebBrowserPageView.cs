@@ -507,9 +507,8 @@ namespace Elvelix.Views
                     this.UniversalBar.PageTransitionEventArgs = new UniversalBar.UniversalBarEventArgs( true, arg, false );
                 }
             }
-            // This key is checked even on Back navigation, unlike its neighbours. The final true
-            // argument asks for the URL to open in a new window.
-            if ( NavigationContext.QueryString.TryGetValue( "urlToLoadInNewWindow", out arg ) )
+            // The final true argument asks for the URL to open in a new window.
+            if ( NavigationContext.QueryString.TryGetValue( "urlToLoadInNewWindow", out arg ) && e.NavigationMode != NavigationMode.Back )
             {
                 if ( !string.IsNullOrWhiteSpace( arg ) )
                 {
