@@ -51,7 +51,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
 
             httpRequest = (HttpWebRequest)WebRequest.Create(
                 new Uri("http://" + NwtServerTcp.Host + ":" + NwtServerTcp.Port +
-                "/api/xml/tag/wp.loadMagazine?userId=" + DeviceId + "&url=" + url + "&number=" + number +
+                "/api/xml/tag/wp.loadMagazine?userId=" + DeviceId + "&url=" + Uri.EscapeDataString(url) + "&number=" + number +
                 "&lang=" + CultureInfo.CurrentCulture.Name + "&reqid=" + DateTime.Now.Ticks.ToString()));
             connectionManager.AddToQueue(new
                 WebRequestData
@@ -68,7 +68,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
         {
             httpRequest = (HttpWebRequest)WebRequest.Create(
                 new Uri("http://" + NwtServerTcp.Host + ":" + NwtServerTcp.Port +
-                "/api/xml/tag/wp.queryMagazine?userId=" + DeviceId + "&url=" + url));
+                "/api/xml/tag/wp.queryMagazine?userId=" + DeviceId + "&url=" + Uri.EscapeDataString(url)));
             connectionManager.AddToQueue(new
                 WebRequestData
             {
@@ -154,6 +154,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
             }
             catch (Exception)
             {
+                connectionManager.Remove(asynchronousResult); // frees the request's slot when it failed
                 try
                 {
                     // The request is aborted by user if FeedNotRetrieved has been deactivated, so don't report error
@@ -180,10 +181,8 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
                 {
                     case HttpStatusCode.OK: // new data available
                         string cLength = webResponse.Headers["Content-Length"];
-                        if (cLength == null)
-                            return;
-
-                        contentLength = Convert.ToInt64(cLength);
+                        // Without a Content-Length the data ends with the stream
+                        contentLength = cLength != null ? Convert.ToInt64(cLength) : long.MaxValue;
 
                         Stream respStream = webResponse.GetResponseStream();
                         respStream.BeginRead(responseBuffer, 0, BUFFER_SIZE, this.WebClientResponseDataCallback, respStream);
@@ -193,6 +192,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
             }
             catch (Exception)
             {
+                connectionManager.Remove(asynchronousResult); // frees the request's slot when it failed
                 try
                 {
                     // The request is aborted by user if FeedNotRetrieved has been deactivated, so don't report error
@@ -222,9 +222,16 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
 
                 data.Write(responseBuffer, 0, bytes); // Write to memory stream
 
+                if (bytes == 0 && contentLength == long.MaxValue) // The stream has ended, and with it the data
+                    contentLength = data.Length;
+
                 if (data.Length >= contentLength) // No more data available, process it
                 {
                     ProcessResponse(contentLength);
+                }
+                else if (bytes == 0) // The stream ended before Content-Length was reached
+                {
+                    throw new EndOfStreamException();
                 }
                 else // start reading again
                 {

@@ -30,8 +30,6 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
     const string LogPrefix = "NWT - " + "SmartText" + ": ";
     const int BufferSize = 8192; // Using 8KB buffer
 
-    private readonly byte[] responseBuffer;
-    private long contentLength;
     private string searchText;
     private IAsyncResult webClientAsyncResult;
     private HttpWebRequest webClientRequest;
@@ -54,7 +52,6 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
     public SmartText(ConnectionManager.ConnectionManager cm)
     {
             connectionManager = cm;
-            responseBuffer = new byte[BufferSize];
     }
 
     public string DeviceId { get; set; }
@@ -75,9 +72,9 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
                   string url = "http://" + this.NwtServerTcp.Host;
                   if (this.NwtServerTcp.Port != 80) url += ":" + this.NwtServerTcp.Port;
                   url += "/api/xml/tag/wp.getSmartText/" +
-                                  "?userId=" + DeviceId +
-                                  "&text=" + Uri.EscapeUriString(text) +
-                                  "&service=" + Uri.EscapeUriString(service) +
+                                  "?userId=" + Uri.EscapeDataString(DeviceId) +
+                                  "&text=" + Uri.EscapeDataString(text) +
+                                  "&service=" + Uri.EscapeDataString(service) +
                                   "&lang=" + CultureInfo.CurrentCulture.Name;
 
                   webClientRequest = (HttpWebRequest)WebRequest.Create(url);
@@ -87,7 +84,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
                   data.webRequest = webClientRequest;
                   data.callback = new AsyncCallback(WebClientResponseCallback);
                   data.location = "SmartText";
-                  data.stateData = element;
+                  data.stateData = new RequestState(null, element, new MemoryStream()) { text = text }; // this request's own state
                   data.tabNumber = -5;
                   data.priority = 5;
 
@@ -123,7 +120,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
     #region Private Methods
 
     // Process Response to UI
-    private void ProcessResponse(FrameworkElement pi, MemoryStream dataStream)
+    private void ProcessResponse(FrameworkElement pi, MemoryStream dataStream, long contentLength, string text)
     {
 
         string responseString = string.Empty;
@@ -235,7 +232,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
                     // Return control...
                     SmartTextEventArgs response = new SmartTextEventArgs();
                     response.ContentLength = contentLength;
-                    response.Text = searchText;
+                    response.Text = text;
                     response.UI = lb;
                     response.ContentPanel = contentPanel;
 
@@ -244,7 +241,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
                         this.Success(this, response);
                     }
                   }
-                  catch (XamlParseException exc)
+                  catch (Exception exc)
                   {
                         SmartTextEventArgs response = new SmartTextEventArgs();
                         response.ContentLength = contentLength;
@@ -263,7 +260,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
         catch (Exception exc)
         {
             SmartTextEventArgs response = new SmartTextEventArgs();
-            response.Text = this.searchText;
+            response.Text = text;
 
             if (this.Failed != null)
             {
@@ -301,10 +298,9 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
     /// that references a pending request for a response.</param>
     private void WebClientResponseCallback(IAsyncResult asynchronousResult)
     {
+            RequestState rs = (RequestState)((WebRequestData)asynchronousResult.AsyncState).stateData;
             try
             {
-                FrameworkElement XAMLUIElement = (FrameworkElement)((WebRequestData)asynchronousResult.AsyncState).stateData;
-
                 HttpWebResponse response = (HttpWebResponse)((WebRequestData)asynchronousResult.AsyncState).webRequest.EndGetResponse(asynchronousResult);
                 
                 connectionManager.Remove(asynchronousResult);
@@ -313,21 +309,23 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
                 if (statusCode == HttpStatusCode.OK)
                 {
                     string rsp = response.Headers["Content-Length"];
-                    if (rsp == null) {
-                        return;
-                    }
+                    // Without a Content-Length the data ends with the stream
+                    rs.contentLength = rsp != null ? Convert.ToInt64(rsp) : long.MaxValue;
 
-                    contentLength = Convert.ToInt64(rsp);
-
-                    // Pass the stream, element and buffer to the converter state
-                    RequestState rs = new RequestState(response.GetResponseStream(), XAMLUIElement, new MemoryStream());
-                    rs.responseStream.BeginRead(this.responseBuffer, 0, BufferSize, new AsyncCallback(WebClientResponseDataCallback), rs);
+                    // Pass the stream to the converter state
+                    rs.responseStream = response.GetResponseStream();
+                    rs.responseStream.BeginRead(rs.buffer, 0, BufferSize, new AsyncCallback(WebClientResponseDataCallback), rs);
+                }
+                else
+                {
+                    throw new WebException(response.StatusDescription); // no result to show
                 }
             }
             catch (Exception exc)
             {
+                connectionManager.Remove(asynchronousResult); // frees the request's slot when it failed
                 SmartTextEventArgs response = new SmartTextEventArgs();
-                response.Text = this.searchText;
+                response.Text = rs.text;
 
                 if (this.Failed != null)
                 {
@@ -343,34 +341,41 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
     /// that references a pending request for a response.</param>
     private void WebClientResponseDataCallback(IAsyncResult asynchronousResult)
     {
+            RequestState rs = (RequestState)asynchronousResult.AsyncState;
             try
             {
-                Stream stream = ((RequestState)asynchronousResult.AsyncState).responseStream;
+                Stream stream = rs.responseStream;
 
-                FrameworkElement element = ((RequestState)asynchronousResult.AsyncState).element;
+                FrameworkElement element = rs.element;
 
-                MemoryStream data = ((RequestState)asynchronousResult.AsyncState).data;
+                MemoryStream data = rs.data;
                 int read = stream.EndRead(asynchronousResult);
 
                 // Write the bytes to the data stream - need this to save content. NOTE: max stream length is 2GB anyway..
-                data.Write(this.responseBuffer, 0, read);
+                data.Write(rs.buffer, 0, read);
+
+                if (read == 0 && rs.contentLength == long.MaxValue) // The stream has ended, and with it the data
+                    rs.contentLength = data.Length;
 
                 // Read the next block if we have more to read, otherwise convert the response
-                if (data.Length >= this.contentLength)
+                if (data.Length >= rs.contentLength)
                 {
-                    this.ProcessResponse(element, data);
+                    this.ProcessResponse(element, data, rs.contentLength, rs.text);
+                }
+                else if (read == 0) // The stream ended before Content-Length was reached
+                {
+                    throw new EndOfStreamException();
                 }
                 else
                 {
                     // Pass the stream and buffer to the converter state
-                    RequestState rs = new RequestState(stream, element, data);
-                    rs.responseStream.BeginRead(this.responseBuffer, 0, BufferSize, new AsyncCallback(WebClientResponseDataCallback), rs);
+                    rs.responseStream.BeginRead(rs.buffer, 0, BufferSize, new AsyncCallback(WebClientResponseDataCallback), rs);
                 }
             }
             catch (Exception exc)
             {
                 SmartTextEventArgs response = new SmartTextEventArgs();
-                response.Text = this.searchText;
+                response.Text = rs.text;
 
                 if (this.Failed != null)
                 {
@@ -397,6 +402,9 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
         public Stream responseStream;
         public FrameworkElement element;
         public MemoryStream data;
+        public readonly byte[] buffer = new byte[BufferSize]; // each request reads into its own buffer
+        public long contentLength;
+        public string text;
 
         public RequestState(Stream s, FrameworkElement e, MemoryStream d)
         {

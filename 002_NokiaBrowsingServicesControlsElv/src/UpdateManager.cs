@@ -10,9 +10,6 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
     {
         private const int BufferSize = 8192;
         private const string LogPrefix = "NWT - UpdateManager: ";
-        private readonly byte[] responseBuffer;
-        private int contentLength;
-        private MemoryStream data;
         private HttpWebRequest webClientRequest;
         
         public delegate void UpdateEventManagerEventHandler(object sender, UpdateManagerEventArgs e);
@@ -42,8 +39,6 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
         /// </summary>
         public UpdateManager()
         {
-            this.data = new MemoryStream();
-            this.responseBuffer = new byte[BufferSize];
         }
 
         /// <summary>
@@ -88,11 +83,9 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
                     var location = watcher.Position;
                     var lat = location.Location.Latitude;
                     // Three decimals rounds the coordinate to roughly a hundred metres of
-                    // latitude, so 60.16952 is sent as "60.170". The format follows the current
-                    // culture, so the decimal separator may be a comma, which then collides with
-                    // the comma between the two values.
-                    var lat2 = lat.ToString("0.000");
-                    var long2 = location.Location.Longitude.ToString("0.000");
+                    // latitude, so 60.16952 is sent as "60.170", always with a decimal point.
+                    var lat2 = lat.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture);
+                    var long2 = location.Location.Longitude.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture);
                     pos = lat2 + "," + long2;
                     // Stop runs only when TryStart succeeded. On a failed start or a thrown
                     // exception the watcher is left as it is.
@@ -105,8 +98,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
 
             try
             {
-                // The device id bytes are Base64 encoded and put into the query without escaping,
-                // so any '+', '/' or '=' characters reach the server as they are.
+                // The device id bytes are Base64 encoded and escaped for the query.
                 var wpdui = System.Convert.ToBase64String((byte[])Microsoft.Phone.Info.DeviceExtendedProperties.GetValue("DeviceUniqueId"));
                 string url = string.Empty;
 
@@ -126,7 +118,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
                 // The same timestamp goes into the "now" query value and the x-elvelix-now header,
                 // so both must come from this one value.
                 long now = DateTime.Now.ToFileTimeUtc();
-                url += "/api/xml/tag/wp.updateManagerCheckForUpdate/?userId=" + DeviceId + "&now=" + now.ToString() + "&wpdui=" + wpdui + "&p=" + pos;
+                url += "/api/xml/tag/wp.updateManagerCheckForUpdate/?userId=" + DeviceId + "&now=" + now.ToString() + "&wpdui=" + Uri.EscapeDataString(wpdui) + "&p=" + pos;
                 MakeRequest(now, url);
             }
             catch (Exception)
@@ -164,7 +156,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
                 string v = "true";
                 if (value == false)
                     v = "false";
-                url += "/api/xml/tag/wp.updateManagerSetAsTestDevice/?userId=" + DeviceId + "&now=" + now.ToString() + "&wpdui=" + wpdui + "&v=" + v;
+                url += "/api/xml/tag/wp.updateManagerSetAsTestDevice/?userId=" + DeviceId + "&now=" + now.ToString() + "&wpdui=" + Uri.EscapeDataString(wpdui) + "&v=" + v;
                 MakeRequest(now, url);
             }
             catch (Exception)
@@ -173,15 +165,13 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
         }
 
         /// <summary>
-        /// Starts the asynchronous GET. The data buffer and the request field are replaced on every
-        /// call, so a second call made before the first one finishes takes over the shared state.
+        /// Starts the asynchronous GET. The request goes with it as its state, and its response is
+        /// read into a state of its own, so a second call may start before the first one finishes.
         /// </summary>
         private void MakeRequest(long now, string url)
         {
             try
             {
-                this.data = new MemoryStream();
-
                 this.webClientRequest = (HttpWebRequest)WebRequest.Create(url);
                 // With read buffering turned off, the body is read in chunks through BeginRead
                 // instead of being loaded into memory before the callback.
@@ -198,13 +188,13 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
             }
         }
 
-        private void ProcessResponse()
+        private void ProcessResponse(MemoryStream data)
         {
             try
             {
                 // Runs only after the byte count has reached Content-Length. Any missing element
                 // or attribute throws, and the catch below turns that into a Failed event.
-                byte[] buffer = this.data.ToArray();
+                byte[] buffer = data.ToArray();
                 string xml = Encoding.UTF8.GetString(buffer, 0, buffer.Length);
 
                 XDocument doc = XDocument.Parse(xml);
@@ -293,24 +283,20 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
         {
             try
             {
-                HttpWebResponse webResponse = (HttpWebResponse)this.webClientRequest.EndGetResponse(asynchronousResult);
+                HttpWebResponse webResponse = (HttpWebResponse)((HttpWebRequest)asynchronousResult.AsyncState).EndGetResponse(asynchronousResult);
                 
                 HttpStatusCode httpStatusCode = webResponse.StatusCode;
 
                 if (httpStatusCode == HttpStatusCode.OK)
                 {
                     string strContentLength = webResponse.Headers["Content-Length"];
-                    // Without a Content-Length header the response is dropped and no event is
-                    // raised. A status other than OK is also dropped silently.
-                    if (strContentLength == null)
-                    {
-                        return;
-                    }
+                    // Without a Content-Length header the data ends with the stream. A status
+                    // other than OK is dropped silently.
+                    RequestState state = new RequestState();
+                    state.contentLength = strContentLength != null ? Convert.ToInt32(strContentLength) : int.MaxValue;
 
-                    this.contentLength = Convert.ToInt32(strContentLength);
-
-                    Stream responseStream = webResponse.GetResponseStream();
-                    responseStream.BeginRead(this.responseBuffer, 0, BufferSize, this.WebClientResponseDataCallback, responseStream);
+                    state.responseStream = webResponse.GetResponseStream();
+                    state.responseStream.BeginRead(state.buffer, 0, BufferSize, this.WebClientResponseDataCallback, state);
 
                 }                
             }
@@ -332,18 +318,24 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
         {
             try
             {
-                Stream responseStream = (Stream)asynchronousResult.AsyncState;
-                int read = responseStream.EndRead(asynchronousResult);
-                data.Write(this.responseBuffer, 0, read);
+                RequestState state = (RequestState)asynchronousResult.AsyncState;
+                int read = state.responseStream.EndRead(asynchronousResult);
+                state.data.Write(state.buffer, 0, read);
+                if (read == 0 && state.contentLength == int.MaxValue) // The stream has ended, and with it the data
+                    state.contentLength = (int)state.data.Length;
                 // Completion is judged by the byte count against Content-Length. If the stream
-                // ends early, EndRead returns 0 and BeginRead is called again.
-                if (data.Length >= this.contentLength)
+                // ends early, EndRead returns 0 and the response fails.
+                if (state.data.Length >= state.contentLength)
                 {
-                    ProcessResponse();
+                    ProcessResponse(state.data);
+                }
+                else if (read == 0)
+                {
+                    throw new EndOfStreamException();
                 }
                 else
                 {
-                    responseStream.BeginRead(this.responseBuffer, 0, BufferSize, this.WebClientResponseDataCallback, responseStream);
+                    state.responseStream.BeginRead(state.buffer, 0, BufferSize, this.WebClientResponseDataCallback, state);
                 }
             }
             catch (Exception ex)
@@ -354,6 +346,17 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
                     this.Failed(this, e);
                 }
             }
+        }
+
+        /// <summary>
+        /// One request's response as it is read.
+        /// </summary>
+        private class RequestState
+        {
+            public Stream responseStream;
+            public readonly MemoryStream data = new MemoryStream();
+            public readonly byte[] buffer = new byte[BufferSize];
+            public int contentLength;
         }
     }
 

@@ -94,6 +94,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
             try
             {
                 this.windowId = windowId;
+                this.data.SetLength(0); // drops an earlier upload's response
                 string url;
                 // Unlike UpdateManager, there is no flag here. Https is used whenever an SSL
                 // endpoint is set, and the TCP endpoint is used only when it is null.
@@ -116,12 +117,11 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
                 url += "&pp=" + proxy.Port.ToString();
                 url += "&did=" + deviceId;
                 url += "&pid=" + pageId;
-                // The content location is form-encoded, while the auth code and filename use
-                // EscapeUriString, which leaves characters such as '&' and '+' unescaped. The
-                // other values are added to the URL as they are.
+                // The content location, the auth code and the filename are escaped; the other values
+                // are added to the URL as they are.
                 url += "&cl=" + HttpUtility.UrlEncode(contentLocation);
-                url += "&ac=" + Uri.EscapeUriString(authenticationCode);
-                url += "&fn=" + Uri.EscapeUriString(filename);
+                url += "&ac=" + Uri.EscapeDataString(authenticationCode);
+                url += "&fn=" + Uri.EscapeDataString(filename);
                 url += "&lang=" + System.Globalization.CultureInfo.CurrentCulture.Name;
 
                 this.webClientRequest = (HttpWebRequest)WebRequest.Create(url);
@@ -152,9 +152,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
         {
             try
             {
-                // The data stream is created once in the constructor and is never reset, so a
-                // second download adds its bytes after the first response and the parsing then
-                // fails.
+                // The data stream is created once in the constructor and emptied for each upload.
                 byte[] buffer = this.data.ToArray();
                 string xml = Encoding.UTF8.GetString(buffer, 0, buffer.Length);
 
@@ -222,24 +220,21 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
             try
             {
                 HttpWebResponse webResponse = (HttpWebResponse)this.webClientRequest.EndGetResponse(asynchronousResult);
-                // The entry is removed from the queue only after EndGetResponse succeeds. If it
-                // throws, the entry stays in the manager.
+                // The entry is removed from the manager here, or in the catch below if EndGetResponse throws.
                 connectionManager.Remove(asynchronousResult);
                 HttpStatusCode httpStatusCode = webResponse.StatusCode;
                 if (httpStatusCode == HttpStatusCode.OK)
                 {
                     string strContentLength = webResponse.Headers["Content-Length"];
-                    if (strContentLength == null)
-                    {
-                        return;
-                    }
-                    contentLength = System.Convert.ToInt64(strContentLength);
+                    // Without a Content-Length the data ends with the stream
+                    contentLength = strContentLength != null ? System.Convert.ToInt64(strContentLength) : long.MaxValue;
                     Stream responseStream = webResponse.GetResponseStream();
                     responseStream.BeginRead(this.responseBuffer, 0, BufferSize, this.WebClientResponseDataCallback, responseStream);
                 }
             }
             catch (Exception e)
             {
+                connectionManager.Remove(asynchronousResult);
                 WindowsLiveEventArgs ee = new WindowsLiveEventArgs();
                 ee.WindowId = this.windowId;
                 if (this.Failed != null)
@@ -257,11 +252,16 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
                 Stream responseStream = (Stream)asynchronousResult.AsyncState;
                 int read = responseStream.EndRead(asynchronousResult);
                 data.Write(this.responseBuffer, 0, read);
-                // Completion is judged by Content-Length. A body that is shorter than declared
-                // keeps the read loop going.
+                if (read == 0 && this.contentLength == long.MaxValue) // The stream has ended, and with it the data
+                    this.contentLength = data.Length;
+                // Completion is judged by Content-Length. A body that ends before it fails.
                 if (data.Length >= this.contentLength)
                 {
                         ProcessResponse();
+                }
+                else if (read == 0)
+                {
+                    throw new EndOfStreamException();
                 }
                 else
                 {

@@ -258,23 +258,6 @@ namespace StubServers
         }
 
         /// <summary>
-        /// A query value decoded without turning '+' into a space (the clients put Base64 and raw URLs in queries).
-        /// </summary>
-        internal static string RawQuery(HttpContext context, string name)
-        {
-            string query = context.Request.QueryString.Value ?? "";
-            foreach (string part in query.TrimStart('?').Split('&'))
-            {
-                int eq = part.IndexOf('=');
-                if (eq > 0 && part.Substring(0, eq) == name)
-                {
-                    return Uri.UnescapeDataString(part.Substring(eq + 1));
-                }
-            }
-            return null;
-        }
-
-        /// <summary>
         /// The request target exactly as the client sent it (path and query).
         /// </summary>
         internal static string RawTarget(HttpContext context)

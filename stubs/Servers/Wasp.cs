@@ -149,30 +149,20 @@ namespace StubServers
                 await Servers.Reply(context, 404, "text/plain", "Not Found");
                 return;
             }
-            // The client keeps the list only from a 200, so the whole list is sent every time.
-            context.Response.Headers.LastModified = File.GetLastWriteTimeUtc(file).ToString("R");
+            // The whole list, unless the client has it already (it sends the Last-Modified it has).
+            string lastModified = File.GetLastWriteTimeUtc(file).ToString("R");
+            if (context.Request.Headers["X-Last-Modified"] == lastModified)
+            {
+                context.Response.StatusCode = 304;
+                return;
+            }
+            context.Response.Headers.LastModified = lastModified;
             await Servers.Reply(context, 200, "application/json", await File.ReadAllBytesAsync(file));
         }
 
         #endregion
 
         #region Magazine
-
-        /// <summary>
-        /// The client puts the site URL into the query as it is, so it is read up to the next known parameter.
-        /// </summary>
-        private static string SiteUrl(HttpContext context, string nextParameter)
-        {
-            string query = context.Request.QueryString.Value ?? "";
-            int start = query.IndexOf("url=");
-            if (start < 0)
-            {
-                return null;
-            }
-            start += 4;
-            int end = nextParameter != null ? query.IndexOf("&" + nextParameter + "=", start) : -1;
-            return Uri.UnescapeDataString(end < 0 ? query.Substring(start) : query.Substring(start, end - start));
-        }
 
         /// <summary>
         /// Finds a site's RSS feed: the URL itself is a feed, or its page names one with link rel="alternate".
@@ -228,7 +218,7 @@ namespace StubServers
 
         private async Task LoadMagazine(HttpContext context)
         {
-            Tuple<Uri, XDocument> feed = await FindFeed(SiteUrl(context, "number"));
+            Tuple<Uri, XDocument> feed = await FindFeed(context.Request.Query["url"].ToString());
             if (feed == null)
             {
                 await ReplyXml(context, new XElement("wasp", new XElement("response", new XElement("result", "401"))));
@@ -298,7 +288,7 @@ namespace StubServers
 
         private async Task QueryMagazine(HttpContext context)
         {
-            Tuple<Uri, XDocument> feed = await FindFeed(SiteUrl(context, null));
+            Tuple<Uri, XDocument> feed = await FindFeed(context.Request.Query["url"].ToString());
             XElement response = feed == null
                 ? new XElement("response", new XElement("result", "401"))
                 : new XElement("response", new XElement("channel", new XAttribute("url", feed.Item1.AbsoluteUri)));
@@ -346,8 +336,8 @@ namespace StubServers
 
         private async Task UpdateManager(HttpContext context, string api)
         {
-            string device = Servers.RawQuery(context, "wpdui");
-            string now = Servers.RawQuery(context, "now");
+            string device = context.Request.Query["wpdui"].ToString();
+            string now = context.Request.Query["now"].ToString();
             XElement response = new XElement("response");
             int result = 0;
 
@@ -360,7 +350,7 @@ namespace StubServers
                 lock (m_testDevicesLock)
                 {
                     HashSet<string> devices = ReadTestDevices();
-                    if (Servers.RawQuery(context, "v") == "true")
+                    if (context.Request.Query["v"] == "true")
                     {
                         devices.Add(device);
                     }
@@ -418,7 +408,7 @@ namespace StubServers
             long transferred = 0;
 
             // The code is checked with the sign-in service, as a client exchanges it for an access token.
-            string code = Servers.RawQuery(context, "ac") ?? "";
+            string code = context.Request.Query["ac"].ToString();
             FormUrlEncodedContent exchange = new FormUrlEncodedContent(new Dictionary<string, string> { { "grant_type", "authorization_code" }, { "code", code } });
             HttpResponseMessage signIn = await SignInClient.PostAsync("http://127.0.0.1:" + m_servers.SignInPort + "/oauth20_token.srf", exchange);
             Uri location;
@@ -441,7 +431,7 @@ namespace StubServers
                     }
                     else
                     {
-                        string name = Path.GetFileName(Servers.RawQuery(context, "fn") ?? "");
+                        string name = Path.GetFileName(context.Request.Query["fn"].ToString());
                         if (name.Length == 0)
                         {
                             name = Path.GetFileName(file.Url.LocalPath);

@@ -1,16 +1,20 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
+using System.Xml.Linq;
 using Microsoft.Phone.Controls;
 using Nokia.Browsing.Services.Controls.Elvelix;
 using Nokia.Browsing.Services.Controls.Elvelix.Internal.ProxyWindow.UserAgent;
@@ -77,6 +81,75 @@ namespace Elvelix.Tests
             return device;
         }
 
+        /// <summary>
+        /// A server of the test's own on a port of its own: once it has taken the given number of requests, it answers each
+        /// with the pieces that answer gives for its request line, a moment apart, and closes the connection. It runs on
+        /// threads of its own, so that the clients' callbacks have the thread pool.
+        /// </summary>
+        private static DnsEndPoint Serve(int requests, Func<string, IEnumerable<byte[]>> answer)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                List<Tuple<TcpClient, string>> taken = new List<Tuple<TcpClient, string>>();
+                for (int i = 0; i < requests; i++)
+                {
+                    TcpClient client = listener.AcceptTcpClient();
+                    StringBuilder head = new StringBuilder();
+                    while (!head.ToString().EndsWith("\r\n\r\n"))
+                    {
+                        head.Append((char)client.GetStream().ReadByte());
+                    }
+                    taken.Add(Tuple.Create(client, head.ToString().Split('\r')[0]));
+                }
+                listener.Stop();
+                foreach (Tuple<TcpClient, string> request in taken)
+                {
+                    new Thread(() =>
+                    {
+                        using (request.Item1)
+                        {
+                            foreach (byte[] piece in answer(request.Item2))
+                            {
+                                request.Item1.GetStream().Write(piece, 0, piece.Length);
+                                Thread.Sleep(20);
+                            }
+                        }
+                    }) { IsBackground = true }.Start();
+                }
+            }) { IsBackground = true }.Start();
+            return new DnsEndPoint("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+        }
+
+        /// <summary>A 200 answer with its Content-Length.</summary>
+        private static IEnumerable<byte[]> Whole(byte[] body)
+        {
+            yield return Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+            yield return body;
+        }
+
+        /// <summary>A 200 answer without a Content-Length, as a server that streams it sends it: in chunks of 100 bytes.</summary>
+        private static IEnumerable<byte[]> Chunked(byte[] body)
+        {
+            yield return Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\nConnection: close\r\n\r\n");
+            for (int i = 0; i < body.Length; i += 100)
+            {
+                int size = Math.Min(100, body.Length - i);
+                yield return Encoding.ASCII.GetBytes(size.ToString("x") + "\r\n").Concat(body.Skip(i).Take(size)).Concat(Encoding.ASCII.GetBytes("\r\n")).ToArray();
+            }
+            yield return Encoding.ASCII.GetBytes("0\r\n\r\n");
+        }
+
+        /// <summary>What the WASP answers to a smart text search.</summary>
+        private byte[] SmartTextAnswer(string text)
+        {
+            using (HttpClient client = new HttpClient())
+            {
+                return client.GetByteArrayAsync("http://127.0.0.1:" + m_servers.WaspPort + "/api/xml/tag/wp.getSmartText/?text=" + Uri.EscapeDataString(text) + "&service=bing").Result;
+            }
+        }
+
         [Fact]
         public void StartPageManagerDeliversThePackage()
         {
@@ -89,6 +162,12 @@ namespace Elvelix.Tests
             manager.Failed += (s, e) => Seen("failed");
             Assert.Equal("success", Answer(manager.GetStartPagePackage));
             Assert.NotEmpty(package);
+
+            // Sent without a Content-Length, the package comes whole as well.
+            byte[] first = package;
+            manager.NwtServerTcp = Serve(1, request => Chunked(first));
+            Assert.Equal("success", Answer(manager.GetStartPagePackage));
+            Assert.Equal(first, package);
         }
 
         [Fact]
@@ -113,6 +192,31 @@ namespace Elvelix.Tests
             {
                 Assert.True(isf.FileExists("bwlists/magazine-domain-blacklist"));
             }
+
+            // At the next start, two days on, the server has no newer list: the stored one stays, in use and stored.
+            foreach (string file in Directory.GetFiles(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), "magazine-domain-blacklist", SearchOption.AllDirectories))
+            {
+                File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddDays(-2));
+            }
+            list = new BWList("magazine-domain-blacklist");
+            list.NwtServerTcp = m_wasp;
+            list.LoadList(m_connectionManager);
+            Assert.True(Wait(() => list.CheckItem(Site) != BWList.CheckItemResult.LIST_SYNC_INPROGRESS));
+            Assert.Equal(BWList.CheckItemResult.LIST_ITEM_FOUND, list.CheckItem("https://badcert.example.com/"));
+            using (IsolatedStorageFile isf = IsolatedStorageFile.GetUserStoreForApplication())
+            using (StreamReader reader = new StreamReader(isf.OpenFile("bwlists/magazine-domain-blacklist", FileMode.Open, FileAccess.Read)))
+            {
+                Assert.Contains("bing", reader.ReadToEnd());
+            }
+
+            // A list sent without a Content-Length is read to its end.
+            string listId = "test-list-" + Guid.NewGuid().ToString("N");
+            string json = "[\"86400\", " + string.Join(", ", Enumerable.Range(0, 20).Select(i => "\"^https?://site" + i + "\\\\.example\\\\.com/\"")) + "]";
+            list = new BWList(listId);
+            list.NwtServerTcp = Serve(1, request => Chunked(Encoding.UTF8.GetBytes(json)));
+            list.LoadList(m_connectionManager);
+            Assert.True(Wait(() => list.CheckItem(Site) != BWList.CheckItemResult.LIST_SYNC_INPROGRESS));
+            Assert.Equal(BWList.CheckItemResult.LIST_ITEM_FOUND, list.CheckItem("http://site19.example.com/"));
         }
 
         [Fact]
@@ -149,6 +253,25 @@ namespace Elvelix.Tests
             feed = ask(Site + "about.html", false);
             Assert.Equal("not retrieved", m_seen[2]);
             Assert.Null(feed.items);
+
+            // A site address with an anchor reaches the server whole, with the number of stories asked for after it.
+            MagazineNetworkTransport one = new MagazineNetworkTransport(Site + "#top", 1, m_connectionManager);
+            one.DeviceId = "D1";
+            one.NwtServerTcp = m_wasp;
+            one.FeedsRetrieved += (s, e) => { answers.Add(e); Seen("retrieved"); };
+            Assert.Equal("retrieved", Answer(one.TryRetrieveFeeds));
+            Assert.Equal(new[] { "New pier opens" }, answers[answers.Count - 1].Feed.items.Select(i => i.title));
+
+            // Three requests that fail give their places back: the next one still goes out.
+            for (int i = 0; i < 3; i++)
+            {
+                MagazineNetworkTransport failing = new MagazineNetworkTransport(Site, 1, m_connectionManager);
+                failing.DeviceId = "D1";
+                failing.NwtServerTcp = Serve(1, request => new byte[0][]);
+                failing.FeedNotRetrieved += (s, e) => Seen("failed");
+                Assert.Equal("failed", Answer(failing.CheckFeedsExist));
+            }
+            Assert.Equal(Site + "news/feed.xml", ask(Site, false).rssUrl);
         }
 
         [Fact]
@@ -175,6 +298,70 @@ namespace Elvelix.Tests
                 Assert.Equal(48, icon.PixelWidth);
             }
             Assert.Equal("tapped " + results[0].Tag, Answer(() => results[0].RaiseBubbling("Tap", new GestureEventArgs())));
+
+            // A search text with query characters reaches the server as it is.
+            PivotItem other = new PivotItem();
+            Assert.Equal("success", Answer(() => smartText.Get(0, "fish & chips #1", "bing", other)));
+            Assert.Equal("No bing results for \"fish & chips #1\"", ((ListBox)other.Content).Items.OfType<TextBlock>().Single().Text);
+        }
+
+        [Fact]
+        public void SmartTextAnswersEverySearch()
+        {
+            SmartText smartText = new SmartText(m_connectionManager);
+            smartText.DeviceId = "D1";
+            smartText.Success += (s, e) => { ((PivotItem)e.ContentPanel).Content = e.UI; Seen("success"); };
+            smartText.Failed += (s, e) => Seen("failed");
+
+            // Sent without a Content-Length, the results come all the same.
+            PivotItem pivotItem = new PivotItem();
+            smartText.NwtServerTcp = Serve(1, request => Chunked(SmartTextAnswer("pier")));
+            Assert.Equal("success", Answer(() => smartText.Get(0, "pier", "bing", pivotItem)));
+            Assert.NotEmpty(((ListBox)pivotItem.Content).Items.OfType<StackPanel>());
+
+            // An answer with no content, or a result list the phone cannot build, fails.
+            smartText.NwtServerTcp = Serve(1, request => new[] { Encoding.ASCII.GetBytes("HTTP/1.1 204 No Content\r\nConnection: close\r\n\r\n") });
+            Assert.Equal("failed", Answer(() => smartText.Get(0, "pier", "bing", new PivotItem())));
+            XNamespace xaml = "http://schemas.microsoft.com/winfx/2006/xaml/presentation";
+            MemoryStream gzipped = new MemoryStream();
+            using (GZipStream gzip = new GZipStream(gzipped, CompressionMode.Compress))
+            {
+                byte[] list = Encoding.UTF8.GetBytes(new XElement(xaml + "ListBox", new XElement(xaml + "Image", new XAttribute("Name", "SmartTextImage0"))).ToString());
+                gzip.Write(list, 0, list.Length);
+            }
+            byte[] untagged = Encoding.UTF8.GetBytes(new XElement("wasp", new XElement("response", new XElement("XAML", Convert.ToBase64String(gzipped.ToArray())))).ToString());
+            smartText.NwtServerTcp = Serve(1, request => Whole(untagged));
+            Assert.Equal("failed", Answer(() => smartText.Get(0, "pier", "bing", new PivotItem())));
+
+            // Two searches at once (the pivot swiped on before the first answer): the second answer comes a moment after the
+            // first one's head, while that is still being read, and each search gets its own results.
+            byte[] pier = SmartTextAnswer("pier");
+            byte[] none = SmartTextAnswer("quokka");
+            ManualResetEventSlim go = new ManualResetEventSlim();
+            IEnumerable<byte[]> PierHeld()
+            {
+                yield return Whole(pier).First();
+                go.Wait();
+                yield return pier.Take(pier.Length - 10).ToArray();
+                yield return pier.Skip(pier.Length - 10).ToArray();
+            }
+            IEnumerable<byte[]> NoneLater()
+            {
+                Thread.Sleep(200);
+                return Whole(none);
+            }
+            smartText.NwtServerTcp = Serve(2, request => request.Contains("pier") ? PierHeld() : NoneLater());
+            PivotItem first = new PivotItem();
+            PivotItem second = new PivotItem();
+            int count = m_seen.Count;
+            smartText.Get(0, "pier", "bing", first);
+            smartText.Get(0, "quokka", "bing", second);
+            Assert.True(Wait(() => m_seen.Count > count), "no answer");
+            Assert.Equal("No bing results for \"quokka\"", ((ListBox)second.Content).Items.OfType<TextBlock>().Single().Text);
+            go.Set();
+            Assert.True(Wait(() => m_seen.Count > count + 1), "no second answer");
+            Assert.Equal(new[] { "success", "success" }, m_seen.Skip(count));
+            Assert.NotEmpty(((ListBox)first.Content).Items.OfType<StackPanel>());
         }
 
         [Fact]
@@ -195,10 +382,20 @@ namespace Elvelix.Tests
             Assert.Equal("update", Answer(manager.CheckForUpdate));
             Assert.Equal("test device", Answer(() => manager.SetAsTestDevice(false)));
             Assert.Equal("no update", Answer(manager.CheckForUpdate));
+
+            // Both asked before either answer has come: each answer goes to its own request.
+            manager.NwtServerTcp = Serve(2, request => Whole(Encoding.UTF8.GetBytes(request.Contains("SetAsTestDevice")
+                ? "<wasp><api destination=\"wp.updateManagerSetAsTestDevice\"/><response><result>0</result></response></wasp>"
+                : "<wasp><api destination=\"wp.updateManagerCheckForUpdate\"/><response><result>0</result><updateAvailable>true</updateAvailable></response></wasp>")));
+            int count = m_seen.Count;
+            manager.SetAsTestDevice(true);
+            manager.CheckForUpdate();
+            Assert.True(Wait(() => m_seen.Count >= count + 2), string.Join(", ", m_seen));
+            Assert.Equal(new[] { "test device", "update" }, m_seen.Skip(count).OrderBy(e => e));
         }
 
         [Fact]
-        public void SkyDriveUploadWithAnUnknownCodeFails()
+        public void SkyDriveUploadFailsWithAnUnknownCodeAndSavesWithAGivenOne()
         {
             // As WebBrowserPage sets it up once the sign-in page has given a code; this one was never given.
             WindowsLive windowsLive = new WindowsLive(m_connectionManager);
@@ -208,6 +405,19 @@ namespace Elvelix.Tests
             windowsLive.Failed += (s, e) => Seen("failed");
             Assert.Equal("failed", Answer(() => windowsLive.ProxyDownloadToSkyDrive(0, new DnsEndPoint("127.0.0.1", m_servers.AcaPort),
                 "never-given", "D1", 0, Site + "files/notes.txt", "notes.txt")));
+
+            // Then, on the same one, with a code the sign-in service gave, under a name with query characters.
+            string code;
+            using (HttpClient client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
+            {
+                code = client.GetAsync("http://127.0.0.1:" + m_servers.SignInPort + "/oauth20_authorize.srf?client_id=test&response_type=code&redirect_uri="
+                    + Uri.EscapeDataString(Site)).Result.Headers.Location.Query.Substring("?code=".Length);
+            }
+            string saved = Path.Combine(m_servers.SkyDriveFolder, "notes & more+1.txt");
+            File.Delete(saved);
+            Assert.Equal("success", Answer(() => windowsLive.ProxyDownloadToSkyDrive(0, new DnsEndPoint("127.0.0.1", m_servers.AcaPort),
+                code, "D1", 0, Site + "files/notes.txt", "notes & more+1.txt")));
+            Assert.StartsWith("Visitor notes", File.ReadAllText(saved));
         }
 
         [Fact]

@@ -83,11 +83,25 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Nwt
                         lastWriteTime = isf.GetLastWriteTime("bwlists/" + listId).UtcTicks;
                     }
 
+                    // Parse the list file, unless the list is in memory already; it is in use until the server has answered
+                    if (reader != null && curList.Count == 0)
+                    {
+                        lock (curList)
+                        {
+                            string line;
+                            while ((line = reader.ReadLine()) != null)
+                            {
+                                curList.Add(new Regex(line));
+                            }
+                        }
+                    }
+
                     // Check if the list needs to be updated by checking the last modified time
                     long elapsed = (long)(DateTimeOffset.UtcNow.Subtract(new DateTimeOffset(lastWriteTime, TimeSpan.Zero)).TotalMilliseconds);
                     if (elapsed >= checkInterval * 1000)
                     {
                         syncInProgress = true;
+                        data.SetLength(0L); // drops what a failed sync left
 
                         string requestUrl = "http://" + NwtServerTcp.Host + ":" + NwtServerTcp.Port + "/api/json/getBWList?listId=" + listId;
                         httpRequest = (HttpWebRequest)WebRequest.Create(
@@ -105,18 +119,8 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Nwt
                     }
                     else
                     {
-                        // Parse the list file
-                        lock (curList)
-                        {
-                            string line;
-                            while ((line = reader.ReadLine()) != null)
-                            {
-                                curList.Add(new Regex(line));
-                            }
-                            // First sleep until next check time
-                            (new Thread(SleepTillCheckTime)).Start();
-                        }
-
+                        // First sleep until next check time
+                        (new Thread(SleepTillCheckTime)).Start();
                     }
 
                     // Close file
@@ -158,7 +162,8 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Nwt
                 {
                     case HttpStatusCode.OK: // new data available
                         string cLength = webResponse.Headers["Content-Length"];
-                        contentLength = cLength != null ? Convert.ToInt64(cLength) : 0;
+                        // Without a Content-Length the data ends with the stream
+                        contentLength = cLength != null ? Convert.ToInt64(cLength) : long.MaxValue;
                         // get last modified header
                         lastModified = webResponse.Headers["Last-Modified"];
 
@@ -195,7 +200,11 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Nwt
             }
             catch (Exception)
             {
+                connectionManager.Remove(asynchronousResult); // frees the request's slot when it failed
                 syncInProgress = false;
+                // Check again after the check interval
+                lastWriteTime = DateTimeOffset.UtcNow.UtcTicks;
+                (new Thread(SleepTillCheckTime)).Start();
             }
         }
 
@@ -211,9 +220,16 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Nwt
 
                 data.Write(responseBuffer, 0, bytes); // Write to memory stream
 
+                if (bytes == 0 && contentLength == long.MaxValue) // The stream has ended, and with it the data
+                    contentLength = data.Length;
+
                 if (data.Length >= contentLength) // No more data available, process it
                 {
                     ProcessResponse(contentLength);
+                }
+                else if (bytes == 0) // The stream ended before Content-Length was reached
+                {
+                    throw new EndOfStreamException();
                 }
                 else // start reading again
                 {
@@ -223,6 +239,9 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Nwt
             catch (Exception)
             {
                 syncInProgress = false;
+                // Check again after the check interval
+                lastWriteTime = DateTimeOffset.UtcNow.UtcTicks;
+                (new Thread(SleepTillCheckTime)).Start();
             }
         }
 

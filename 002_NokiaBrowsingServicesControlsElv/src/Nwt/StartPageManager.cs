@@ -130,11 +130,8 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Nwt
                 if (statusCode == HttpStatusCode.OK)
                 {
                     string rsp = response.Headers["Content-Length"];
-                    if (rsp == null) {
-                        return;
-                    }
-
-                    this.contentLength = Convert.ToInt32(rsp);
+                    // Without a Content-Length the data ends with the stream
+                    this.contentLength = rsp != null ? Convert.ToInt32(rsp) : int.MaxValue;
 
                     Stream stream = response.GetResponseStream();
                     stream.BeginRead(this.responseBuffer, 0, BufferSize, new AsyncCallback(WebClientResponseDataCallback), stream);
@@ -142,6 +139,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Nwt
         }
         catch (Exception exc)
         {
+            connectionManager.Remove(asynchronousResult); // frees the request's slot when it failed
             StartPageManagerEventArgs response = new StartPageManagerEventArgs();
             if (Failed != null)
             {
@@ -164,9 +162,16 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Nwt
             int read = stream.EndRead(asynchronousResult);
             this.data.Write(this.responseBuffer, 0, read);
 
+            if (read == 0 && this.contentLength == int.MaxValue) // The stream has ended, and with it the data
+                this.contentLength = (int)this.data.Length;
+
             if (this.data.Length >= this.contentLength)
             {
                 this.ProcessResponse();
+            }
+            else if (read == 0) // The stream ended before Content-Length was reached
+            {
+                throw new EndOfStreamException();
             }
             else
             {
