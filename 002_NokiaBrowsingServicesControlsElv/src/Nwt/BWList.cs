@@ -140,10 +140,13 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Nwt
             else if (curList.Count == 0)
                 return CheckItemResult.LIST_NOT_LOADED;
 
-            foreach (Regex recordRegex in curList)
+            lock (curList)
             {
-                if (recordRegex.IsMatch(record))
-                    return CheckItemResult.LIST_ITEM_FOUND;
+                foreach (Regex recordRegex in curList)
+                {
+                    if (recordRegex.IsMatch(record))
+                        return CheckItemResult.LIST_ITEM_FOUND;
+                }
             }
 
             return CheckItemResult.LIST_ITEM_NOT_FOUND;
@@ -257,7 +260,8 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Nwt
             //
             // Write the new list to a file and update memory
             //
-            curList.Clear();
+            lock (curList)
+                curList.Clear();
             data.SetLength(0L);
             data.Seek(0L, System.IO.SeekOrigin.Begin);
             using (IsolatedStorageFile isf =
@@ -274,7 +278,8 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Nwt
                     for (int i = 1; i < deserializedList.Count; ++i)
                     {
                         writer.WriteLine(deserializedList[i]);
-                        curList.Add(new Regex(deserializedList[i]));
+                        lock (curList)
+                            curList.Add(new Regex(deserializedList[i]));
                     }
 
                     writer.Close();

@@ -167,6 +167,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Nwt
 
             if (this.data.Length >= this.contentLength)
             {
+                stream.Close(); // releases the response and its connection
                 this.ProcessResponse();
             }
             else if (read == 0) // The stream ended before Content-Length was reached
@@ -180,6 +181,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Nwt
         }
         catch (Exception exc)
         {
+            ((Stream)asynchronousResult.AsyncState).Close();
             StartPageManagerEventArgs response = new StartPageManagerEventArgs();
 
             if (Failed != null)

@@ -186,7 +186,12 @@ namespace Elvelix.Utilities
                     return feeds;
                 }
 
-                feeds.version = MagazineUtils.ParseVersion(reader.ReadLine());
+                try {
+                    feeds.version = MagazineUtils.ParseVersion(reader.ReadLine());
+                } catch {
+                    reader.Close();
+                    throw;
+                }
                 // A file without the header is read from its first line, which is then taken as
                 // the first title, and its timestamp is reported as "0".
                 if (feeds.version == 0)
