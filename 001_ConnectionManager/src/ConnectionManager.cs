@@ -18,9 +18,9 @@ namespace ConnectionManager
 		/// <summary>
 		/// Lets a WebRequestData be passed wherever an HttpWebRequest is expected.
 		/// </summary>
-		public static implicit operator HttpWebRequest(WebRequestData c)
+		public static implicit operator HttpWebRequest(WebRequestData data)
 		{
-			return c.webRequest;
+			return data.webRequest;
 		}
 	}
 
@@ -249,18 +249,18 @@ namespace ConnectionManager
 			runRequests();
 		}
 
-		public void Stop(WebRequestData x)
+		public void Stop(WebRequestData request)
 		{
 			lock (requestQueue)
 			{
 				lock (activeRequests)
 				{
-					if (!requestQueue.Remove(x))
+					if (!requestQueue.Remove(request))
 					{
 						try
 						{
-							x.webRequest.Abort();
-							activeRequests.Remove(x);
+							request.webRequest.Abort();
+							activeRequests.Remove(request);
 						}
 						catch
 						{
