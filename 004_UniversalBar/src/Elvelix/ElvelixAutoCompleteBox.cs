@@ -36,9 +36,7 @@ namespace Elvelix
             {
                 // Returns null until the control template has been applied, and also when the
                 // template has no part named "Text" or that part is not a TextBox.
-                var t = GetTemplateChild("Text");
-
-                return t as TextBox;
+                return GetTemplateChild("Text") as TextBox;
 
             }
         }

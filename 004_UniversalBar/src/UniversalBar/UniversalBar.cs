@@ -1203,8 +1203,7 @@ namespace UniversalBar
             }
             else
             {
-                TranslateTransform transform = new TranslateTransform() { Y = offset };
-                fe.RenderTransform = transform;
+                fe.RenderTransform = new TranslateTransform() { Y = offset };
             }
         }
         
