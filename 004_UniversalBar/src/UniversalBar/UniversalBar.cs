@@ -580,7 +580,7 @@ namespace UniversalBar
             if ( currentPosition == ENTRY_BAR)
                 AnchorAnimation(smartTextBorder, 0);
             else
-                AnchorAnimation(smartTextBorder, (0-42));
+                AnchorAnimation(smartTextBorder, -42);
         }
 
         /// <summary>
@@ -590,8 +590,8 @@ namespace UniversalBar
         {
             // Lowers to 72 at the entry bar or 30 otherwise, then swaps back to the address panel.
             if (currentPosition == ENTRY_BAR)
-                AnchorAnimation(smartTextBorder, (72), new Action(RestoreAddressPanel));
-            else AnchorAnimation(smartTextBorder, (30), new Action(RestoreAddressPanel));
+                AnchorAnimation(smartTextBorder, 72, new Action(RestoreAddressPanel));
+            else AnchorAnimation(smartTextBorder, 30, new Action(RestoreAddressPanel));
         }
 
         /// <summary>
@@ -896,7 +896,7 @@ namespace UniversalBar
             // Applies the change to the live offset. Example: at 340, a change of +20 gives 360.
             // That is accepted when full screen is enabled (limit 390) but rejected at the
             // entry-bar limit of 348.
-            double offset = UniversalBar.GetVerticalOffset(controlPanel).Value + (e.VerticalChange);
+            double offset = UniversalBar.GetVerticalOffset(controlPanel).Value + e.VerticalChange;
             double upperLimit = fullScreenEnabled ? FULL_SCREEN_HEIGHT : ENTRY_BAR_HEIGHT;
             
             // An out-of-range step is dropped whole rather than clamped, so the panel may stop a
