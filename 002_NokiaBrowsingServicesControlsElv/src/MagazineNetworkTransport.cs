@@ -58,7 +58,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
             {
                 webRequest = httpRequest,
                 callback = WebClientResponseCallback,
-                tabNumber = -1,
+                tabNumber = ConnectionManager.ConnectionManager.MAGAZINE_FETCH_REQUEST,
                 location = "RetrieveMagazineFeeds",
                 priority = 7
             });
@@ -74,7 +74,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
             {
                 webRequest = httpRequest,
                 callback = CheckFeedsExistCallback,
-                tabNumber = -1,
+                tabNumber = ConnectionManager.ConnectionManager.MAGAZINE_FETCH_REQUEST,
                 location = "CheckFeedsExist",
                 priority = 7
             });

@@ -85,7 +85,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
                   data.callback = new AsyncCallback(WebClientResponseCallback);
                   data.location = "SmartText";
                   data.stateData = new RequestState(null, element, new MemoryStream()) { text = text }; // this request's own state
-                  data.tabNumber = -5;
+                  data.tabNumber = ConnectionManager.ConnectionManager.SMARTTEXT_REQUEST;
                   data.priority = 5;
 
                   connectionManager.AddToQueue(data); // add to queue so will serve when possible

@@ -113,7 +113,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Nwt
                             webRequest = httpRequest,
                             callback = WebClientResponseCallback,
                             location = "Blacklist",
-                            tabNumber = -4,
+                            tabNumber = ConnectionManager.ConnectionManager.BLACKLIST_REQUEST,
                             priority = 1
                         });
                     }
