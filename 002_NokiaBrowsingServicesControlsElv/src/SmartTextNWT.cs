@@ -120,7 +120,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
     #region Private Methods
 
     // Process Response to UI
-    private void ProcessResponse(FrameworkElement pi, MemoryStream dataStream, long contentLength, string text)
+    private void ProcessResponse(FrameworkElement contentPanel, MemoryStream dataStream, long contentLength, string text)
     {
 
         string responseString = string.Empty;
@@ -128,7 +128,6 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
 
         try
         {
-            FrameworkElement contentPanel = pi;
             contentdata = dataStream.ToArray();
             responseString = Encoding.UTF8.GetString(contentdata, 0, contentdata.Length);
 
@@ -146,14 +145,14 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
             XElement respXaml = resp.Element("XAML");
             string respXamlStr = respXaml.Value;
 
-            byte[] giffedStreamBytes = Convert.FromBase64String(respXamlStr);
-            MemoryStream giffedStream = new MemoryStream(giffedStreamBytes, 0, giffedStreamBytes.Length);
+            byte[] gzippedStreamBytes = Convert.FromBase64String(respXamlStr);
+            MemoryStream gzippedStream = new MemoryStream(gzippedStreamBytes, 0, gzippedStreamBytes.Length);
 
-            GZipStream gunzipStream = new GZipStream(giffedStream, CompressionMode.Decompress);
-            MemoryStream unGiffedStream = new MemoryStream();
-            EasyGZ.StreamUtils.CopyStream(gunzipStream, unGiffedStream);
+            GZipStream gunzipStream = new GZipStream(gzippedStream, CompressionMode.Decompress);
+            MemoryStream unzippedStream = new MemoryStream();
+            EasyGZ.StreamUtils.CopyStream(gunzipStream, unzippedStream);
 
-            byte[] responseArr = unGiffedStream.ToArray();
+            byte[] responseArr = unzippedStream.ToArray();
             string xamlStr = Encoding.UTF8.GetString(responseArr, 0, responseArr.Length);
 
             ManualResetEvent waitEvent = new ManualResetEvent(false);
@@ -211,7 +210,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
 
                     // For images, I will give ELVELIX lists of "Name" & "Tag" pairs which are in dictionary as key value... KEY=name,value=tag.
                     // Run through element list, and create images with tags...
-                         foreach (KeyValuePair<string, string> pair in itemDictionaryForImages)
+                    foreach (KeyValuePair<string, string> pair in itemDictionaryForImages)
                     {
                         BitmapImage img = new BitmapImage();
                         img.SetSource(new MemoryStream(Convert.FromBase64String(pair.Value)));
@@ -282,7 +281,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
       int val = 0;
       foreach (char c in arr)
       {
-        val = (int)Convert.ToInt32(c);
+        val = Convert.ToInt32(c);
         if (val != 769) {
           newHTML += c;
         }
@@ -308,9 +307,9 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
                 HttpStatusCode statusCode = response.StatusCode;
                 if (statusCode == HttpStatusCode.OK)
                 {
-                    string rsp = response.Headers["Content-Length"];
+                    string strContentLength = response.Headers["Content-Length"];
                     // Without a Content-Length the data ends with the stream
-                    rs.contentLength = rsp != null ? Convert.ToInt64(rsp) : long.MaxValue;
+                    rs.contentLength = strContentLength != null ? Convert.ToInt64(strContentLength) : long.MaxValue;
 
                     // Pass the stream to the converter state
                     rs.responseStream = response.GetResponseStream();
