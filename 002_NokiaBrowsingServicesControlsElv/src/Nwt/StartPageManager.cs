@@ -60,13 +60,13 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Nwt
                 webClientRequest = (HttpWebRequest)WebRequest.Create(url);
                 webClientRequest.AllowReadStreamBuffering = false;
 
-                WebRequestData data = new WebRequestData();
-                data.webRequest = webClientRequest;
-                data.callback = new AsyncCallback(WebClientResponseCallback);
-                data.location = "Startpage";
-                data.priority = 2;
+                WebRequestData requestData = new WebRequestData();
+                requestData.webRequest = webClientRequest;
+                requestData.callback = new AsyncCallback(WebClientResponseCallback);
+                requestData.location = "Startpage";
+                requestData.priority = 2;
 
-                connectionManager.AddToQueue(data); // add to queue so will serve when possible
+                connectionManager.AddToQueue(requestData); // add to queue so will serve when possible
 
                 this.data = new MemoryStream(); // this for results...
 
@@ -129,9 +129,9 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Nwt
                 HttpStatusCode statusCode = response.StatusCode;
                 if (statusCode == HttpStatusCode.OK)
                 {
-                    string rsp = response.Headers["Content-Length"];
+                    string strContentLength = response.Headers["Content-Length"];
                     // Without a Content-Length the data ends with the stream
-                    this.contentLength = rsp != null ? Convert.ToInt32(rsp) : int.MaxValue;
+                    this.contentLength = strContentLength != null ? Convert.ToInt32(strContentLength) : int.MaxValue;
 
                     Stream stream = response.GetResponseStream();
                     stream.BeginRead(this.responseBuffer, 0, BufferSize, new AsyncCallback(WebClientResponseDataCallback), stream);
