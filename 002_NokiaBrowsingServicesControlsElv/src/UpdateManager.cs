@@ -77,16 +77,14 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
 
                 // TryStart blocks the calling thread for up to 30 seconds while it waits for a
                 // fix, so this method should not be called on the UI thread.
-                bool posResult = watcher.TryStart(true, TimeSpan.FromSeconds(30));
-                if (posResult)
+                if (watcher.TryStart(true, TimeSpan.FromSeconds(30)))
                 {
                     var location = watcher.Position;
-                    var lat = location.Location.Latitude;
                     // Three decimals rounds the coordinate to roughly a hundred metres of
                     // latitude, so 60.16952 is sent as "60.170", always with a decimal point.
-                    var lat2 = lat.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture);
-                    var long2 = location.Location.Longitude.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture);
-                    pos = lat2 + "," + long2;
+                    var latitude = location.Location.Latitude.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture);
+                    var longitude = location.Location.Longitude.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture);
+                    pos = latitude + "," + longitude;
                     // Stop runs only when TryStart succeeded. On a failed start or a thrown
                     // exception the watcher is left as it is.
                     watcher.Stop();
