@@ -34,8 +34,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
                     instance = new UserAgentString();
                     // The version comes from AssemblyFileVersionAttribute. If that attribute is
                     // missing, First throws.
-                    var v = Assembly.GetExecutingAssembly().GetCustomAttributes(false).OfType<AssemblyFileVersionAttribute>().First().Version;
-                    instance.Make(v);
+                    instance.Make(Assembly.GetExecutingAssembly().GetCustomAttributes(false).OfType<AssemblyFileVersionAttribute>().First().Version);
                 }
                 return instance;
             }
@@ -59,13 +58,13 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
             string manufacturer = DeviceStatus.DeviceManufacturer;
             string deviceName = DeviceStatus.DeviceName;
             string osVersion = Environment.OSVersion.Version.ToString();
-            string u = String.Empty;
-            u += "Mozilla/5.0 (compatible; MSIE 9.0; ";
-            u += "Windows Phone OS " + osVersion + "; ";
-            u += "Trident/5.0; IEMobile/9.0; ";
-            u += "NokiaElvelix/" + appVersion + "; ";
-            u += manufacturer + "; " + deviceName + ")";
-            userAgent = u;
+            string agent = String.Empty;
+            agent += "Mozilla/5.0 (compatible; MSIE 9.0; ";
+            agent += "Windows Phone OS " + osVersion + "; ";
+            agent += "Trident/5.0; IEMobile/9.0; ";
+            agent += "NokiaElvelix/" + appVersion + "; ";
+            agent += manufacturer + "; " + deviceName + ")";
+            userAgent = agent;
         }
     }
 }
