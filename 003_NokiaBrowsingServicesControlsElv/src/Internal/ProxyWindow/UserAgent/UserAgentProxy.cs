@@ -259,8 +259,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Internal.ProxyWindow.UserAgen
             if (inputData != null)
             {
                 // Post data is escaped with the custom encoder, then sent as UTF-8.
-                string idata = encodePostData(inputData);
-                PostData = Encoding.UTF8.GetBytes(idata);
+                PostData = Encoding.UTF8.GetBytes(encodePostData(inputData));
             }
             else
             {
@@ -582,12 +581,11 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Internal.ProxyWindow.UserAgen
                     long nowMs = (now.Ticks - refTime.Ticks) / TimeSpan.TicksPerMillisecond;
                     nowMs += DeviceOffset;
 
-                    string t = m_reqAddress;
                     // URL and download tokens sign the address. Event tokens sign the page id and
                     // the post data instead.
                     if (m_reqType == REQ_URL || m_reqType == REQ_DOWNLOAD)
                     {
-                        proxytoken = ProxyToken.Generate(this.DeviceId, this.DeviceKey, t, null, nowMs);
+                        proxytoken = ProxyToken.Generate(this.DeviceId, this.DeviceKey, m_reqAddress, null, nowMs);
                     }
                     else
                     {
@@ -702,7 +700,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Internal.ProxyWindow.UserAgen
             c_UserAgentLoadProgressCallback.Invoke(0.20f, tabNumber, m_isDownload);
 
             //Handler for 'WebClientRequestStreamCallback'
-            HttpWebRequest webClientRequest = (HttpWebRequest)( ((WebRequestData)asynchronousResult.AsyncState).webRequest );
+            HttpWebRequest webClientRequest = ((WebRequestData)asynchronousResult.AsyncState).webRequest;
             ResponseState responseState = new ResponseState( (Int64)( ((WebRequestData)asynchronousResult.AsyncState).stateData ), webClientRequest, null);
 
             try
@@ -1195,9 +1193,9 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Internal.ProxyWindow.UserAgen
 
                 // Progress is the byte count divided by Content-Length. Example: 4096 of 16384
                 // gives 0.25.
-                double meh = m_downloaded;
-                double hah = m_responseHttpHeaderContentLength;
-                double prog = meh/hah;
+                double downloaded = m_downloaded;
+                double contentLength = m_responseHttpHeaderContentLength;
+                double prog = downloaded/contentLength;
 
                 c_UserAgentLoadProgressCallback.Invoke(prog, tabNumber, m_isDownload);
                 // Completion is decided by Content-Length alone, not by the end of the stream.
@@ -1602,9 +1600,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Internal.ProxyWindow.UserAgen
             string ret = postData;
             foreach (KeyValuePair<string, string> kvp in toReplace)
             {
-                string old = ret;
-                ret = null;
-                ret = old.Replace(kvp.Key, kvp.Value);
+                ret = ret.Replace(kvp.Key, kvp.Value);
             }
             return ret;
         }
