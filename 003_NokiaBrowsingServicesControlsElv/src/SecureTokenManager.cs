@@ -82,10 +82,9 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
                 if (secure == false)
                 {
                     uriString = "http://" + ACAServerTcp.Host;
-                    int serverPort = ACAServerTcp.Port;
                     // An int is compared with a string here, so Equals is always false and the
                     // port is always written into the URI.
-                    if (!serverPort.Equals("80"))
+                    if (!ACAServerTcp.Port.Equals("80"))
                     {
                         uriString = uriString + ":" + ACAServerTcp.Port;
                     }

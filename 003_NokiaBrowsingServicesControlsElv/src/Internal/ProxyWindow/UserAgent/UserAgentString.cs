@@ -33,9 +33,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Internal.ProxyWindow.UserAgen
 
                     // Throws if the assembly carries no AssemblyFileVersionAttribute, since
                     // First() needs at least one match.
-                    string tmpVersion = Assembly.GetExecutingAssembly().GetCustomAttributes(false).OfType<AssemblyFileVersionAttribute>().First().Version;
-
-                    instance.Make(tmpVersion);
+                    instance.Make(Assembly.GetExecutingAssembly().GetCustomAttributes(false).OfType<AssemblyFileVersionAttribute>().First().Version);
                 }
                 return instance;
             }
@@ -58,8 +56,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Internal.ProxyWindow.UserAgen
 
             userAgent += "NokiaElvelix/" + appVersion + "; ";
 
-            String tmp = userAgent;
-            userAgent = tmp + manufacturer + "; " + name + ")";
+            userAgent += manufacturer + "; " + name + ")";
             mUserAgent = userAgent;
         }
         //set useragentstring
