@@ -30,7 +30,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
         UserAgentProxy.UserAgentLoadProgressCallbackType
         d_UserAgentLoadProgressCallback;
         UserAgentProxy.UserAgentLoadResultCallbackType
-        d_UserAgentLoadResultCallbackType;
+        d_UserAgentLoadResultCallback;
         UserAgentProxy.UserAgentDocumentCallbackType
         d_UserAgentDocumentCallback;
         UserAgentProxy.UserAgentImageCallbackType
@@ -54,7 +54,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
             d_UserAgentLoadProgressCallback =
             new UserAgentProxy.UserAgentLoadProgressCallbackType(
                 UserAgentLoadProgressCallback);
-            d_UserAgentLoadResultCallbackType =
+            d_UserAgentLoadResultCallback =
                 new UserAgentProxy.UserAgentLoadResultCallbackType(
                 UserAgentLoadResultCallback);
             d_UserAgentDocumentCallback =
@@ -71,7 +71,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
             // normal browser tab.
             m_userAgentProxy = new UserAgentProxy(
                 d_UserAgentLoadProgressCallback,
-                d_UserAgentLoadResultCallbackType,
+                d_UserAgentLoadResultCallback,
                 d_UserAgentDocumentCallback,
                 d_UserAgentImageCallback,
                 d_UserAgentImageAsColorCallback,
@@ -108,7 +108,7 @@ namespace Nokia.Browsing.Services.Controls.Elvelix
 
             // Event 4 starts the load of contentLocation; the result callback waits for the
             // download's end, code 19 (completed) or 5 (failed).
-            m_userAgentProxy.Event(4, contentLocation, pageId, -1, null);
+            m_userAgentProxy.Event(UserAgentProxy.REQ_DOWNLOAD, contentLocation, pageId, -1, null);
         }
 
         private void UserAgentLoadProgressCallback(double progress, int tab, bool isDownload)
