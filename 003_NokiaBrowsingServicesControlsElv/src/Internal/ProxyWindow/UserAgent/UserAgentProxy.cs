@@ -729,11 +729,11 @@ namespace Nokia.Browsing.Services.Controls.Elvelix.Internal.ProxyWindow.UserAgen
             public Int64 requestId;
             public HttpWebRequest webRequest;
             public Stream responseStream;
-            public ResponseState(Int64 i, HttpWebRequest r, Stream s)
+            public ResponseState(Int64 id, HttpWebRequest request, Stream stream)
             {
-                requestId = i;
-                webRequest = r;
-                responseStream = s;
+                requestId = id;
+                webRequest = request;
+                responseStream = stream;
             }
         }
 
