@@ -148,14 +148,14 @@ namespace Elvelix.Models
         /// <summary>
         /// Sets a specific version of the data context.
         /// </summary>
-        /// <param name="x">Version number to set (integer)</param>
-        public void SetDatabaseVersion(int x)
+        /// <param name="version">Version number to set (integer)</param>
+        public void SetDatabaseVersion(int version)
         {
             // create the database schema updater
             DatabaseSchemaUpdater updater = this.CreateDatabaseSchemaUpdater();
 
             // set its version
-            updater.DatabaseSchemaVersion = x;
+            updater.DatabaseSchemaVersion = version;
 
             // execute the update
             updater.Execute();

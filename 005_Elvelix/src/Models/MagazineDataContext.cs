@@ -139,11 +139,11 @@ namespace Elvelix.Models
         /// Writes the schema version and applies it with Execute; MigrateDatabase keys off this
         /// value, so setting it to 2 re-enables the version 2 migration.
         /// </summary>
-        public void SetDatabaseVersion(int x)
+        public void SetDatabaseVersion(int version)
         {
             // The version must be set before the app tries to read the db
             var dbSchemaUpdater = this.CreateDatabaseSchemaUpdater();
-            dbSchemaUpdater.DatabaseSchemaVersion = x;
+            dbSchemaUpdater.DatabaseSchemaVersion = version;
             dbSchemaUpdater.Execute();
         }
 
