@@ -81,7 +81,7 @@ namespace Elvelix.Utilities
             {
                 // The whole code at the end of the uri, so code 1 does not match a tile whose code
                 // is 12.
-                ShellTile tileToDelete = ShellTile.ActiveTiles.FirstOrDefault(x => ((Uri)x.NavigationUri).ToString().EndsWith("loadTileCode=" + Convert.ToString(duplicateCode)));
+                ShellTile tileToDelete = ShellTile.ActiveTiles.FirstOrDefault(x => x.NavigationUri.ToString().EndsWith("loadTileCode=" + Convert.ToString(duplicateCode)));
                 if (tileToDelete != null)
                 {
                     tileToDelete.Delete();
