@@ -525,7 +525,7 @@ namespace Elvelix
                 if (openFullsite == "offline")
                 {
                     // Pivot indexes: 0 is quick links, 1 is magazine, 2 is saved pages.
-                    MainPivot.SelectedIndex = 2;
+                    MainPivot.SelectedIndex = Constants.OfflinePagePivotIndex;
                 }
             }
 
@@ -580,7 +580,7 @@ namespace Elvelix
 
             if (openPivot == "offline")
             {
-                MainPivot.SelectedIndex = 2;
+                MainPivot.SelectedIndex = Constants.OfflinePagePivotIndex;
             }
 
             base.OnNavigatedTo(e);
@@ -646,15 +646,15 @@ namespace Elvelix
             // These indexes must match the pivot order in the XAML and the cases in Pivot_Changed.
             switch (MainPivot.SelectedIndex)
             {
-                case 0:
+                case Constants.MostVisitedPagePivotIndex:
                     this.UniversalBar.GetMenuItems().ItemsSource = visitedItems;
                     currentItems = visitedItems;
                     break;
-                case 2:
+                case Constants.OfflinePagePivotIndex:
                     this.UniversalBar.GetMenuItems().ItemsSource = offlineItems;
                     currentItems = offlineItems;
                     break;
-                case 1:
+                case Constants.MagazinePagePivotIndex:
                     this.UniversalBar.GetMenuItems().ItemsSource = rssItems;
                     currentItems = rssItems;
                     break;
@@ -836,7 +836,7 @@ namespace Elvelix
             {
                 case -1:
                     break;
-                case 0:
+                case Constants.MostVisitedPagePivotIndex:
                     if (universalBarInitialized)
                     {
                         this.UniversalBar.GetMenuItems().ItemsSource = visitedItems;
@@ -844,7 +844,7 @@ namespace Elvelix
                     }
                     AnalyticsUtils.UpdateCurrentScreen("MainPageQuickLinks");
                     break;
-                case 2:
+                case Constants.OfflinePagePivotIndex:
                     if (universalBarInitialized)
                     {
                         this.UniversalBar.GetMenuItems().ItemsSource = offlineItems;
@@ -852,7 +852,7 @@ namespace Elvelix
                     }
                     AnalyticsUtils.UpdateCurrentScreen("MainPageSavedPages");
                     break;
-                case 1:
+                case Constants.MagazinePagePivotIndex:
                     if (universalBarInitialized)
                     {
                         this.UniversalBar.GetMenuItems().ItemsSource = rssItems;
@@ -1075,7 +1075,7 @@ namespace Elvelix
             {
                 VisitedItem[] gotVisitedItems;
                 // Loads at most 15 quick links, in descending order.
-                App.GetDBContext().GetAllVisitedItems(out gotVisitedItems, 15, "descending");
+                App.GetDBContext().GetAllVisitedItems(out gotVisitedItems, Constants.MostVisitedDisplayCount, "descending");
                 VisitedItems = new ObservableCollection<VisitedItem>(gotVisitedItems);
             }
             catch

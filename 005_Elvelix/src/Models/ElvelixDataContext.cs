@@ -135,7 +135,7 @@ namespace Elvelix.Models
                     this.CreateDatabase();
 
                     // set the version
-                    this.SetDatabaseVersion(2);
+                    this.SetDatabaseVersion(Constants.DatabaseVersionNumber);
                 }
                 else
                 {

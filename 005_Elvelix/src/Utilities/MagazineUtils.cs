@@ -109,7 +109,7 @@ namespace Elvelix.Utilities
                 {
                     // Produces "Elvelix_Magazine_Format v1", which must keep the prefix
                     // ParseVersion checks.
-                    write.WriteLine("Elvelix_Magazine_Format v" + 1);
+                    write.WriteLine("Elvelix_Magazine_Format v" + Constants.MagazineFormatVersion);
                     write.WriteLine();
                     write.WriteLine(DateTime.Now.ToString());
 
