@@ -147,11 +147,11 @@ namespace Elvelix.Utilities
             using (var iso = IsolatedStorageFile.GetUserStoreForApplication())
             {
                 // CreateFile overwrites an existing file of the same name.
-                using (IsolatedStorageFileStream strimi = iso.CreateFile(name))
+                using (IsolatedStorageFileStream stream = iso.CreateFile(name))
                 {
-                    WriteableBitmap j = new WriteableBitmap(img);
-                    j.SaveJpeg(strimi, j.PixelWidth, j.PixelHeight, 0, 85);
-                    strimi.Close();
+                    WriteableBitmap bitmap = new WriteableBitmap(img);
+                    bitmap.SaveJpeg(stream, bitmap.PixelWidth, bitmap.PixelHeight, 0, 85);
+                    stream.Close();
                 }
             }
             return;
