@@ -314,9 +314,9 @@ namespace Elvelix
                 App.PersistToDB();
                 App.PersistToMagazineDB();
 
-                using (var step1 = IsolatedStorageFile.GetUserStoreForApplication())
+                using (var iso = IsolatedStorageFile.GetUserStoreForApplication())
                 {
-                    step1.CreateDirectory("magazine");
+                    iso.CreateDirectory("magazine");
                 }
 
                 // A fresh install already has the partitioned layout, so the migration below is
@@ -1242,15 +1242,15 @@ namespace Elvelix
                 (App.AppSettings.AcaDeviceKey.Length == 0))
             {
                 App.AppSettings.secureTokenUpdater = new SecureTokenUpdater(new DnsEndPoint(App.AppSettings.AcaHostName, Convert.ToInt32(App.AppSettings.AcaRequestPort)), new DnsEndPoint(App.AppSettings.AcaHostName, Convert.ToInt32(App.AppSettings.AcaSecureRequestPort)), App.GetConnectionManager());
-                Thread DBThread = new Thread(new ThreadStart(App.AppSettings.secureTokenUpdater.requestSecureToken));
-                DBThread.Name = "GetSecureToken";
+                Thread SecureTokenThread = new Thread(new ThreadStart(App.AppSettings.secureTokenUpdater.requestSecureToken));
+                SecureTokenThread.Name = "GetSecureToken";
                 // Subscribes before the thread starts, so a fast reply is not missed. Each handler
                 // removes itself after its first value, so each subscription fires only once.
                 App.AppSettings.secureTokenUpdater.NewDeviceId += new SecureTokenUpdater.SecureTokenUpdaterEventHandler(UpdateNewDeviceIdEvent);
                 App.AppSettings.secureTokenUpdater.NewDeviceKey += new SecureTokenUpdater.SecureTokenUpdaterEventHandler(UpdateNewDeviceKeyEvent);
                 App.AppSettings.secureTokenUpdater.NewDeviceUTC += new SecureTokenUpdater.SecureTokenUpdaterEventHandler(UpdateNewDeviceUtcEvent);
                 App.AppSettings.secureTokenUpdater.NewDeviceUpdateComplete += new SecureTokenUpdater.SecureTokenUpdaterEventHandler(SecureIdRequestPending); 
-                DBThread.Start();
+                SecureTokenThread.Start();
             }
         }
 
@@ -1645,8 +1645,8 @@ namespace Elvelix
             App.AppSettings.ShowMagazinePivotTip = false;
             // The cast assumes the list template's first child is a ScrollViewer. Any other first
             // child throws InvalidCastException.
-            ScrollViewer temp = (ScrollViewer)VisualTreeHelper.GetChild(magazineList, 0);
-            temp.VerticalScrollBarVisibility = ScrollBarVisibility.Hidden;
+            ScrollViewer scrollViewer = (ScrollViewer)VisualTreeHelper.GetChild(magazineList, 0);
+            scrollViewer.VerticalScrollBarVisibility = ScrollBarVisibility.Hidden;
             MagazineTips.Visibility = Visibility.Collapsed;
             // Restores the normal margin after the 225 px gap reserved for the tip.
             magazineList.Margin = new Thickness(0, 12, 0, 12);
@@ -1680,10 +1680,10 @@ namespace Elvelix
         {
             if (App.AppSettings.ShowMagazinePivotTip == true)
             {
-                ScrollViewer temp = (ScrollViewer)VisualTreeHelper.GetChild(magazineList, 0);
+                ScrollViewer scrollViewer = (ScrollViewer)VisualTreeHelper.GetChild(magazineList, 0);
                 // Scrolling is disabled while the tip is shown. CloseMagazineTip sets it to
                 // Hidden.
-                temp.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
+                scrollViewer.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
             }
         }
     }
