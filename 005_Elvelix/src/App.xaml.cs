@@ -363,8 +363,7 @@ namespace Elvelix
             // raised before that point would fault here too.
             if (AppSettings.EnableWatson)
             {
-                Exception ex = e.ExceptionObject;
-                LittleWatson.ReportException(ex, "Unhandled Exception Error");
+                LittleWatson.ReportException(e.ExceptionObject, "Unhandled Exception Error");
             }
 
             AnalyticsUtils.LogErrorEvent(Constants.ANALYTICS_EVENT_UNHANDLED_EXCEPTION, null);

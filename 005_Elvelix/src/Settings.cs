@@ -1019,15 +1019,13 @@ namespace Elvelix
             // A null entropy argument means protection depends only on what ProtectedData binds
             // to: this app on this device. Stored blobs cannot be read after moving to another
             // device.
-            byte[] encryptedValue = System.Security.Cryptography.ProtectedData.Protect(unencryptedValue, null);
-            return encryptedValue;
+            return System.Security.Cryptography.ProtectedData.Protect(unencryptedValue, null);
         }
 
         private byte[] decryptValue(byte[] encryptedValue)
         {
             // Throws if the blob was not produced by Protect for this app, or is damaged.
-            byte[] unencryptedValue = System.Security.Cryptography.ProtectedData.Unprotect(encryptedValue, null);
-            return unencryptedValue;
+            return System.Security.Cryptography.ProtectedData.Unprotect(encryptedValue, null);
         }
 
         #endregion
