@@ -34,7 +34,7 @@ namespace Elvelix.Views
                 // The feed fetch uses the active tab's current location. The device id and request
                 // endpoint must be set before the thread starts, because TryRetrieveFeeds runs at
                 // once on the new thread.
-                MagazineNetworkTransport magTransport = new MagazineNetworkTransport(App.ProxyWindow.GetActiveTabState().ContentLocation, 1, App.GetConnectionManager());
+                MagazineNetworkTransport magTransport = new MagazineNetworkTransport(App.ProxyWindow.GetActiveTabState().ContentLocation, MagazineNetworkTransport.RETRIEVE_FEED, App.GetConnectionManager());
                 magTransport.DeviceId = App.AppSettings.AcaDeviceId;
                 magTransport.NwtServerTcp = new DnsEndPoint(App.AppSettings.WaspHostName, App.AppSettings.WaspRequestPort);
                 // Subscribe before starting the thread so a fast reply still reaches addRss.
