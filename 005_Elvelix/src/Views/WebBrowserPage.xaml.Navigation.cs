@@ -399,11 +399,11 @@ namespace Elvelix.Views
                 {
                     // Find maximum window ID currently in use   - Code base assumes this as well
                     int maxId = 0;
-                    foreach (int temp in App.ProxyWindow.GetWindowIDs())
+                    foreach (int windowId in App.ProxyWindow.GetWindowIDs())
                     {
-                        if (temp > maxId)
+                        if (windowId > maxId)
                         {
-                            maxId = temp;
+                            maxId = windowId;
                         }
                     }
 

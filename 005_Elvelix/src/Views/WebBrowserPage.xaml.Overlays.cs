@@ -441,9 +441,9 @@ namespace Elvelix.Views
 
             if(contentPanelTo != -1)
             {
-                Offset offset2 = WebBrowserPage.GetVerticalOffset(this.ContentPanel);
-                var trans2 = offset2.Transform;
-                WebBrowserPage.Animate(trans2, trans2.Y, contentPanelTo, TranslateTransform.YProperty, 300, 0, new SineEase() { EasingMode = EasingMode.EaseOut }, callback);
+                Offset contentPanelOffset = WebBrowserPage.GetVerticalOffset(this.ContentPanel);
+                var contentPanelTrans = contentPanelOffset.Transform;
+                WebBrowserPage.Animate(contentPanelTrans, contentPanelTrans.Y, contentPanelTo, TranslateTransform.YProperty, 300, 0, new SineEase() { EasingMode = EasingMode.EaseOut }, callback);
             }
 
             Storyboard storyboard = new Storyboard();

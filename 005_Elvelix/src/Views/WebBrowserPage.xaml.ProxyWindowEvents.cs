@@ -427,11 +427,11 @@ namespace Elvelix.Views
         });
             // The feed is fetched on a background thread. addRss therefore runs off the UI thread
             // and must not touch controls directly.
-            MagazineNetworkTransport ct = new MagazineNetworkTransport(feed.url, MagazineNetworkTransport.RETRIEVE_FEED, App.GetConnectionManager());
-            ct.DeviceId = App.AppSettings.AcaDeviceId;
-            ct.NwtServerTcp = new System.Net.DnsEndPoint(App.AppSettings.WaspHostName, App.AppSettings.WaspRequestPort);
-            ct.FeedsRetrieved += this.addRss;
-            new System.Threading.Thread(ct.TryRetrieveFeeds).Start();
+            MagazineNetworkTransport magTransport = new MagazineNetworkTransport(feed.url, MagazineNetworkTransport.RETRIEVE_FEED, App.GetConnectionManager());
+            magTransport.DeviceId = App.AppSettings.AcaDeviceId;
+            magTransport.NwtServerTcp = new System.Net.DnsEndPoint(App.AppSettings.WaspHostName, App.AppSettings.WaspRequestPort);
+            magTransport.FeedsRetrieved += this.addRss;
+            new System.Threading.Thread(magTransport.TryRetrieveFeeds).Start();
         }
 
         private void addRss(object sender, MagazineEventArgs e)
@@ -571,13 +571,12 @@ namespace Elvelix.Views
                 UrlProgressBar_Hide();
             if (e.ResponseStatusString == "409")
             {
-                String url;
-                DateTime d = DateTime.Now;
+                String timestamp;
                 // Ticks are 100 ns, so dividing by 10000 gives milliseconds since 0001-01-01 UTC.
                 // It is logged as a timestamp for the 409 report.
-                long UTCStamp = (d.ToUniversalTime().Ticks / 10000);
-                url = (string)UTCStamp.ToString();
-                AnalyticsUtils.LogEvent("Possible CPC Error", new Dictionary<string, string> { { "Url", PhoneApplicationService.Current.State["CurrentPageErrorURL"].ToString() }, { "Timestamp", url } });
+                long UTCStamp = (DateTime.Now.ToUniversalTime().Ticks / 10000);
+                timestamp = UTCStamp.ToString();
+                AnalyticsUtils.LogEvent("Possible CPC Error", new Dictionary<string, string> { { "Url", PhoneApplicationService.Current.State["CurrentPageErrorURL"].ToString() }, { "Timestamp", timestamp } });
             }
             });
         }

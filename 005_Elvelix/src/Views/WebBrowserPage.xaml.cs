@@ -193,8 +193,8 @@ namespace Elvelix.Views
             }
 
             // Setting the User agent...
-            string v = Assembly.GetExecutingAssembly().GetCustomAttributes(false).OfType<AssemblyFileVersionAttribute>().First().Version;
-            UserAgentString.Instance.Make(v);
+            string version = Assembly.GetExecutingAssembly().GetCustomAttributes(false).OfType<AssemblyFileVersionAttribute>().First().Version;
+            UserAgentString.Instance.Make(version);
 
             // Initialize the Application Bar and add the 'Add New Window Button'
             ApplicationBar = new ApplicationBar();                                                      // Makes an emtpy Application Bar
