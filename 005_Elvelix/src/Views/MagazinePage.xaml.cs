@@ -411,7 +411,7 @@ namespace Elvelix.Views
 
             // Each refresh is counted in whole kilobytes, rounded up, so 1500 bytes adds 2. An
             // empty response adds 0.
-            App.AppSettings.ds_TotalMagazineDataUsed += (long)Math.Ceiling((double)e.Feed.contentLength / 1024d);
+            App.AppSettings.ds_TotalMagazineDataUsed += (long)Math.Ceiling(e.Feed.contentLength / 1024d);
 
             Deployment.Current.Dispatcher.BeginInvoke(() => LoadStartedByFreshDownload(e));
         }
@@ -524,8 +524,8 @@ namespace Elvelix.Views
 
             // The cache path is the part after "content:" in the stored url, which matches the
             // form parsed in OnNavigatedTo.
-            String url = rssQuery.First().Url.Substring(rssQuery.First().Url.IndexOf("content:") + 8);
-            MagazineUtils.StoreMagazineContent(e.Feed, url);
+            String rssContentPath = rssQuery.First().Url.Substring(rssQuery.First().Url.IndexOf("content:") + 8);
+            MagazineUtils.StoreMagazineContent(e.Feed, rssContentPath);
 
             //start a background thread to download unshown images
             new Thread(this.GetImages).Start();
@@ -921,8 +921,8 @@ namespace Elvelix.Views
                 ShareLinkTask shareLinkTask = new ShareLinkTask();
                 //get current panorama details
                 var li = (PanoramaItem)MagazinePanorama.SelectedItem;
-                var panelforText = (ScrollViewer)((Grid)li.Content).Children.ElementAt(0);
-                var stackPanelOfText = (StackPanel)panelforText.Content;
+                var scrollViewer = (ScrollViewer)((Grid)li.Content).Children.ElementAt(0);
+                var stackPanelOfText = (StackPanel)scrollViewer.Content;
                 var titleGrid = (Grid)(stackPanelOfText.Children)[0];
                 // Sharing depends on the child order that AddFeedText builds: title grid at 0,
                 // summary at 1, read-more button at 2. The button's Tag holds the article link.
@@ -930,12 +930,11 @@ namespace Elvelix.Views
 
                 // The title TextBlock is always the last child added to the title grid. It comes
                 // after the overlay border and the optional index, so it supplies the share title.
-                var urlAddress = titleGrid.Children.ElementAt(titleGrid.Children.Count - 1);
-                var url = (TextBlock)urlAddress;
+                var titleTextBlock = (TextBlock)titleGrid.Children.ElementAt(titleGrid.Children.Count - 1);
 
                 var uri = new Uri(button.Tag.ToString());
 
-                shareLinkTask.Title = url.Text;
+                shareLinkTask.Title = titleTextBlock.Text;
 
                 shareLinkTask.LinkUri = uri;
 
