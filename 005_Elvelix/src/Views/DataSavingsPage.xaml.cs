@@ -73,8 +73,8 @@ namespace Elvelix.Views
 
         private void FillUsageDataValues()
         {
-            var data_sent_Look = App.AppSettings.ds_TotalCellularDataUsed;
-            var data_sent_reply = App.AppSettings.ds_TotalWifiDataUsed;
+            var data_sent_cellular = App.AppSettings.ds_TotalCellularDataUsed;
+            var data_sent_wifi = App.AppSettings.ds_TotalWifiDataUsed;
             var data_sent_skydirve = App.AppSettings.ds_TotalSkydriveDataUsed;
             var data_sent_translator = App.AppSettings.ds_TotalTranslateDataUsed;
             var data_sent_smarttext = App.AppSettings.ds_TotalSmartTextDataUsed;
