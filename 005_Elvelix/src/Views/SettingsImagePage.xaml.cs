@@ -30,9 +30,9 @@ namespace Elvelix.Views
             // Finds the position of the saved quality key in the dictionary's enumeration order.
             // If no key matches, no item is selected.
             int index = 0;
-            foreach (KeyValuePair<int, string> dt in App.AppSettings.IMAGE_QUALITY_DICTONARY)
+            foreach (KeyValuePair<int, string> pair in App.AppSettings.IMAGE_QUALITY_DICTONARY)
             {
-               if (App.AppSettings.AcaImageQuality.Equals(dt.Key))
+               if (App.AppSettings.AcaImageQuality.Equals(pair.Key))
                {
                   this.ImageQualityPicker.SelectedIndex = index;
                   break;
@@ -76,13 +76,13 @@ namespace Elvelix.Views
         {
           if (userSelectedImageQuality)
           {
-             foreach (KeyValuePair<int, string> dt in App.AppSettings.IMAGE_QUALITY_DICTONARY)
+             foreach (KeyValuePair<int, string> pair in App.AppSettings.IMAGE_QUALITY_DICTONARY)
              {
                 // The selected item is the dictionary's KeyValuePair itself, so comparing it with
                 // each entry finds the chosen key.
-                if (this.ImageQualityPicker.SelectedItem.Equals(dt))
+                if (this.ImageQualityPicker.SelectedItem.Equals(pair))
                 {
-                   App.AppSettings.AcaImageQuality = dt.Key; 
+                   App.AppSettings.AcaImageQuality = pair.Key; 
                    // Passes the new quality on to the proxy windows right away.
                    App.updateProxyWindowsSettings(true);
                    break;
